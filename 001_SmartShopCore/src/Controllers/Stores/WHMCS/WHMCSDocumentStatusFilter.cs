@@ -1,0 +1,11 @@
+using SmartShop.Core.Models;
+
+namespace SmartShop.Core.Controllers.Stores.WHMCS
+{
+    /// <summary>
+    /// An empty marker filter type for WHMCS documents.
+    /// </summary>
+    public class WHMCSDocumentStatusFilter : IDocumentFilter
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using SmartShop.Core.Models;
+using System.Collections.Generic;
+
+namespace SmartShop.Core.Controllers.Stores.Wordpress
+{
+    /// <summary>
+    /// A filter that selects WooCommerce orders by their status values.
+    /// </summary>
+    public class WooCommerceDocumentStatusFilter : IDocumentFilter
+    {
+        public List<string> status { get; set; }
+    }
+}

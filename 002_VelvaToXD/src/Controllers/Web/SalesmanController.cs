@@ -1,0 +1,27 @@
+using VelvaTo.Core.Interfaces.API;
+using System.Net.Http;
+using System.Web.Http;
+using Swashbuckle.Swagger.Annotations;
+using VelvaTo.Core.Utilities;
+using System.Web.Http.Description;
+using Newtonsoft.Json.Linq;
+using VelvaTo.Core.Models;
+using VelvaTo.XD.Interfaces;
+using VelvaTo.XD.CustomAttributes;
+using static VelvaTo.Core.Enums.Enums;
+
+namespace VelvaTo.XD.Controllers.Web
+{
+	public class SalesmanController : System.Web.Http.ApiController, VelvaTo.Core.Interfaces.API.ISalesmanController
+    {
+        private readonly VelvaTo.XD.Interfaces.ISmartApp SmartApp;
+        public SalesmanController() { this.SmartApp = Shared.SmartApp; }
+        public SalesmanController(VelvaTo.XD.Interfaces.ISmartApp smartApp) { this.SmartApp = smartApp; }
+        #region Methods, Delete
+		[HttpDelete]
+		[Route("v1/Salesman/{ID}")]
+		[SwaggerOperation(operationId: "DeleteSalesman")]
+		public HttpResponseMessage Delete(double ID) { SmartResponse Response = this.SmartApp.SageControllers.Salesman.Delete(ID); return this.Request.CreateResponse(Response.Status, (JToken)Response.Data); }
+        #endregion
+	}
+}
