@@ -3,10 +3,10 @@
 # (initialised with --lower-case-table-names=1), and creates the XD database and its user.
 # Installs MariaDB from Debian when it is missing. Running it again while the server is up only
 # makes sure the database and user exist. The tests, .ci/run and the README use these settings:
-#   XD_DB_HOST=127.0.0.1 XD_DB_PORT=3307 XD_DB_NAME=xd XD_DB_USER=xd XD_DB_PASSWORD=xd
+#   XD_DB_HOST=127.0.0.1 XD_DB_PORT=3306 XD_DB_NAME=xd XD_DB_USER=xd XD_DB_PASSWORD=xd
 #   XD_DB_DIR=/tmp/enterprise-mariadb (data, socket and log)
 set -euo pipefail
-: "${XD_DB_PORT:=3307}" "${XD_DB_NAME:=xd}" "${XD_DB_USER:=xd}" "${XD_DB_PASSWORD:=xd}"
+: "${XD_DB_PORT:=3306}" "${XD_DB_NAME:=xd}" "${XD_DB_USER:=xd}" "${XD_DB_PASSWORD:=xd}"
 : "${XD_DB_DIR:=/tmp/enterprise-mariadb}"
 
 if ! command -v mariadbd >/dev/null 2>&1 && [ ! -x /usr/sbin/mariadbd ]; then

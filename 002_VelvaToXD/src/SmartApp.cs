@@ -70,7 +70,7 @@ namespace VelvaTo.XD
         public List<string> xAPIKeys { get; set; } = new List<string>();
         public bool IsValidConfig { get; set; } = true;
         public bool CheckLicense { get; set; } = true;
-        public List<string> DirectoriesAssemblyResolve { get; set; } = new List<string> { "#BaseDirectoryRoot#XDSoftware\\bin\\xdgc\\" };
+        public List<string> DirectoriesAssemblyResolve { get; set; } = new List<string> { "[BaseDirectoryRoot]XDSoftware\\bin\\xdgc\\" };
         public WebAPIController WebAPI { get; set; }
         public ConfigController Config { get; set; }
         public ILicensing<License> Licensing { get; set; }
@@ -236,14 +236,14 @@ namespace VelvaTo.XD
 
             DbUniversal db = Db.CurrentDatabase;
             // For example, server srv, database xd, user u and password p give
-            // "Server=srv;Database=xd;Uid=u;Pwd=p;".
-            _connectionString = "Server=" + db.Server + ";Database=" + db.Database + ";Uid=" + db.UserName + ";Pwd=" + db.Password + ";";
+            // "Data Source=srv;Initial Catalog=xd;User ID=u;Password=p;", the keys SQLUtility reads back.
+            _connectionString = "Data Source=" + db.Server + ";Initial Catalog=" + db.Database + ";User ID=" + db.UserName + ";Password=" + db.Password + ";";
 
             // License settings
             LicenseSettings = LicenseUtility.LicenseSettings.FirstOrDefault(x => x.AppName == _appName);
             if (LicenseSettings == null)
             {
-                Logger.Info(Global.ErrorAppLicenseNotFound.Replace("#app#", this._appName));
+                Logger.Info(Core.Localization.Global.ErrorAppLicenseNotFound.Replace("#app#", this._appName));
                 ShutdownApplication?.Invoke(this, EventArgs.Empty);
             }
 

@@ -133,7 +133,7 @@ namespace eCommerce.XD
             Program.HoursToRestart = hoursToRestart == 0 ? 48 : hoursToRestart;
             Program.TimeStarted = DateTime.Now;
             eCommerce.SmartApp.displayErrors = false;
-            eCommerce.SmartApp.Init(DebugMode, assembly.GetName().Name, FileVersionInfo.GetVersionInfo(assembly.Location).FileVersion, userInteractive: false, useThread: false, SyncLoggerLevelOn: SyncLoggerLevelOn, isCommandLine: Environment.UserInteractive, OpenSettingsForm: Program.OpenSettingsForm, SkipEmbeddedResources: false);
+            eCommerce.SmartApp.Init(DebugMode, assembly.GetName().Name, FileVersionInfo.GetVersionInfo(assembly.Location).FileVersion, extensibility: false, canShowMessages: false, openSettingsForm: Program.OpenSettingsForm);
         }
 
         public void ExecuteService(bool runForever)

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Windows.Forms;
-using SmartApp;
+using static VelvaTo.XD.SmartApp;
 using VelvaTo.Core.Controllers;
 using VelvaTo.Core.Utilities;
 using VelvaTo.XD.Interfaces;

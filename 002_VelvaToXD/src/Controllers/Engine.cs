@@ -1,4 +1,4 @@
-using SmartApp;
+using static VelvaTo.XD.SmartApp;
 using VelvaTo.Core.Controllers;
 using VelvaTo.Core.Localization;
 using VelvaTo.Core.Models;
@@ -15,6 +15,7 @@ using Timer = System.Timers.Timer;
 
 namespace VelvaTo.XD.Controllers
 {
+  using Global = VelvaTo.Core.Localization.Global;
   public class Engine
   {
     private readonly ISmartApp SmartApp;

@@ -1,5 +1,5 @@
 using IcsManagerLibrary;
-using SmartApp;
+using static VelvaTo.XD.SmartApp;
 using VelvaTo.Core.Controllers;
 using VelvaTo.Core.Models;
 using VelvaTo.Core.Utilities;

@@ -6,6 +6,7 @@ using System.Net.Http;
 
 namespace VelvaTo.XD.CustomAttributes
 {
+  using Global = VelvaTo.Core.Localization.Global;
   /// <summary>
   /// Validate JSON Attribute.
   /// </summary>

@@ -8,6 +8,7 @@ using VelvaTo.Core.Models;
 using VelvaTo.Core.Utilities;
 using VelvaTo.XD.Interfaces;
 using VelvaTo.XD.Utilities;
+using ISmartApp = VelvaTo.XD.Interfaces.ISmartApp;
 
 namespace VelvaTo.XD.Helpers
 {
@@ -78,9 +79,9 @@ namespace VelvaTo.XD.Helpers
                 if (response.Status == System.Net.HttpStatusCode.OK)
                 {
                     SmartResponse result = new SmartResponse { Status = System.Net.HttpStatusCode.OK };
-                    // On success, Data is expected to be a JObject carrying CustomerID. Any other
+                    // On success, Data is the posted customer, read as a JObject for its CustomerID. Any other
                     // shape throws, which is caught below and reported as InternalServerError.
-                    result.Data = Convert.ToDouble(((Newtonsoft.Json.Linq.JObject)response.Data)
+                    result.Data = Convert.ToDouble(Newtonsoft.Json.Linq.JObject.FromObject(response.Data)
                                                    .SelectToken("CustomerID"));
                     return result;
                 }

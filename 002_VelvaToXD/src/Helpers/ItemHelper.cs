@@ -33,7 +33,7 @@ namespace VelvaTo.XD.Helpers
 
                 // Only successfully created ids are added to CreatedEntities, since non-OK
                 // responses return earlier.
-                string itemId = ((Newtonsoft.Json.Linq.JObject)response.Data).SelectToken("ItemID").ToString();
+                string itemId = Newtonsoft.Json.Linq.JObject.FromObject(response.Data).SelectToken("ItemID").ToString();
                 if (response.Status == System.Net.HttpStatusCode.OK)
                     CreatedEntities.Add(itemId);
 

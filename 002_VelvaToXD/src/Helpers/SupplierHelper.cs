@@ -63,14 +63,14 @@ namespace VelvaTo.XD.Helpers
             var res = SmartApp.SageControllers.Supplier.Post(Supplier);
             try
             {
-                // On OK the result data is expected to be a JObject with a SupplierID token; any
+                // On OK the result data is the supplier, read as a JObject for its SupplierID token; any
                 // other shape throws inside the try and ends as InternalServerError.
                 if (res.Status == HttpStatusCode.OK)
                 {
                     return new SmartResponse()
                     {
                         Status = HttpStatusCode.OK,
-                        Data = Convert.ToDouble(((Newtonsoft.Json.Linq.JObject)res.Data).SelectToken(@"SupplierID"))
+                        Data = Convert.ToDouble(Newtonsoft.Json.Linq.JObject.FromObject(res.Data).SelectToken(@"SupplierID"))
                     };
                 }
                 else
@@ -108,7 +108,7 @@ namespace VelvaTo.XD.Helpers
                     return new SmartResponse()
                     {
                         Status = HttpStatusCode.OK,
-                        Data = Convert.ToDouble(((Newtonsoft.Json.Linq.JObject)res.Data).SelectToken(@"SupplierID"))
+                        Data = Convert.ToDouble(Newtonsoft.Json.Linq.JObject.FromObject(res.Data).SelectToken(@"SupplierID"))
                     };
                 }
                 else

@@ -1,4 +1,4 @@
-using SmartApp;
+using static VelvaTo.XD.SmartApp;
 using VelvaTo.Core.Models;
 using System.Collections.Generic;
 using Newtonsoft.Json;

@@ -11,6 +11,7 @@ using static VelvaTo.XD.SmartApp;
 
 namespace VelvaTo.XD.Views
 {
+    using Global = VelvaTo.Core.Localization.Global;
     public partial class ConfigView : Form
     {
         ISmartApp SmartApp;

@@ -50,6 +50,24 @@ namespace VelvaTo.XD.Controllers.Sage
             }
         }
 
+        /// <summary>
+        /// For the Changes endpoint. A country has no change date, so every country is returned
+        /// whatever the date; on failure the list is empty.
+        /// </summary>
+        public static List<Country> Changes(ISmartApp smartApp, DateTime SinceDate)
+        {
+            var countries = new List<Country>();
+
+            SmartResponse response = new CountryController(smartApp).GetList();
+
+            if (response.Status == HttpStatusCode.OK)
+            {
+                countries = response.Data as List<Country>;
+            }
+
+            return countries;
+        }
+
         #region CRUD
 
         public SmartResponse Get(string id)

@@ -52,6 +52,24 @@ namespace VelvaTo.XD.Controllers.Sage
             }
         }
 
+        /// <summary>
+        /// For the Changes endpoint. A currency has no change date, so every currency is returned
+        /// whatever the date; on failure the list is empty.
+        /// </summary>
+        public static System.Collections.Generic.List<Currency> Changes(ISmartApp smartApp, DateTime SinceDate)
+        {
+            var currencies = new System.Collections.Generic.List<Currency>();
+
+            SmartResponse response = new CurrencyController(smartApp).GetList();
+
+            if (response.Status == HttpStatusCode.OK)
+            {
+                currencies = (response.Data as System.Collections.Generic.IEnumerable<Currency>).ToList();
+            }
+
+            return currencies;
+        }
+
         public SmartResponse Get(string id)
         {
             try

@@ -68,6 +68,24 @@ namespace VelvaTo.XD.Controllers.Sage
                 return new SmartResponse().GetFailed(Entity, ex.Message);
             }
         }
+        /// <summary>
+        /// For the Changes endpoint. A customer has no change date, so every customer is returned
+        /// whatever the date; on failure the list is empty.
+        /// </summary>
+        public static List<Customer> Changes(ISmartApp smartApp, DateTime SinceDate)
+        {
+            var customers = new List<Customer>();
+
+            SmartResponse response = new CustomerController(smartApp).GetList();
+
+            if (response != null && response.Status == HttpStatusCode.OK)
+            {
+                customers = response.Data as List<Customer>;
+            }
+
+            return customers;
+        }
+
         //Get
         public SmartResponse Get(double id)
         {

@@ -57,6 +57,24 @@ namespace VelvaTo.XD.Controllers.Sage
 
         }
 
+		/// <summary>
+		/// For the Changes endpoint: the families changed (DtAlt) on or after the day of SinceDate;
+		/// on failure the list is empty.
+		/// </summary>
+		public static List<Family> Changes(ISmartApp smartApp, DateTime SinceDate)
+		{
+			var families = new List<Family>();
+
+			SmartResponse response = new FamiliesController(smartApp).GetList(new List<EntityFilterCondition> { new EntityFilterCondition { Property = nameof(Family.DtAlt), Operator = ">=", Value = SinceDate.Date } });
+
+			if (response.Status == HttpStatusCode.OK)
+			{
+				families = response.Data as List<Family>;
+			}
+
+			return families;
+		}
+
 		public SmartResponse Get(int id)
 		{
 			try

@@ -63,6 +63,24 @@ namespace VelvaTo.XD.Controllers.Sage
 
         }
 
+        /// <summary>
+        /// For the Changes endpoint: the items changed (DtAlt) on or after the day of SinceDate; on
+        /// failure the list is empty.
+        /// </summary>
+        public static List<Item> Changes(ISmartApp smartApp, DateTime SinceDate)
+        {
+            var items = new List<Item>();
+
+            SmartResponse response = new ItemController(smartApp).GetList(new List<EntityFilterCondition> { new EntityFilterCondition { Property = nameof(Item.DtAlt), Operator = ">=", Value = SinceDate.Date } });
+
+            if (response.Status == HttpStatusCode.OK)
+            {
+                items = response.Data as List<Item>;
+            }
+
+            return items;
+        }
+
         public SmartResponse Get(string id)
         {
             try

@@ -4,8 +4,6 @@ using VelvaTo.Core.Enums;
 using VelvaTo.Core.Localization;
 using VelvaTo.Core.Models;
 using VelvaTo.Core.Utilities;
-using VelvaTo.Sage50c.Helpers;
-using VelvaTo.Sage50c.Utilities;
 using VelvaTo.XD.Helpers;
 using VelvaTo.XD.Interfaces;
 using System;
@@ -25,6 +23,9 @@ using static VelvaTo.Core.Enums.Enums;
 
 namespace VelvaTo.XD.Controllers.Sage
 {
+    using Global = VelvaTo.Core.Localization.Global;
+    using Address = XDPeople.Entities.Address;
+    using Extensions = XDPeople.GC.Core.Utils.Extensions;
     public class ItemTransactionController
     {
         private readonly ISmartApp SmartApp;

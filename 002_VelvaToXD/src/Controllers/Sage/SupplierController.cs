@@ -51,6 +51,24 @@ namespace VelvaTo.XD.Controllers.Sage
             }
         }
 
+        /// <summary>
+        /// For the Changes endpoint. A supplier has no change date, so every supplier is returned
+        /// whatever the date; on failure the list is empty.
+        /// </summary>
+        public static System.Collections.Generic.List<Supplier> Changes(ISmartApp smartApp, DateTime SinceDate)
+        {
+            var suppliers = new System.Collections.Generic.List<Supplier>();
+
+            SmartResponse response = new SupplierController(smartApp).GetList();
+
+            if (response.Status == HttpStatusCode.OK)
+            {
+                suppliers = (response.Data as System.Collections.Generic.IEnumerable<Supplier>).ToList();
+            }
+
+            return suppliers;
+        }
+
         public SmartResponse Get(double id)
         {
             try

@@ -10,6 +10,7 @@ using System.Web.Http.Description;
 
 namespace VelvaTo.XD.Controllers.Web
 {
+    using Global = VelvaTo.Core.Localization.Global;
     /// <summary>
     /// There is no route prefix, so the endpoint answers at "Changes".
     /// </summary>

@@ -37,9 +37,8 @@ namespace VelvaTo.XD.Controllers.Web
             // deletes family 12.
             var response = SmartApp.SageControllers.Family.Delete((int)ID);
 
-            // Status and body pass through from the Sage controller; Data must be a JToken or the
-            // cast throws.
-            return Request.CreateResponse(response.Status, (JToken)response.Data);
+            // Status and body pass through from the Sage controller.
+            return Request.CreateResponse(response.Status, (object)response.Data);
         }
 
     }

@@ -52,8 +52,8 @@ namespace VelvaTo.XD.Controllers.Web
             // The ID stays a string and is handed over unchanged.
             var response = SmartApp.SageControllers.Item.Get(ID);
 
-            // Data must be a JToken here, whatever the status.
-            return Request.CreateResponse(response.Status, (JToken)response.Data);
+            // Data is the Item on success and the message otherwise; either is serialised as it is.
+            return Request.CreateResponse(response.Status, (object)response.Data);
         }
 
         [HttpDelete]

@@ -60,13 +60,13 @@ namespace VelvaTo.XD.Controllers.Web
             // Retrieve the data
             response = new Sage.ItemTransactionController(SmartApp).Get<ItemTransaction>(Doc, DocSerial, DocNumber, PrintDocument);
             
-            // The two branches expect different types in Data: an ItemTransaction on success and a
-            // JToken otherwise. Changing what the Sage controller puts in Data breaks the matching
-            // cast.
+            // The two branches expect different types in Data: an ItemTransaction on success and
+            // the message otherwise. Changing what the Sage controller puts in Data on success
+            // breaks the cast.
             if (response.Status == HttpStatusCode.OK)
                 coreDefaultResponse = Request.CreateResponse(response.Status, (ItemTransaction)response.Data);
             else
-                coreDefaultResponse = Request.CreateResponse(response.Status, (JToken)response.Data);
+                coreDefaultResponse = Request.CreateResponse(response.Status, (object)response.Data);
 
             return coreDefaultResponse;
         }

@@ -51,8 +51,8 @@ namespace VelvaTo.XD.Controllers.Web
             // string. They identify the document by code, serial and number.
             var response = SmartApp.SageControllers.ItemTransaction.Print(TransDoc, TransSerial, TransDocNumber);
 
-            // Even on success the body is cast to JToken, so the print data must already be JSON.
-            return Request.CreateResponse(response.Status, (JToken)response.Data);
+            // On success Data is the file name and base64 content, serialised as it is.
+            return Request.CreateResponse(response.Status, (object)response.Data);
         }
         #endregion
     }

@@ -55,12 +55,12 @@ namespace VelvaTo.XD.Controllers.Web
             // default -1 is sent as the text "-1".
             VelvaTo.Core.Utilities.SmartResponse smartResponse = SmartApp.SageControllers.LocalityCode.Get(LocalityID.ToString(), CountryID, LocalityName);
 
-            // On success Data must be a List<LocalityCode>; on any other status it must be a
-            // JToken.
+            // On success Data must be a List<LocalityCode>; on any other status it holds the
+            // message.
             if (smartResponse.Status == HttpStatusCode.OK)
                 response = Request.CreateResponse(smartResponse.Status, (List<VelvaTo.Core.Models.LocalityCode>)smartResponse.Data);
             else
-                response = Request.CreateResponse(smartResponse.Status, (JToken)smartResponse.Data);
+                response = Request.CreateResponse(smartResponse.Status, (object)smartResponse.Data);
 
             return response;
 

@@ -35,9 +35,9 @@ namespace VelvaTo.XD.Controllers.Web
             HttpResponseMessage Resp = null;
             SmartResponse ResponseZ = new VelvaTo.Core.Helpers.SmartRequest((VelvaTo.Core.Interfaces.ISmartApp)this.SmartApp).Init();
             if (ResponseZ.Status != HttpStatusCode.OK) { return this.Request.CreateResponse(ResponseZ.Status, ResponseZ); }
-            SmartResponse Response = new ItemTransactionController(this.SmartApp).Get<VelvaTo.Core.Models.StockTransaction>(Doc, DocSerial, DocNumber, PrintDocument);
+            SmartResponse Response = new Sage.ItemTransactionController(this.SmartApp).Get<VelvaTo.Core.Models.StockTransaction>(Doc, DocSerial, DocNumber, PrintDocument);
             if (Response.Status == HttpStatusCode.OK) { Resp = this.Request.CreateResponse(Response.Status, (VelvaTo.Core.Models.StockTransaction)Response.Data); }
-            else { Resp = this.Request.CreateResponse(Response.Status, (JToken)Response.Data); }
+            else { Resp = this.Request.CreateResponse(Response.Status, (object)Response.Data); }
             return Resp;
         }
         #endregion

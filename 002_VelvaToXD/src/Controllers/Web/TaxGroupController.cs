@@ -22,7 +22,7 @@ namespace VelvaTo.XD.Controllers.Web
 		[Route("v1/TaxGroup/{ID}")]
 		[SwaggerOperation(operationId: "DeleteTaxGroup")]
 		public HttpResponseMessage Delete(short ID) { SmartResponse Response = this.SmartApp.SageControllers.TaxGroup.Delete(ID); return this.Request.CreateResponse(Response.Status, (JToken)Response.Data); }
-        [HttpDelete]
+        [NonAction]
 		[Route("v1/TaxGroup/{ID}")]
 		[SwaggerOperation(operationId: "DeleteTaxGroup")]
 		public HttpResponseMessage Delete(string ID) { SmartResponse Response = this.SmartApp.SageControllers.TaxGroup.Delete(Convert.ToInt32(ID)); return this.Request.CreateResponse(Response.Status, (JToken)Response.Data); }

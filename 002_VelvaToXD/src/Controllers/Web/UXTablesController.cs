@@ -17,6 +17,7 @@ using VelvaTo.Core.Interfaces.API;
 using VelvaTo.Core.Utilities;
 using VelvaTo.Core.Extensions;
 using VelvaTo.XD.Interfaces;
+using ISmartApp = VelvaTo.XD.Interfaces.ISmartApp;
 
 namespace VelvaTo.XD.Controllers.Web
 {

@@ -1,0 +1,9 @@
+namespace VelvaTo.Core.Controllers
+{
+    /// <summary>
+    /// The framework's restart controller, offered through ISageControllers.Restart.
+    /// </summary>
+    public class RestartController
+    {
+    }
+}

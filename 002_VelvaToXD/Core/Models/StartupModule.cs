@@ -1,0 +1,9 @@
+namespace VelvaTo.Core.Models
+{
+    /// <summary>
+    /// Parameters of the module a program starts with.
+    /// </summary>
+    public class StartupModule
+    {
+    }
+}
