@@ -20,10 +20,18 @@ namespace XDPeople.Data
     /// </summary>
     public static class Db
     {
+        private static DbUniversal _currentDatabase;
+
         /// <summary>
-        /// The database set by Configure; controllers take a Clone of it.
+        /// The database set by Configure; controllers take a Clone of it. When Configure has not
+        /// run yet it is configured from the loaded ini on first use (XD reads its ini before it
+        /// checks its licence).
         /// </summary>
-        public static DbUniversal CurrentDatabase { get; private set; }
+        public static DbUniversal CurrentDatabase
+        {
+            get { if (_currentDatabase == null) Configure(); return _currentDatabase; }
+            private set { _currentDatabase = value; }
+        }
 
         /// <summary>
         /// Reads SERVER (default 127.0.0.1), PORT (default 3306), DATABASE, USER and PASSWORD from
