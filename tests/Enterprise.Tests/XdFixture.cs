@@ -56,6 +56,22 @@ namespace Enterprise.Tests
             UnityController.RegisterTypes();
         }
 
+        /// <summary>
+        /// Points XD and the static app state back at this fixture after a test that moved them
+        /// (another database, SmartApp.Init).
+        /// </summary>
+        public void Restore()
+        {
+            Constant.PathConfig = Constant.PathLicense = ConfigFolder;
+            Constant.IniFile = "xd.ini";
+            IniFile.Load();
+            Db.Configure();
+            Shared.SmartApp = App;
+            MapperSafeExtensions.Logger = App.Logger;
+            UnityController.SmartApp = App;
+            UnityController.RegisterTypes();
+        }
+
         /// <summary>What Engine.Initialize does once XD's licence is loaded: connect, create and load.</summary>
         public static void OpenXd()
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using VelvaTo.Core.Models;
-using VelvaTo.Sage50c.EF;
 
 namespace SmartShop.Core.Models
 {
@@ -15,23 +14,23 @@ namespace SmartShop.Core.Models
         object BindItems();
         List<string> GetItems();
         List<string> GetLocations();
-        bool ExistFamily(Family family, string idShop);
+        bool ExistFamily(Family family, string idShop = "");
         object GetFamily(Family family);
         bool PostFamily(Family family, bool post, bool visible);
-        bool DeleteFamily(Family family, string idShop);
+        bool DeleteFamily(Family family, string idShop = "");
         /// <summary>
         /// Returns two flags about the item in the shop, identified by idShop.
         /// </summary>
-        Tuple<bool, bool> ExistItem(Item item, string idShop);
+        Tuple<bool, bool> ExistItem(Item item, string idShop = "");
         object GetItem(Item item);
         /// <summary>
         /// updateOnlyPrices and updateStockOnly narrow the update to prices or to stock instead of
         /// the full item.
         /// </summary>
-        bool PostItem(Item item, bool post, bool visible, bool updateOnlyPrices, bool updateStockOnly);
+        bool PostItem(Item item, bool post, bool visible, bool updateOnlyPrices = false, bool updateStockOnly = false);
         bool PostItemStock(Item item, dynamic shopItem, bool post);
         bool PostItemPrice(Item item, dynamic shopItem);
-        bool DeleteItem(Item item, string idShop);
+        bool DeleteItem(Item item, string idShop = "");
         bool DeleteItemShop(string idShop);
         bool PostExtraData(ExtraData extraData, IEnumerable<string> values);
         dynamic GetDocuments(IDocumentFilter docFilter);
@@ -45,17 +44,16 @@ namespace SmartShop.Core.Models
         /// </summary>
         bool UpdateStocksV2(bool forceUpdateStock = false, List<string> ids = null, List<string> itemIDs = null);
         bool UpdatePrices();
-        bool UpdatePricesV2(List<string> itemIDs = null);
+        bool UpdatePricesV2();
         /// <summary>
-        /// idShopParent and itemID default to empty strings so variation-only calls can leave them
-        /// out.
+        /// idShopParent defaults to an empty string so variation-only calls can leave it out.
         /// </summary>
-        bool UpdateItemPrice(string entityId, string idShop, double price, double compareAtPrice, string idShopParent = "", string itemID = "");
+        bool UpdateItemPrice(string entityId, string idShop, double price, double compareAtPrice, string idShopParent = "");
         /// <summary>
         /// dynamic externalObject allows passing an already fetched shop object; disableTagging
         /// lets callers skip writing the tag.
         /// </summary>
-        void TagDocument(string id, List<string> tag, dynamic externalObject = null, bool disableTagging = false);
+        void TagDocument(string id, string tag, dynamic externalObject = null, bool disableTagging = false);
     }
 
 }

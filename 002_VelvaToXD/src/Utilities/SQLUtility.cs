@@ -24,15 +24,13 @@ namespace VelvaTo.XD.Utilities
         /// <summary>
         /// Copies only server, database, user and password out of an SQL Server style string, using
         /// the "Data Source=", "Initial Catalog=", "User ID=" and "Password=" keys. Each value ends
-        /// at the next ";". Other settings are dropped, and integrated security is always turned
-        /// off.
+        /// at the next ";". Other settings are dropped, and integrated security stays off.
         /// </summary>
         public static MySql.Data.MySqlClient.MySqlConnectionStringBuilder GetPropertiesFromConnectionString(string connectionString)
         {
             MySql.Data.MySqlClient.MySqlConnectionStringBuilder propertiesFromConnectionString = new MySql.Data.MySqlClient.MySqlConnectionStringBuilder();
             propertiesFromConnectionString.Server = connectionString.BetweenFirstFirst("Data Source=", ";");
             propertiesFromConnectionString.Database = connectionString.BetweenFirstFirst("Initial Catalog=", ";");
-            propertiesFromConnectionString.IntegratedSecurity = false;
             propertiesFromConnectionString.UserID = connectionString.BetweenFirstFirst("User ID=", ";");
             propertiesFromConnectionString.Password = connectionString.BetweenFirstFirst("Password=", ";");
             return propertiesFromConnectionString;

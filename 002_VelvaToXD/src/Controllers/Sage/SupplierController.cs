@@ -101,6 +101,7 @@ namespace VelvaTo.XD.Controllers.Sage
         {
             try
             {
+                if (obj.SupplierID == 0) { obj.SupplierID = double.Parse(new EntityProvider(_DbContext).GetNextFreeCustomerId()); }
                 var itemsMapping = SmartApp.SageControllers.RepositoriesMappingProfile.Configuration.CreateMapper();
                 Entity mapItem = itemsMapping.Map<Entity>(obj);
 

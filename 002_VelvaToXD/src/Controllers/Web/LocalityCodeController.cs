@@ -52,8 +52,8 @@ namespace VelvaTo.XD.Controllers.Web
 
             HttpResponseMessage response = null;
             // Only the locality ID, country and name reach the lookup. When no ID is given, the
-            // default -1 is sent as the text "-1".
-            VelvaTo.Core.Utilities.SmartResponse smartResponse = SmartApp.SageControllers.LocalityCode.Get(LocalityID.ToString(), CountryID, LocalityName);
+            // default -1 is sent as an empty ID, so no ID filter applies.
+            VelvaTo.Core.Utilities.SmartResponse smartResponse = SmartApp.SageControllers.LocalityCode.Get(LocalityID == -1 ? string.Empty : LocalityID.ToString(), CountryID, LocalityName);
 
             // On success Data must be a List<LocalityCode>; on any other status it holds the
             // message.
