@@ -1,8 +1,7 @@
 using VelvaTo.Core.Extensions;
-using VelvaTo.Sage50c.BL;
-using VelvaTo.Sage50c.EF;
-using SmartShop.Core.Controllers;
-using SmartShop.Core.Helpers;
+using VelvaTo.Core.Models;
+using SmartShop.Core.ControllersNew;
+using SmartShop.Core.HelpersNew;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -66,12 +65,17 @@ namespace SmartShop.Core
             return imageFileNames.FirstOrDefault();
         }
 
+        public List<string> GetFileNamesFromPrimaryImageFileNameMask(Item item)
+        {
+            return GetFileNamesFromPrimaryImageFileNameMask(item, eCommerce.Settings.Export.Item.PrimaryImageFileNameMask);
+        }
+
         /// <summary>
         /// Returns matching paths sorted by CustomComparer. Returns an empty list, after writing a
         /// sync log warning, when the folder is missing; an unknown or null mask also gives an
-        /// empty list, without a warning.
+        /// empty list, without a warning. The mask is one of the item masks (primary or other).
         /// </summary>
-        public List<string> GetFileNamesFromPrimaryImageFileNameMask(Item item)
+        public List<string> GetFileNamesFromPrimaryImageFileNameMask(Item item, string mask)
         {
             List<string> imageFileNames = new List<string>();
 
@@ -81,11 +85,11 @@ namespace SmartShop.Core
 
             if (!Directory.Exists(eCommerce.Settings.Export.Item.ImagesFolderPath))
             {
-                new ShopHelper().AddSyncLog(new UX_SD_SyncLogs { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Item", EntityID = item.ItemID.ToString(), Value = string.Format("Warning on GetFileNamesFromPrimaryImageFileNameMask. Images folder path {0} does not exist", eCommerce.Settings.Export.Item.ImagesFolderPath) });
+                ShopHelper.AddSyncLog(new UX_SD_SyncLogsModel { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Item", EntityID = item.ItemID.ToString(), Value = string.Format("Warning on GetFileNamesFromPrimaryImageFileNameMask. Images folder path {0} does not exist", eCommerce.Settings.Export.Item.ImagesFolderPath) });
                 return imageFileNames;
             }
 
-            switch (eCommerce.Settings.Export.Item.PrimaryImageFileNameMask?.ToUpper())
+            switch (mask?.ToUpper())
             {
                 case "{ITEMID}":
                     imageFileNames = Directory.GetFiles(eCommerce.Settings.Export.Item.ImagesFolderPath)
@@ -153,7 +157,7 @@ namespace SmartShop.Core
 
             if (!Directory.Exists(eCommerce.Settings.Export.Item.ImagesFolderPath))
             {
-                new ShopHelper().AddSyncLog(new UX_SD_SyncLogs { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Item", EntityID = item.ItemID.ToString(), Value = string.Format("Warning on GetFileNamesFromVariantsImageFileNameMask. Images folder path {0} does not exist", eCommerce.Settings.Export.Item.ImagesFolderPath) });
+                ShopHelper.AddSyncLog(new UX_SD_SyncLogsModel { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Item", EntityID = item.ItemID.ToString(), Value = string.Format("Warning on GetFileNamesFromVariantsImageFileNameMask. Images folder path {0} does not exist", eCommerce.Settings.Export.Item.ImagesFolderPath) });
                 return imageFileNames;
             }
 
@@ -212,7 +216,7 @@ namespace SmartShop.Core
                     break;
 
                 default:
-                    new ShopHelper().AddSyncLog(new UX_SD_SyncLogs { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Item", EntityID = item.ItemID.ToString(), Value = string.Format("Warning on GetFileNamesFromVariantsImageFileNameMask. Mask {0} not found", mask) });
+                    ShopHelper.AddSyncLog(new UX_SD_SyncLogsModel { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Item", EntityID = item.ItemID.ToString(), Value = string.Format("Warning on GetFileNamesFromVariantsImageFileNameMask. Mask {0} not found", mask) });
                     break;
             }
 
@@ -236,7 +240,7 @@ namespace SmartShop.Core
 
             if (!Directory.Exists(eCommerce.Settings.Export.Item.ImagesFolderPath))
             {
-                new ShopHelper().AddSyncLog(new UX_SD_SyncLogs { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Item", EntityID = item.ItemID.ToString(), Value = string.Format("Warning on GetFileNamesFromVariantsImageFileNameMask. Images folder path {0} does not exist", eCommerce.Settings.Export.Item.ImagesFolderPath) });
+                ShopHelper.AddSyncLog(new UX_SD_SyncLogsModel { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Item", EntityID = item.ItemID.ToString(), Value = string.Format("Warning on GetFileNamesFromVariantsImageFileNameMask. Images folder path {0} does not exist", eCommerce.Settings.Export.Item.ImagesFolderPath) });
                 return imageFileNames;
             }
 
@@ -284,7 +288,7 @@ namespace SmartShop.Core
                                                                 .ToList());
                     break;
                 default:
-                    new ShopHelper().AddSyncLog(new UX_SD_SyncLogs { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Item", EntityID = item.ItemID.ToString(), Value = string.Format("Warning on GetFileNamesFromVariantsImageFileNameMask. Mask {0} not found", mask) });
+                    ShopHelper.AddSyncLog(new UX_SD_SyncLogsModel { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Item", EntityID = item.ItemID.ToString(), Value = string.Format("Warning on GetFileNamesFromVariantsImageFileNameMask. Mask {0} not found", mask) });
                     break;
             }
 

@@ -1,10 +1,9 @@
-using VelvaTo.Sage50c;
-using VelvaTo.Sage50c.EF;
-using SmartShop.Core.Controllers.Stores.Magento;
-using SmartShop.Core.Controllers.Stores.PrestaShop;
-using SmartShop.Core.Controllers.Stores.Shopify;
-using SmartShop.Core.Controllers.Stores.Wordpress;
-using SmartShop.Core.Controllers.Stores.WHMCS;
+using VelvaTo.Core.Models;
+using SmartShop.Core.ControllersNew.Stores.Magento;
+using SmartShop.Core.ControllersNew.Stores.PrestaShop;
+using SmartShop.Core.ControllersNew.Stores.Shopify;
+using SmartShop.Core.ControllersNew.Stores.Wordpress;
+using SmartShop.Core.ControllersNew.Stores.WHMCS;
 using SmartShop.Core.Models;
 using System;
 using System.Collections.Generic;
@@ -17,7 +16,7 @@ namespace SmartShop.Core
     /// </summary>
     public class eCommerce
     {
-        public static SmartApp SmartApp = new SmartApp();
+        public static VelvaTo.XD.SmartApp SmartApp = new VelvaTo.XD.SmartApp();
 
         public static IStore<IDocumentFilter> Store { get; set; }
 
@@ -25,7 +24,7 @@ namespace SmartShop.Core
 
         public static List<Settings> SettingsList { get; set; } = new List<Settings>();
 
-        public static UX_SD_SyncLogs UX_SD_SyncLogs { get; set; } = null;
+        public static UX_SD_SyncLogsModel UX_SD_SyncLogs { get; set; } = null;
 
         public static DateTime UX_SD_SyncLogsDateTime { get; set; } = DateTime.Now;
 

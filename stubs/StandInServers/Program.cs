@@ -90,7 +90,7 @@ namespace StandInServers
         public static void Main(string[] args)
         {
             var port = args.Length > 0 ? int.Parse(args[0]) : 8089;
-            using (var server = LicenseServer.Map(new Server(port)).Start())
+            using (var server = WooCommerce.Map(PrestaShop.Map(Magento.Map(WHMCS.Map(Shopify.Map(LicenseServer.Map(new Server(port))))))).Start())
             {
                 Console.WriteLine($"Stand-in servers listening on {server.BaseUrl}");
                 Thread.Sleep(Timeout.Infinite);

@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Net;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using SmartShop.Core;
 using System.Threading;
 
@@ -37,7 +38,7 @@ namespace SmartShop.Core.Clients
             _accessTokenExpiresAt = null;
         }
 
-        public dynamic Execute(string path, string query, SecurityProtocolType securityProtocolType = SecurityProtocolType.SystemDefault, bool logRequest = false)
+        public JObject Execute(string path, string query, SecurityProtocolType securityProtocolType = SecurityProtocolType.SystemDefault, bool logRequest = false)
         {
             dynamic result = null;
             string json = null;
@@ -143,8 +144,8 @@ namespace SmartShop.Core.Clients
                     Logger.Info(logMessage);
                 }
 
-                // Parsed without a type, so callers read fields dynamically; an empty body gives
-                // null.
+                // Parsed without a type into a JObject, which callers map onto their reply
+                // classes; an empty body gives null.
                 result = JsonConvert.DeserializeObject(json);
             }
             catch (WebException ex)

@@ -51,7 +51,7 @@ namespace SmartShop.Core.ControllersNew
             {
                 // The id is read before the status check, so an error response without a
                 // CustomerID ends up in the catch and returns 0.
-                int customerID = Convert.ToInt32(((JObject)restResponse.Data).SelectToken("CustomerID")); // Records created on Sage
+                int customerID = Convert.ToInt32(JObject.FromObject(restResponse.Data).SelectToken("CustomerID")); // Records created on Sage
 
                 // 0 signals failure to the caller.
                 return restResponse.Status == HttpStatusCode.OK ? customerID : 0;
@@ -76,7 +76,7 @@ namespace SmartShop.Core.ControllersNew
             {
                 if (restResponse.Status == HttpStatusCode.OK) // Records created on Sage
                 {
-                    customerID = Convert.ToInt32(((JObject)restResponse.Data).SelectToken("CustomerID"));
+                    customerID = Convert.ToInt32(JObject.FromObject(restResponse.Data).SelectToken("CustomerID"));
                 }
             }
             catch (Exception ex)

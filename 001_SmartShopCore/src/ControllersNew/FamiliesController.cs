@@ -36,7 +36,7 @@ namespace SmartShop.Core.ControllersNew
             {
                 // The comparison with FamilyID is exact and case-sensitive, and any extension is
                 // accepted.
-                filesOrder = Directory.GetFiles(eCommerce.Settings.Export.Family.ImagesFolderPath).Where(x => Path.GetFileNameWithoutExtension(x).Equals(family.FamilyID)).ToList();
+                filesOrder = Directory.GetFiles(eCommerce.Settings.Export.Family.ImagesFolderPath).Where(x => Path.GetFileNameWithoutExtension(x).Equals(Convert.ToString(family.FamilyID))).ToList();
             }
 
             return filesOrder;

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using VelvaTo.Core.Models;
 using VelvaTo.XD.Utilities;
-using SmartShop.Core.Exceptions;
 using SmartShop.Core.HelpersNew;
 using SmartShop.Core.Models;
 using System;
@@ -90,7 +89,7 @@ namespace SmartShop.Core.ControllersNew
             var itemRes = new List<Item>() { };
             ShopHelper.AddSyncLog(new UX_SD_SyncLogsModel() { Key1 = _Key1, Key2 = SyncController.SyncGUID.ToString(), Entity = "GetItems", EntityID = "", Value = $"GetItems ItemsSyncTime: {eCommerce.Settings.Sync.ItemsSyncTime}." });
             // Items changed since ItemsSyncTime are fetched through the API.
-            var res = eCommerce.SmartApp.SageControllers.Item.GetList(new List<EntityFilterCondition>() { new EntityFilterCondition() { Property = nameof(Item.DtAlt), Operator = ">", Value = eCommerce.Settings.Sync.ItemsSyncTime } }, skipStock: skipStock, skipPrice: skipPrice);
+            var res = eCommerce.SmartApp.SageControllers.Item.GetList(new List<EntityFilterCondition>() { new EntityFilterCondition() { Property = nameof(Item.DtAlt), Operator = ">", Value = eCommerce.Settings.Sync.ItemsSyncTime } }, itemSkipStock: skipStock, itemSkipPrice: skipPrice);
 
             if (res?.Status == HttpStatusCode.OK)
             {
@@ -133,7 +132,7 @@ namespace SmartShop.Core.ControllersNew
             Item item = null;
 
             // If several items share a barcode, only the first one returned is used.
-            var res = eCommerce.SmartApp.SageControllers.Item.GetList(new List<EntityFilterCondition>() { new EntityFilterCondition() { Property = "BarCode", Operator = "==", Value = barcode } }, skipStock: false, skipPrice: false);
+            var res = eCommerce.SmartApp.SageControllers.Item.GetList(new List<EntityFilterCondition>() { new EntityFilterCondition() { Property = "BarCode", Operator = "==", Value = barcode } }, itemSkipStock: false, itemSkipPrice: false);
 
             if (res?.Status == HttpStatusCode.OK)
             {
@@ -143,6 +142,16 @@ namespace SmartShop.Core.ControllersNew
             }
 
             return item;
+        }
+
+        /// <summary>
+        /// The POS identity (item, colour and size) of a barcode. XD keeps a single barcode on the
+        /// item and no colour or size barcodes, so there is none and null is returned: order lines
+        /// keep the colour and size of their SKU.
+        /// </summary>
+        public static POSIdentity GetItemPOSIdentityByBarcode(string barcode)
+        {
+            return null;
         }
 
         public static bool VerifyFamilyRules(Family family)

@@ -419,4 +419,15 @@ namespace SmartShop.Core.HelpersNew
                 .Normalize(System.Text.NormalizationForm.FormC);
         }
     }
+
+    /// <summary>
+    /// The extension form of ShopHelper.AddSyncLog: log.AddSyncLog() writes the log the same way.
+    /// </summary>
+    public static class SyncLogExtensions
+    {
+        public static void AddSyncLog(this VelvaTo.Core.Models.UX_SD_SyncLogsModel UX_SD_SyncLog)
+        {
+            ShopHelper.AddSyncLog(UX_SD_SyncLog);
+        }
+    }
 }

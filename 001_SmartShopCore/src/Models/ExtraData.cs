@@ -31,6 +31,12 @@ namespace SmartShop.Core.Models
         public string Comments { get; set; }
 
         /// <summary>
+        /// The document value the connectors map through this entry when they import orders
+        /// (e.g. "TransSerial", "TenderID", "DefaultWarehouse").
+        /// </summary>
+        public string Entity { get; set; }
+
+        /// <summary>
         /// Defaults to true, so an entry runs during the main extra data execution unless turned
         /// off.
         /// </summary>

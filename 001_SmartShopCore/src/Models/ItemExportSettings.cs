@@ -27,6 +27,12 @@ namespace SmartShop.Core.Models
         public bool PrimaryImageFileNameMaskRemoveFromVariants { get; set; }
 
         /// <summary>
+        /// Separates a primary image's base name from its copy number ("A1_2" is a copy of "A1"),
+        /// for PrimaryImageFileNameMaskRemoveFromVariants.
+        /// </summary>
+        public string PrimaryImageFileNameMaskCopyNumberChar { get; set; } = "_";
+
+        /// <summary>
         /// Defaults to empty, which drops invalid file name characters rather than substituting
         /// one.
         /// </summary>

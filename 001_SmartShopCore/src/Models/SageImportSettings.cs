@@ -78,6 +78,16 @@ namespace SmartShop.Core.Models
 
         public bool LogTransactionBeforeSaving { get; set; }
 
+        /// <summary>
+        /// The item, reason code and document of the discount lines written for the shipping
+        /// taxes of an order.
+        /// </summary>
+        public string ShippingItemID { get; set; } = string.Empty;
+
+        public short ShippingReasonCodeID { get; set; }
+
+        public string ShippingDiscountDocID { get; set; } = string.Empty;
+
     }
 
 }

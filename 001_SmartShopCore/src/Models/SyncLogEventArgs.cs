@@ -1,4 +1,4 @@
-using VelvaTo.Sage50c.EF;
+using VelvaTo.Core.Models;
 using System;
 
 namespace SmartShop.Core.Models
@@ -8,9 +8,9 @@ namespace SmartShop.Core.Models
     /// </summary>
     public class SyncLogEventArgs : EventArgs
     {
-        public UX_SD_SyncLogs SyncLog { get; }
+        public UX_SD_SyncLogsModel SyncLog { get; }
 
-        public SyncLogEventArgs(UX_SD_SyncLogs syncLog)
+        public SyncLogEventArgs(UX_SD_SyncLogsModel syncLog)
         {
             SyncLog = syncLog;
         }

@@ -335,7 +335,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                         Entity = "Family",
                         EntityID = family.FamilyID.ToString(),
                         Value = idStore.ToString()
-                    }, canInsert: false);
+                    });
                 }
             }
             catch (Exception ex)
@@ -363,20 +363,21 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
             try
             {
                 #region new code
-                // The "DEL" method string is passed through to HTTPUtility as it is. The mapping
-                // is then updated with the id read back from the response.
-                MagentoClient("DEL", $"/categories/{new ShopHelper().GetStoreFamilyID(family.FamilyID.ToString())}", "");
-
-                var category = JsonConvert.DeserializeObject<CategoryModel>(MagentoResponse);
-
-                var idStore = category.id.ToString();
+                // The shop answers a delete with true, so the mapping is then removed by the id
+                // that was sent.
+                var idStore = new ShopHelper().GetStoreFamilyID(family.FamilyID.ToString()).ToString();
+                MagentoClient("DELETE", $"/categories/{idStore}", "");
+                if (!string.IsNullOrEmpty(MagentoErrorCode))
+                {
+                    return false;
+                }
 
                 return ShopHelper.UpdateUXSDExtraDataRecord(new UX_SD_ExtraDataModel()
                 {
                     Entity = "Family",
                     EntityID = family.FamilyID.ToString(),
                     Value = idStore.ToString()
-                }, canInsert: true, canUpdate: true, canDisable: true);
+                }, delete: true);
 
                 #endregion
             }
@@ -581,7 +582,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                     return null;
                 }
 
-                if (prod.id != Convert.ToInt32(idExternalProduct))
+                if (prod.sku != idExternalProduct)
                 {
                     return null;
                 }
@@ -631,17 +632,18 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                     cat.product = JsonConvert.DeserializeObject<ProductModel>(MagentoResponse);
                 }
 
-                // SKU and name always come from the back-office item, even on an update. Single
-                // throws when the export language has no name, or has more than one.
+                // SKU and name always come from the back-office item, even on an update. With no
+                // name in the export language, the item's description is used; SingleOrDefault
+                // throws when the language has more than one.
                 cat.product.sku = dbItem.ItemID;
-                cat.product.name = dbItem.ItemNames?.Single(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID).Description;
+                cat.product.name = dbItem.ItemNames?.SingleOrDefault(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID)?.Description ?? dbItem.Description;
 
                 new MagentoController().PostItemPrice(dbItem, cat);
 
                 new MagentoController().PostItemStock(dbItem, cat, post);
 
                 //PESO e MEDIDAS
-                cat.product.weight = (int)dbItem.GrossWeight;
+                cat.product.weight = dbItem.GrossWeight;
                 //medidas em centimetros, convertido o valor de Smart 1 M = 100 Centimetros
                 if (dbItem.MeasureLength > 0)
                     cat.product.custom_attributes.Add(new ItemCustomAttribute
@@ -906,19 +908,19 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                     cat.product.custom_attributes.Add(new ItemCustomAttribute()
                     {
                         attribute_code = "description",
-                        value = dbItem.ItemNames?.Single(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID).Description
+                        value = dbItem.ItemNames?.SingleOrDefault(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID)?.Description ?? dbItem.Description
                     });
                 }
 
                 if (cat.product.custom_attributes.SingleOrDefault(x => x.attribute_code == "short_description") == null)
                 {
-                    var shortDescription = dbItem.ItemNames?.Single(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID).ShortDescription;
+                    var shortDescription = dbItem.ItemNames?.SingleOrDefault(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID)?.ShortDescription;
                     if (!string.IsNullOrEmpty(shortDescription))
                     {
                         cat.product.custom_attributes.Add(new ItemCustomAttribute()
                         {
                             attribute_code = "short_description",
-                            value = dbItem.ItemNames?.Single(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID).ShortDescription
+                            value = dbItem.ItemNames?.SingleOrDefault(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID)?.ShortDescription
                         });
                     }
                 }
@@ -964,7 +966,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                         Entity = "Item",
                         EntityID = item.ItemID,
                         Value = JsonConvert.DeserializeObject<ProductModel>(MagentoResponse).sku
-                    }, canInsert: false);
+                    });
 
                     var images = JsonConvert.DeserializeObject<ProductModel>(MagentoResponse).media_gallery_entries;
                     // When the response has no gallery entries, images is null and the loop
@@ -978,7 +980,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                             Entity = "Image",
                             EntityID = JsonConvert.DeserializeObject<ProductModel>(MagentoResponse).sku.ToLower() + "-" + imageItem.label,
                             Value = imageItem.id.ToString()
-                        }, canInsert: false);
+                        });
                     }
 
                 }
@@ -1014,7 +1016,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
 
                 // The request result is not checked, so the method returns true whenever idShop is
                 // not empty and no exception is thrown.
-                MagentoClient("DEL", "/products/" + idShop, "");
+                MagentoClient("DELETE", "/products/" + idShop, "");
 
                 result = true;
             }
@@ -1111,7 +1113,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                                 Entity = "ExtraData",
                                 EntityID = extraData.StoreTypeName,
                                 Value = tempAttributeID.ToString()
-                            }, canInsert: false);
+                            });
                         }
                     }
                 }
@@ -1161,15 +1163,15 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                                 if (MagentoResponse != null && !String.IsNullOrEmpty(MagentoResponse))
                                 {
                                     // The options endpoint answers with the new option id as a
-                                    // bare number, which is stored under "attributename-value".
-                                    optionID = Convert.ToInt32(MagentoResponse.ToString());
+                                    // JSON string, which is stored under "attributename-value".
+                                    optionID = Convert.ToInt32(MagentoResponse.Replace("\"", string.Empty));
 
                                     CanContinueWithSync = ShopHelper.UpdateUXSDExtraDataRecord(new UX_SD_ExtraDataModel()
                                     {
                                         Entity = "Attribute",
                                         EntityID = extraData.StoreTypeName.ToLower() + "-" + value,
                                         Value = optionID.ToString()
-                                    }, canInsert: false);
+                                    });
 
                                     ShopHelper.AddSyncLog(new UX_SD_SyncLogsModel()
                                     {
@@ -1286,7 +1288,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
 
                             return true;
                         })
-                        .ToList().Where(w => !w.status_histories.Where(x => eCommerce.Settings.Import.Store.TagsToNotImport.Any(y => x.comment.ToLower().Contains(y.ToLower()))).Any()), doc =>
+                        .ToList().Where(w => !w.status_histories.Where(x => !string.IsNullOrEmpty(x.comment) && eCommerce.Settings.Import.Store.TagsToNotImport.Any(y => x.comment.ToLower().Contains(y.ToLower()))).Any()), doc =>
                     {
                         var idSageDoc = new ItemTransactionGroup();
                         var validPayment = true;
@@ -1510,6 +1512,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                                     // halves).
                                     detailLine.UnitPrice = System.Math.Round((double)docLineItem.price_incl_tax, 2);
                                     detailLine.TaxRate = docLineItem.tax_percent;
+                                    idSageDoc.ItemTransaction.Details.Add(detailLine);
                                 }
 
                                 // The percentage is worked out only when there is a shipping
@@ -1649,7 +1652,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                                 if (result)
                                 {
                                     //Update dtalt
-                                    var up = new SQLUtility(eCommerce.SmartApp).ExecuteCommand($@"
+                                    new SQLUtility(eCommerce.SmartApp).ExecuteCommand($@"
                                         update UX_SD_ExtraDataModel set DtAlt = getdate() where Entity = 'Variation' and Key1 = 'SHOP' and Key2 = '{eCommerce.Settings.StoreID.ToString()}'
                                         and EntityID like '{itemID.Replace("'", "''")}%'
                                     ", 15);
@@ -1747,7 +1750,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                             if (result)
                             {
                                 //Update dtalt
-                                var up = new SQLUtility(eCommerce.SmartApp).ExecuteCommand($@"
+                                new SQLUtility(eCommerce.SmartApp).ExecuteCommand($@"
                                     update UX_SD_ExtraDataModel set DtAltItemSellingPrices = getdate() where Entity = 'Variation' and Key1 = 'SHOP' and Key2 = '{eCommerce.Settings.StoreID.ToString()}'
                                     and EntityID like '{itemID.Replace("'", "''")}%'
                                     ", 15);
@@ -1812,6 +1815,12 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                 // Red M".
                 product.product.name = product.product.name + " " + colorName + " " + sizeName;
 
+                // The variant's stock is the stock of its colour and size only.
+                var variantStock = item.Stock.Where(x => x.ColorID.ToString() == colorID && x.SizeID.ToString() == sizeID && eCommerce.Settings.Export.Item.WarehouseIDs.Contains(x.WarehouseID));
+                var variantQty = eCommerce.Settings.Export.Item.UsePhysicalStock ? variantStock.Sum(x => x.PhysicalQty) : variantStock.Sum(x => x.AvailableQty);
+                product.product.extension_attributes = product.product.extension_attributes ?? new ExtensionAttributes();
+                product.product.extension_attributes.stock_item = new StockItem { qty = variantQty, is_in_stock = variantQty > 0 };
+
                 //Insert das ExtraData
                 if (eCommerce.Settings.Sync.SyncExtraData)
                 {
@@ -1824,19 +1833,19 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                     product.product.custom_attributes.Add(new ItemCustomAttribute()
                     {
                         attribute_code = "description",
-                        value = item.ItemNames?.Single(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID).Description
+                        value = item.ItemNames?.SingleOrDefault(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID)?.Description ?? item.Description
                     });
                 }
 
                 if (product.product.custom_attributes.SingleOrDefault(x => x.attribute_code == "short_description") == null)
                 {
-                    var shortDescription = item.ItemNames?.Single(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID).ShortDescription;
+                    var shortDescription = item.ItemNames?.SingleOrDefault(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID)?.ShortDescription;
                     if (!string.IsNullOrEmpty(shortDescription))
                     {
                         product.product.custom_attributes.Add(new ItemCustomAttribute()
                         {
                             attribute_code = "short_description",
-                            value = item.ItemNames?.Single(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID).ShortDescription
+                            value = item.ItemNames?.SingleOrDefault(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID)?.ShortDescription
                         });
                     }
                 }
@@ -1869,6 +1878,15 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                     //Insert das imagens no SKU + cor
                     product.product.media_gallery_entries = AddImage(item, Convert.ToInt32(colorID), product.product.sku);
                 }
+
+                // The variant is saved as a product of its own, and its shop id is what the
+                // parent links to.
+                MagentoClient(post ? "POST" : "PUT", post ? "/products" : "/products/" + product.product.sku, JsonConvert.SerializeObject(product, Formatting.None, new JsonSerializerSettings() { NullValueHandling = NullValueHandling.Ignore }));
+                var savedVariant = JsonConvert.DeserializeObject<ProductModel>(MagentoResponse);
+                if (savedVariant?.id != null)
+                {
+                    return savedVariant.id.Value;
+                }
             }
             catch (Exception ex)
             {
@@ -1900,7 +1918,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                 // in upper case.
                 fileNameList = (colorID > 0 ?
                         new ImagesController().GetFileNamesFromVariantsImageFileNameMask(item, colorID) :
-                        new ImagesController().GetFileNamesFromPrimaryImageFileNameMask(item, eCommerce.Settings.Export.Item.PrimaryImageFileNameMask.ToUpper()));
+                        new ImagesController().GetFileNamesFromPrimaryImageFileNameMask(item));
 
                 foreach (var imageName in fileNameList)
                 {
@@ -1916,7 +1934,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                     // sending it again does not leave a duplicate in the gallery.
                     if (int.TryParse(imageID, out tempImageID))
                     {
-                        MagentoClient("DEL", $"/products/{sku}/media/{tempImageID}", "");
+                        MagentoClient("DELETE", $"/products/{sku}/media/{tempImageID}", "");
                     }
 
                     var mediaContent = string.Empty;
@@ -2121,14 +2139,16 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
             {
                 while (ok)
                 {
-                    // Attributes are read 300 per page until a page comes back empty. A null
-                    // response waits two seconds and retries the same page with no limit.
+                    // Attributes are read 300 per page until a page comes back empty or only
+                    // repeats attributes already read, as the shop answers a page past the last
+                    // one with the last page. A null response waits two seconds and retries the
+                    // same page with no limit.
                     MagentoClient("GET", $"/products/attributes?&fields=items[attribute_id,attribute_code]&searchCriteria[pageSize]=300&searchCriteria[currentPage]={i}", "");
                     var response = JsonConvert.DeserializeObject<GetAllAttributes>(MagentoResponse);
 
                     if (response != null)
                     {
-                        if (response.items != null && response.items.Count > 0)
+                        if (response.items != null && response.items.Any(a => !allAtributes.Exists(x => x.attribute_id == a.attribute_id)))
                         {
                             foreach (var item in response.items)
                             {
@@ -2231,6 +2251,13 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
             try
             {
                 prod = (ProductMain)shopItem;
+
+                // The stock sent is the sum over the exported warehouses, available or physical as
+                // set.
+                var stock = item.Stock.Where(x => eCommerce.Settings.Export.Item.WarehouseIDs.Contains(x.WarehouseID));
+                var qty = eCommerce.Settings.Export.Item.UsePhysicalStock ? stock.Sum(x => x.PhysicalQty) : stock.Sum(x => x.AvailableQty);
+                prod.product.extension_attributes = prod.product.extension_attributes ?? new ExtensionAttributes();
+                prod.product.extension_attributes.stock_item = new StockItem { qty = qty, is_in_stock = qty > 0 };
             }
             catch (Exception ex)
             {
@@ -2252,6 +2279,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
             try
             {
                 var cat = (ProductMain)shopItem;
+                cat.product.price = eCommerce.Settings.Export.Item.TaxIncludedPrice ? item.TaxIncludedPrice : item.UnitPrice;
             }
             catch (Exception ex)
             {

@@ -4,7 +4,6 @@ using VelvaTo.Core.Models;
 using VelvaTo.Core.Utilities;
 using VelvaTo.XD.Utilities;
 using ShopifySharp;
-using SmartShop.Core.Controllers;
 using SmartShop.Core.HelpersNew;
 using SmartShop.Core.Models;
 using System;
@@ -14,12 +13,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
-using Sub = ShopifySharp.OrderSubscriptions;
 using MoreLinq;
 using ShopifySharp.Filters;
 using System.Net;
-using VelvaTo.Core.Models.Filters;
-using static VelvaTo.Core.Models.UX_Sd_DocsControl;
 using M = SmartShop.Core.Models;
 using VelvaTo.Core.HelpersNew;
 using VelvaTo.Core.Interfaces;
@@ -67,6 +63,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
             });
         }
 
+#if SHOPIFY_UNCALLED
         /// <summary>
         /// Builds a sales document from a store order. It adds freight to the given transaction
         /// group, builds the tender lines, sets tax rates and unit prices on lines still at zero,
@@ -558,5 +555,6 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                 ShopHelper.AddSyncLog(uX_SD_SyncLogs);
             });
         }
+#endif
     }
 }

@@ -19,7 +19,6 @@ using VelvaTo.Core.Business;
 using VelvaTo.Core.Helpers;
 using System.Collections.Concurrent;
 using VelvaTo.Core.Infra.Objects.Filters;
-using static SmartShop.Core.Models.Shopify.Models.MutationsInputs;
 
 namespace SmartShop.Core.ControllersNew.Stores.Shopify
 {

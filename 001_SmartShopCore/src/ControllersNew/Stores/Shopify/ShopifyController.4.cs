@@ -323,8 +323,20 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
 
                                                 var firstWarehouseRelation = true;
 
+                                                // Each relation gives the stock of its warehouses
+                                                // at its shop location. The item's reserves are
+                                                // taken off the first relation only, and no
+                                                // quantity goes below zero.
                                                 ApplicationHelper.Settings.Export.Item.WarehouseRelation.ForEach(warehouseRelation =>
                                                 {
+                                                    var qtySyncLine = GetVariationStock(item, colorVariant.ColorID, sizeVariant.SizeID, warehouseRelation.WarehouseIDs);
+                                                    if (firstWarehouseRelation)
+                                                    {
+                                                        qtySyncLine -= extraDataItemReserves;
+                                                        firstWarehouseRelation = false;
+                                                    }
+
+                                                    variant.inventoryQuantities.Add(new { availableQuantity = qtySyncLine < 0 ? 0 : (int)qtySyncLine, locationId = warehouseRelation.location });
                                                 });
                                             }
                                         }
@@ -990,7 +1002,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
 
                                         if (img != null)
                                         {
-                                            vmiVars.Variables.variantMedia.Add(new { id = variant.id, mediaIds = new List<string> { img.node.id } });
+                                            vmiVars.Variables.variantMedia.Add(new { variantId = variant.id, mediaIds = new List<string> { img.node.id } });
                                         }
                                         else
                                         {

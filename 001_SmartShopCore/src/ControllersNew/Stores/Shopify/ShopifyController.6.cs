@@ -73,6 +73,11 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                     if (((IDictionary<string, object>)feVariant).TryGetValue("inventoryPolicy", out object inventoryPolicy))
                         obj.InventoryPolicy = feVariant.inventoryPolicy;
 
+                    // The quantities per location go only with a variant being created; the shop
+                    // takes them on create only, and UpdateStocksV2 below sets them on update.
+                    if (string.IsNullOrEmpty(feVariant.id) && ((IDictionary<string, object>)feVariant).TryGetValue("inventoryQuantities", out object inventoryQuantities))
+                        obj.InventoryQuantities = feVariant.inventoryQuantities;
+
                     //Adicionar as opções
 
                     if (options.Any())

@@ -5,13 +5,9 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
     using VelvaTo.Core.Web.Handlers;
     using VelvaTo.XD.Utilities;
     using SmartShop.Core.Clients;
-    using SmartShop.Core.Helpers;
     using SmartShop.Core.HelpersNew;
     using SmartShop.Core.Models;
     using SmartShop.Core.Models.Shopify.Models;
-    using SmartShop.Core.Models.WixSharpStoreDTO;
-    using SmartShop.Core.StoresRepository;
-    using SmartShop.Core.StoresRepository.Helpers;
     using ShopifySharp.Filters;
     using ShopifySharp.Lists;
     using Newtonsoft.Json;
@@ -23,7 +19,6 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
     using System;
     using System.Linq;
     using Shopify = Models.Shopify;
-    using ShopifyModels = Models.StoresDTO.Shopify;
     using System.Data;
     using MoreLinq;
     using System.Collections.Concurrent;
@@ -167,18 +162,20 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
         }
 
         /// <summary>
-        /// Retreives the documents from the store (without transformation).
+        /// Retreives the documents from the store, each as the transaction group the sync imports.
+        /// With no ids, the orders are those of the Import.Store.DocumentToImport filter.
         /// </summary>
         /// <param name="orderIds"></param>
         /// <returns></returns>
         public List<VelvaTo.Core.Models.ItemTransactionGroup> GetDocumentsV2(List<string> orderIds)
         {
-            ConcurrentBag<VelvaTo.Core.Models.ItemTransactionGroup> listItemTransactionGroup = new ConcurrentBag<VelvaTo.Core.Models.ItemTransactionGroup>();
+            List<VelvaTo.Core.Models.ItemTransactionGroup> listItemTransactionGroup = new List<VelvaTo.Core.Models.ItemTransactionGroup>();
             var thread = Task.Run(() =>
             {
                 try
                 {
                     var ordersService = new OrderService(eCommerce.Settings.Store.URL, eCommerce.Settings.Store.AccessField1);
+                    var productService = new Services.Shopify.ProductService(eCommerce.Settings.Store.URL, eCommerce.Settings.Store.AccessField1);
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                     var orderListFilter = new OrderListFilter();
@@ -187,11 +184,13 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                     orderListFilter.Status = "any";
                     // Every id must parse as a long, or Convert throws. The whole batch then
                     // fails, is logged, and an empty list is returned.
-                    orderListFilter.Ids = orderIds.Select(id => Convert.ToInt64(id));
+                    orderListFilter.Ids = orderIds?.Select(id => Convert.ToInt64(id));
 
-                    var orders = ordersService.ListAsync(orderListFilter).Result;
+                    var orders = orderIds == null ? (ListResult<Order>)GetDocuments(LoadSaleFilter(eCommerce.Settings.Import.Store.DocumentToImport)) : ordersService.ListAsync(orderListFilter).Result;
                     foreach (var order in orders.Items)
                     {
+                        _importDocument(order, productService, listItemTransactionGroup);
+#if SHOPIFY_TRANSACTION_SHAPE
                         VelvaTo.Core.Models.ItemTransactionGroup itemTransactionGroup = new VelvaTo.Core.Models.ItemTransactionGroup();
                         VelvaTo.Core.Models.ItemTransaction itemTransaction = new VelvaTo.Core.Models.ItemTransaction();
                         itemTransaction.Transaction = new VelvaTo.Core.Models.Transction();
@@ -370,6 +369,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                         {
                             listItemTransactionGroup.Add(itemTransactionGroup);
                         }
+#endif
                     }
 
                 }
@@ -381,8 +381,6 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
             });
             thread.Wait();
 
-            // The bag was filled inside the task, so its order does not follow the shop's order
-            // list.
             return listItemTransactionGroup.ToList();
         }
         /// <summary>
@@ -427,7 +425,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                                 {
                                     refund.RefundLineItems.ForEach(item =>
                                     {
-                                        var lineItemId = item.LineItemId;
+                                        var lineItemId = item.LineItemId.Value;
                                         refundedLineItemIds.Add(lineItemId);
                                     });
                                 });
@@ -463,10 +461,10 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                         }
                         listItemsCative.ForEach(x =>
                         {
-                            // The summed quantity is posted as "Documents" stock to the warehouse
-                            // set for reserved stock, one call per variant. The result of each
-                            // call is not checked.
-                            var result = eCommerce.Store.PostStock(x.ItemID.ToString(), x.Quantity.ToString(), "Documents", (int)eCommerce.Settings.Import.Store.DocumentCativeStock.WarehouseId);
+                            // The summed quantity is written as the reserve of the variant's link
+                            // row, one call per variant; UpdateStocksV2 takes it off the stock it
+                            // sends.
+                            StocksCheckReservesColumnVariation(new List<ItemsToCative> { x }, uX_SD_SyncLogs_Variation);
                         });
                     }
                     // Unpaid orders past their reservation window are cancelled only after the
@@ -563,9 +561,10 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
 
                         // Each order is cancelled through the REST endpoint with restock=true, so
                         // the shop returns its stock, and email=false, so the customer gets no
-                        // message. A failure on one order is logged and the loop moves on to the
+                        // message. The empty JSON body gives the POST a length, which the shop
+                        // requires. A failure on one order is logged and the loop moves on to the
                         // next.
-                        HTTPUtility.EXECUTE($@"{eCommerce.Settings.Store.URL.TrimEnd('/')}/admin/api/2020-10/orders/{x.Id}/cancel.json", "restock=true&email=false", "POST", string.Empty, headers, out string response, out string exception_Message, string.Empty, "application/json");
+                        HTTPUtility.EXECUTE($@"{eCommerce.Settings.Store.URL.TrimEnd('/')}/admin/api/2020-10/orders/{x.Id}/cancel.json", "restock=true&email=false", "POST", "{}", headers, out string response, out string exception_Message, string.Empty, "application/json");
                         if (string.IsNullOrEmpty(exception_Message))
                         {
                             uX_SD_SyncLogs.Value = $@"CloseDocumetExpireCativeDate, Closing Document: {x.Name} with success";

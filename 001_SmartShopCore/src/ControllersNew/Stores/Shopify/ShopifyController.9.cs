@@ -1,25 +1,13 @@
-using eCommerce;
-using eCommerce.SmartApp;
 using Newtonsoft.Json;
 using NLog;
-using SageController;
 using VelvaTo.Core.DataLayer;
 using VelvaTo.Core.HelpersAndUtilities;
 using VelvaTo.Core.Models;
-using VelvaTo.Core.Models.ExtendedAttributes;
 using VelvaTo.Core.Utilities;
-using SmartShop.Core.Exceptions;
-using SmartShop.Core.Helpers;
 using SmartShop.Core.HelpersNew;
 using SmartShop.Core.Models;
-using SmartShop.Core.ModelsNew;
 using SmartShop.Core.Services;
 using SmartShop.Core.Services.Shopify;
-using SmartShop.Core.Services.Watchdog;
-using SmartShop.Core.Services.Watchdog.Http;
-using SmartShop.Core.Services.WooCommerceV2;
-using SmartShop.Core.Services.WooCommerceV2.Client;
-using SmartShop.Core.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -210,7 +198,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                         {
                             doc.PaymentGatewayNames.ForEach(transaction =>
                             {
-                                tenderID = SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.Entity == "TenderID"), "{paymentGateway}", transaction).FirstOrDefault();
+                                tenderID = Convert.ToInt16(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.Entity == "TenderID"), "{paymentGateway}", transaction).FirstOrDefault());
                                 // Each tender line carries the full order total. It also reads the
                                 // customer default address, so a customer record with a default
                                 // address is required here.
@@ -230,7 +218,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                             if (transactions != null)
                                 transactions.Where(x => x.Status == "success" && (x.Kind == "capture" || x.Kind == "sale")).ToList().ForEach(transaction =>
                                 {
-                                    tenderID = SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.Entity == "TenderID"), "{paymentGateway}", transaction.Gateway).FirstOrDefault();
+                                    tenderID = Convert.ToInt16(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.Entity == "TenderID"), "{paymentGateway}", transaction.Gateway).FirstOrDefault());
                                     tenderLineItems.Add(new TenderLineItem { ValueMoeda = doc.TotalPrice.Value, Moeda = doc.Currency, EntityType = "C", EntityID = doc.Customer.Id.ToString(), EntityName = doc.Customer.DefaultAddress.FirstName + " " + doc.Customer.DefaultAddress.LastName, TenderID = tenderID, CreateDate = doc.CreatedAt.Value, TransDate = doc.CreatedAt.Value, CreateUserID = 0, UpdateUserID = 0, UpdateDate = doc.CreatedAt.Value, LineID = 0, TransSerial = transSerial, TransDocument = eCommerce.Settings.Import.Sage.TransDocument });
                                 });
                         }
@@ -246,7 +234,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                             {
                                 doc.PaymentGatewayNames.ForEach(transaction =>
                                 {
-                                    tenderID = SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.Entity == "TenderID"), "{paymentGateway}", transaction).FirstOrDefault();
+                                    tenderID = Convert.ToInt16(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.Entity == "TenderID"), "{paymentGateway}", transaction).FirstOrDefault());
                                 });
                             }
                         }
@@ -311,7 +299,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                     }
                     catch (Exception ex)
                     {
-                        SmartShop.Core.Models.UX_SD_SyncLogsModel SyncLog = new UX_SD_SyncLogsModel
+                        var SyncLog = new UX_SD_SyncLogsModel
                         {
                             Key1 = "SHOP",
                             Key2 = SyncController.SyncGUID.ToString(),
@@ -375,7 +363,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                                         }
                                         catch (Exception ex)
                                         {
-                                            SmartShop.Core.Models.UX_SD_SyncLogsModel SyncLog = new UX_SD_SyncLogsModel
+                                            var SyncLog = new UX_SD_SyncLogsModel
                                             {
                                                 Key1 = "SHOP",
                                                 Key2 = SyncController.SyncGUID.ToString(),
@@ -438,7 +426,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                     {
                         if (lineItem.ProductId == null)
                         {
-                            SmartShop.Core.Models.UX_SD_SyncLogsModel SyncLog = new UX_SD_SyncLogsModel
+                            var SyncLog = new UX_SD_SyncLogsModel
                             {
                                 Key1 = "SHOP",
                                 Key2 = SyncController.SyncGUID.ToString(),
@@ -458,7 +446,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                         var barCode = productService.GetAsync(Convert.ToInt64(lineItem.ProductId)).Result.Variants.FirstOrDefault(x => x.Id == lineItem.VariantId)?.Barcode;
                         if (string.IsNullOrEmpty(barCode))
                         {
-                            SmartShop.Core.Models.UX_SD_SyncLogsModel SyncLog = new UX_SD_SyncLogsModel
+                            var SyncLog = new UX_SD_SyncLogsModel
                             {
                                 Key1 = "SHOP",
                                 Key2 = SyncController.SyncGUID.ToString(),
@@ -476,7 +464,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                         var item = new SageController().GetItemByBarcode(barCode);
                         if (item == null)
                         {
-                            SmartShop.Core.Models.UX_SD_SyncLogsModel SyncLog = new UX_SD_SyncLogsModel
+                            var SyncLog = new UX_SD_SyncLogsModel
                             {
                                 Key1 = "SHOP",
                                 Key2 = SyncController.SyncGUID.ToString(),
@@ -516,7 +504,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                     // failed.
                     if (string.IsNullOrEmpty(itemTransactionDetail.ItemID))
                     {
-                        SmartShop.Core.Models.UX_SD_SyncLogsModel SyncLog = new UX_SD_SyncLogsModel
+                        var SyncLog = new UX_SD_SyncLogsModel
                         {
                             Key1 = "SHOP",
                             Key2 = SyncController.SyncGUID.ToString(),
@@ -551,7 +539,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
 
                 // One "ok" or "not ok" entry is written for every order that reaches this point,
                 // whether or not it was added.
-                SmartShop.Core.Models.UX_SD_SyncLogsModel SyncLog1 = new UX_SD_SyncLogsModel
+                var SyncLog1 = new UX_SD_SyncLogsModel
                 {
                     Key1 = "SHOP",
                     Key2 = SyncController.SyncGUID.ToString(),
@@ -565,7 +553,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
             {
                 // Any exception not caught further in lands here. The order is left out of the
                 // list, and the message, inner message and stack trace are logged.
-                SmartShop.Core.Models.UX_SD_SyncLogsModel SyncLog = new UX_SD_SyncLogsModel
+                var SyncLog = new UX_SD_SyncLogsModel
                 {
                     Key1 = "SHOP",
                     Key2 = SyncController.SyncGUID.ToString(),

@@ -1,11 +1,9 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using VelvaTo.Core.Model;
 using VelvaTo.Core.Models;
 using VelvaTo.Core.Utilities;
-using VelvaTo.Sage50c.EF;
-using VelvaTo.Sage50c.Utilities;
-using SmartShop.Core.Helpers;
+using VelvaTo.XD.Utilities;
+using SmartShop.Core.HelpersNew;
 using SmartShop.Core.Models;
 using System;
 using System.Collections.Generic;
@@ -13,10 +11,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Web.Http.Validation;
-using WHMCS_API_Entities;
 
-namespace SmartShop.Core.Controllers.Stores.WHMCS
+namespace SmartShop.Core.ControllersNew.Stores.WHMCS
 {
     /// <summary>
     /// A document-only store connector for WHMCS. It reads invoices, and the item, stock and price
@@ -42,8 +38,8 @@ namespace SmartShop.Core.Controllers.Stores.WHMCS
             var invoices = api.GetInvoices(eCommerce.Settings.Sync.LimitStart, eCommerce.Settings.Sync.LimitNumber, statustype: eCommerce.Settings.Import.Store.DocumentStatus[0]);
 
             // Invoices are kept only when their status matches the filter and their total is
-            // positive, with the total parsed in invariant culture. The body runs in parallel, yet
-            // it adds to a plain List.
+            // positive, with the total parsed in invariant culture. The body runs in parallel, so
+            // it adds to the list under a lock.
             Parallel.ForEach(invoices.Invoices.Invoice.Where(x => x.Status.Contains(eCommerce.Settings.Import.Store.DocumentStatus[0].ToString()) && double.Parse(x.Total, CultureInfo.InvariantCulture) > 0), doc =>
             {
                 var invoice = api.GetInvoice(Convert.ToInt32(doc.ID));
@@ -51,8 +47,9 @@ namespace SmartShop.Core.Controllers.Stores.WHMCS
                 Newtonsoft.Json.Linq.JObject client = new Newtonsoft.Json.Linq.JObject();
 
                 // Client details are fetched with a raw POST so the full JSON is available for the
-                // NIF lookup by JSON path below.
-                HTTPUtility.EXECUTE<Newtonsoft.Json.Linq.JObject>($"{eCommerce.Settings.Store.URL}/includes/api.php?responsetype=json&accesskey={eCommerce.Settings.Store.AccessField3}&identifier={eCommerce.Settings.Store.AccessField1}&secret={eCommerce.Settings.Store.AccessField2}&action=GetClientsDetails&clientid={doc.UserID}", String.Empty, webMethod: "POST", null, null, out client, out _, out _, timeout: 30000, protocol: eCommerce.Settings.Store.SecurityProtocol);
+                // NIF lookup by JSON path below. The parameters go in the form body, as the API
+                // expects them.
+                HTTPUtility.EXECUTE<Newtonsoft.Json.Linq.JObject>($"{eCommerce.Settings.Store.URL.TrimEnd('/')}/includes/api.php", String.Empty, "POST", $"responsetype=json&accesskey={Uri.EscapeDataString(eCommerce.Settings.Store.AccessField3)}&identifier={Uri.EscapeDataString(eCommerce.Settings.Store.AccessField1)}&secret={Uri.EscapeDataString(eCommerce.Settings.Store.AccessField2)}&action=GetClientsDetails&clientid={doc.UserID}", null, out client, out _, out _, "application/x-www-form-urlencoded", 30000, eCommerce.Settings.Store.SecurityProtocol);
 
                 WHMCS_API.GetClientsDetails.GetClientsDetails clientDetails = client.ToObject<WHMCS_API.GetClientsDetails.GetClientsDetails>();
 
@@ -109,9 +106,8 @@ namespace SmartShop.Core.Controllers.Stores.WHMCS
 
                     if (eCommerce.Settings.ExtraData.Any(x => x.StoreType.Equals("TransSerialMapping", StringComparison.InvariantCultureIgnoreCase)))
                     {
-                        // The ShippingAddress here is never set by this method, so it depends on
-                        // whatever ItemTransactionGroup starts with.
-                        transSerialPerCountry = new SageController().GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("TransSerialMapping", StringComparison.InvariantCultureIgnoreCase)), "{countryID}", itemTransactionGroup.Customer.ShippingAddress.CountryID).FirstOrDefault();
+                        // This method sets no ShippingAddress, so the client's country is used.
+                        transSerialPerCountry = SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("TransSerialMapping", StringComparison.InvariantCultureIgnoreCase)), "{countryID}", itemTransactionGroup.Customer.ShippingAddress?.CountryID ?? itemTransactionGroup.Customer.CountryID).FirstOrDefault();
                     }
                     else
                     {
@@ -131,11 +127,11 @@ namespace SmartShop.Core.Controllers.Stores.WHMCS
 
                             // The payment method name is lowercased before the lookup. A failed
                             // parse writes 0 into tenderId.
-                            short.TryParse(new SageController().GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("TenderMapping", StringComparison.InvariantCultureIgnoreCase)), "{tenderName}", doc.PaymentMethod.ToLower()).FirstOrDefault(), out tenderId);
+                            short.TryParse(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("TenderMapping", StringComparison.InvariantCultureIgnoreCase)), "{tenderName}", doc.PaymentMethod.ToLower()).FirstOrDefault(), out tenderId);
 
                             tenderLineItems.Add(new TenderLineItem
                             {
-                                Amount = doc.Total != null ? Convert.ToDouble(doc.Total) : 0,
+                                Amount = doc.Total != null ? double.Parse(doc.Total, CultureInfo.InvariantCulture) : 0,
                                 Tender = new Tender
                                 {
                                     TenderID = tenderId
@@ -150,7 +146,7 @@ namespace SmartShop.Core.Controllers.Stores.WHMCS
                     if (eCommerce.Settings.ExtraData.Any(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)))
                     {
                         // The warehouse lookup key is the client's first address line.
-                        short.TryParse(new SageController().GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)), "{shippingTittle}", clientDetails.Client.Address1).FirstOrDefault(), out warehouseId);
+                        short.TryParse(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)), "{shippingTittle}", clientDetails.Client.Address1).FirstOrDefault(), out warehouseId);
                     }
 
                     itemTransactionGroup.ItemTransaction = new ItemTransaction
@@ -189,7 +185,6 @@ namespace SmartShop.Core.Controllers.Stores.WHMCS
                             ItemID = products.Products != null && products.Products.Product.Count() > 0 ? products.Products.Product[0].TranslatedName : lineItem.Description.Split(' ')[0],
                             Description = lineItem.Description,
                             Quantity = products.Products != null && products.Products.Product.Count() > 0 && products.Products.Product[0].ConfigOptions.ConfigOption.Count() > 0 ? double.Parse(products.Products.Product[0].ConfigOptions.ConfigOption[0].Value.ToString(), CultureInfo.InvariantCulture) : 1,
-                            TaxableGroupID = StaticObjects.ConfItemDefaults.DefaultTaxableGroupID
                         };
 
                         // The unit price is rounded to 2 decimals. For example, 100.00 over 3
@@ -234,10 +229,10 @@ namespace SmartShop.Core.Controllers.Stores.WHMCS
 
                     itemTransactionGroup.ExternalID = String.Empty;
 
-                    listItemTransactionGroup.Add(itemTransactionGroup);
+                    lock (listItemTransactionGroup) listItemTransactionGroup.Add(itemTransactionGroup);
 
                     //Guardar log sync
-                    new ShopHelper().AddSyncLog(new UX_SD_SyncLogs
+                    ShopHelper.AddSyncLog(new UX_SD_SyncLogsModel
                     {
                         Key1 = "SHOP",
                         Key2 = SyncController.SyncGUID.ToString(),
@@ -249,7 +244,7 @@ namespace SmartShop.Core.Controllers.Stores.WHMCS
                 catch (Exception ex)
                 {
                     //Guardar log sync
-                    new ShopHelper().AddSyncLog(new UX_SD_SyncLogs
+                    ShopHelper.AddSyncLog(new UX_SD_SyncLogsModel
                     {
                         Key1 = "SHOP",
                         Key2 = SyncController.SyncGUID.ToString(),
@@ -266,7 +261,7 @@ namespace SmartShop.Core.Controllers.Stores.WHMCS
             eCommerce.Settings.Sync.LimitStart = Convert.ToInt32(invoices.TotalResults);
 
             // The whole settings list is saved so the new LimitStart survives a restart.
-            eCommerce.SmartApp.Settings.SetLocalSetttings<List<SmartShop.Core.Models.Settings>>(eCommerce.SettingsList);
+            eCommerce.SmartApp.Settings.SetLocalSetttings(eCommerce.SettingsList);
 
             return listItemTransactionGroup;
         };
@@ -368,7 +363,7 @@ namespace SmartShop.Core.Controllers.Stores.WHMCS
             return true;
         }
 
-        public void TagDocument(string id, List<string> tag, object externalObject = null, bool disableTagging = false)
+        public void TagDocument(string id, string tag, object externalObject = null, bool disableTagging = false)
         {
         }
 
@@ -377,7 +372,7 @@ namespace SmartShop.Core.Controllers.Stores.WHMCS
             return true;
         }
 
-        public bool UpdateItemPrice(string entityId, string idShop, double price, double compareAtPrice, string idShopParent = "", string itemID = "")
+        public bool UpdateItemPrice(string entityId, string idShop, double price, double compareAtPrice, string idShopParent = "")
         {
             return true;
         }
@@ -387,7 +382,7 @@ namespace SmartShop.Core.Controllers.Stores.WHMCS
             return true;
         }
 
-        public bool UpdatePricesV2(List<string> itemIDs = null)
+        public bool UpdatePricesV2()
         {
             return true;
         }

@@ -1,6 +1,6 @@
 using SmartShop.Core.Models;
 
-namespace SmartShop.Core.Controllers.Stores.WHMCS
+namespace SmartShop.Core.ControllersNew.Stores.WHMCS
 {
     /// <summary>
     /// An empty marker filter type for WHMCS documents.

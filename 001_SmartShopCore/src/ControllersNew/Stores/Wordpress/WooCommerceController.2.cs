@@ -4,7 +4,6 @@ using Newtonsoft.Json.Linq;
 using VelvaTo.Core.Extensions;
 using VelvaTo.Core.Models;
 using VelvaTo.Core.Utilities;
-using SmartShop.Core.Helpers;
 using SmartShop.Core.HelpersNew;
 using SmartShop.Core.Models;
 using SmartShop.Core.Models.WooCommerce;
@@ -16,7 +15,6 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Image = SmartShop.Core.Models.WooCommerce.Image;
 using Attribute = SmartShop.Core.Models.WooCommerce.Attribute;
 using WooCommerceNET.WooCommerce.v3;
 using System.Reflection;
@@ -63,7 +61,9 @@ namespace SmartShop.Core.ControllersNew.Stores.Wordpress
                 }
 
                 var localItem = storedItem;
-                localItem.name = obj.ItemNames?.FirstOrDefault(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID).Description;
+                // With no name in the export language (XD keeps one description), the item's
+                // description is used.
+                localItem.name = obj.ItemNames?.FirstOrDefault(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID)?.Description ?? obj.Description;
 
                 // The slug keeps only ASCII letters, digits, spaces and hyphens, so "AB.12/X"
                 // becomes "AB12X".
@@ -84,8 +84,8 @@ namespace SmartShop.Core.ControllersNew.Stores.Wordpress
                 localItem.featured = false;
                 localItem.catalog_visibility = VisibleOnStore ? "visible" : "hidden";
 
-                localItem.description = obj.ItemNames?.FirstOrDefault(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID).Description;
-                localItem.short_description = obj.ItemNames?.FirstOrDefault(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID).ShortDescription;
+                localItem.description = obj.ItemNames?.FirstOrDefault(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID)?.Description ?? obj.Description;
+                localItem.short_description = obj.ItemNames?.FirstOrDefault(x => x.LanguageID == eCommerce.Settings.Export.Item.LanguageID)?.ShortDescription;
                 // The "-0-0" suffix follows the variation key format item-colour-size with both
                 // ids zero, so item "A100" gets SKU "A100-0-0".
                 localItem.sku = obj.ItemID.ToString() + "-0-0";

@@ -1,7 +1,5 @@
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using SmartApp;
-using SmartApp.Utilities;
 using VelvaTo.Core.Constants;
 using VelvaTo.Core.Models;
 using VelvaTo.XD.Utilities;
@@ -17,11 +15,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web.Configuration;
 using WooCommerceNET.WooCommerce.v3;
-using AttributeExtended = SmartShop.Core.Models.AttributeExtended;
-using TagExtended = SmartShop.Core.Models.TagExtended;
-using WooCommerceNET.WooCommerce.AnyVersion;
 using WooCommerceNET;
-using unirest_net.http;
 using Newtonsoft.Json.Serialization;
 
 namespace SmartShop.Core.ControllersNew.Stores.Wordpress

@@ -1,12 +1,7 @@
-using eCommerce;
 using MoreLinq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Shopify;
-using Shopify.Models;
 using VelvaTo.Core.Models;
-using VelvaTo.Core.Models.Class;
-using VelvaTo.Core.Models.FilterParameters;
 using VelvaTo.Core.Utilities;
 using SmartShop.Core.HelpersNew;
 using SmartShop.Core.Models;
@@ -15,10 +10,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using Shopify.Models.FilterParameters;
 using VelvaTo.Core.Enums;
 using WooCommerceNET;
-using WooCommerceNET.Base.v2;
 using WooCommerceNET.WooCommerce.v2;
 using WooCommerceNET.WooCommerce.v3;
 

@@ -1,16 +1,13 @@
 namespace SmartShop.Core.ControllersNew.Stores.Wordpress
 {
-    using eCommerce;
     using MoreLinq;
     using Newtonsoft.Json;
     using VelvaTo.Core.Helpers;
     using VelvaTo.Core.Models;
     using VelvaTo.Core.Utilities;
     using VelvaTo.XD.Utilities;
-    using SmartShop.Core.ControllersNew.Stores.WooCommerce;
     using SmartShop.Core.HelpersNew;
     using SmartShop.Core.Models;
-    using SmartShop.Core.ModelsNew;
     using System;
     using System.Collections.Generic;
     using System.Data;
@@ -21,7 +18,6 @@ namespace SmartShop.Core.ControllersNew.Stores.Wordpress
     using System.Text.RegularExpressions;
     using System.Threading.Tasks;
     using WooCommerceNET;
-    using WooCommerceNET.Base;
     using WooCommerceNET.WooCommerce.v3;
 
     public partial class WooCommerceController : IStore<IDocumentFilter>

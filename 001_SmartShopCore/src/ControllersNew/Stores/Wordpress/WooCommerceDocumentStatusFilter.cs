@@ -1,7 +1,7 @@
 using SmartShop.Core.Models;
 using System.Collections.Generic;
 
-namespace SmartShop.Core.Controllers.Stores.Wordpress
+namespace SmartShop.Core.ControllersNew.Stores.Wordpress
 {
     /// <summary>
     /// A filter that selects WooCommerce orders by their status values.

@@ -1,12 +1,12 @@
 using VelvaTo.Core.Models;
-using AlvoNix.Core.HelpersNew;
-using AlvoNix.Core.Models;
-using AlvoNix.Core.Models.WooCommerce;
+using SmartShop.Core.HelpersNew;
+using SmartShop.Core.Models;
+using SmartShop.Core.Models.WooCommerce;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace AlvoNix.Core.ControllersNew.Stores.Wordpress
+namespace SmartShop.Core.ControllersNew.Stores.Wordpress
 {
     public partial class WooCommerceController : IStore<IDocumentFilter>
     {
