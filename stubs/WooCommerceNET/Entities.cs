@@ -254,7 +254,6 @@ namespace WooCommerceNET.WooCommerce.v3
     {
         public ulong? id { get; set; }
         public string name { get; set; }
-        public ulong? product_id { get; set; }
         public ulong? variation_id { get; set; }
         public decimal? quantity { get; set; }
         public string tax_class { get; set; }

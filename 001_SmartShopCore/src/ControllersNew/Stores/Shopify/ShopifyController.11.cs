@@ -147,7 +147,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                 var itemID = VariationItemID(entityId);
 
                 var getParentIDRequest = new GraphQLRequest();
-                getParentIDRequest.Query = "query getProductFromVariant($id: ID!) { productVariant(id: $id) { product { id } } }";
+                getParentIDRequest.Query = ShopifyCommands.GetProductFromVariant;
                 getParentIDRequest.Variables.ID = idShop;
 
                 var objProductVariant = (JObject)client.Execute(Endpoint, Newtonsoft.Json.JsonConvert.SerializeObject(getParentIDRequest), eCommerce.Settings.Store.SecurityProtocol, eCommerce.Settings.Store.LogRequests);
@@ -198,21 +198,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                 }
 
                 var updatePriceRequest = new GraphQLRequest<ProductVariantsBulkUpdateVars>();
-                updatePriceRequest.Query =
-                    @"
-        mutation productVariantsBulkUpdate($productId: ID!, $variants: [ProductVariantsBulkInput!]!) {
-          productVariantsBulkUpdate(productId: $productId, variants: $variants) {
-            productVariants {
-              id,
-              price,
-              compareAtPrice
-            }
-            userErrors {
-              field
-              message
-            }
-          }
-        }";
+                updatePriceRequest.Query = ShopifyCommands.ProductVariantsBulkUpdate;
 
                 updatePriceRequest.Variables = new ProductVariantsBulkUpdateVars()
                 {
@@ -408,30 +394,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                             int qtyLessZero = qtyInStock < 0 ? 0 : (int)qtyInStock;
 
                             GraphQLRequest graphQLRequestGetVaritanByID = new GraphQLRequest();
-                            graphQLRequestGetVaritanByID.Query = @"
-            query getVariantByID($id: ID!) {
-                productVariant(id: $id) {
-                    id
-                    title
-                    inventoryItem {
-                        id
-                        inventoryLevels(first: 6) {
-                            edges {
-                                node {
-                                    id
-                                    quantities(names: [""available""]) {
-                                        quantity
-                                    }
-                                    location {
-                                        id
-                                    }
-                                }
-                            }
-                        }
-                    }
-                }
-            }
-        ";
+                            graphQLRequestGetVaritanByID.Query = ShopifyCommands.GetItemInventory;
 
                             graphQLRequestGetVaritanByID.Variables.ID = IDShop;
 
