@@ -126,6 +126,19 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void Dashboard_is_served_behind_auth()
+        {
+            // The shop library's handler reads the program's SmartApp.
+            SmartShop.Core.eCommerce.SmartApp = _xd.App;
+
+            Assert.Equal(HttpStatusCode.Unauthorized, Send("GET", "v2/Dashboard", key: null).Status);
+            // XD has no SaleTransaction table, so the handler's first query fails.
+            var dashboard = Send("GET", "v2/Dashboard");
+            Assert.Equal(HttpStatusCode.InternalServerError, dashboard.Status);
+            Assert.Contains("saletransaction", dashboard.Body);
+        }
+
+        [Fact]
         public void Item_get_delete_and_product_categories()
         {
             Save(new ItemProvider(Db.CurrentDatabase), new ItemBE { KeyId = "WEB-ITEM", Description = "Web API item", GroupId = 1, UnitId = 1, TaxGroupId = 1 });

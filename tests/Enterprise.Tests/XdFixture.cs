@@ -47,6 +47,8 @@ namespace Enterprise.Tests
             OpenXd();
 
             App = new SmartApp { _appName = "eCommerce.XD", IsValidConfig = true, IsValidLicense = true, Logger = LogManager.GetLogger("tests") };
+            // As SmartApp.Setup sets it from XD's database.
+            App._connectionString = $"Data Source={Server};Initial Catalog={Database};User ID={User};Password={Password};";
             new SQLUtility(App).CreateUXSDTables();
             App.DTO = new SQLUtility(App);
             App.SageControllers = new SageControllers(App);

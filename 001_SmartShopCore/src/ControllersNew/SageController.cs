@@ -144,14 +144,10 @@ namespace SmartShop.Core.ControllersNew
             return item;
         }
 
-        /// <summary>
-        /// The POS identity (item, colour and size) of a barcode. XD keeps a single barcode on the
-        /// item and no colour or size barcodes, so there is none and null is returned: order lines
-        /// keep the colour and size of their SKU.
-        /// </summary>
         public static POSIdentity GetItemPOSIdentityByBarcode(string barcode)
         {
-            return null;
+            var SQL = "SELECT TOP 1 * FROM POSIdentity WHERE POSItemID = @POSItemID";
+            return eCommerce.SmartApp.DTO.QueryFirstOrDefault<POSIdentity>(SQL, new { POSItemID = barcode });
         }
 
         public static bool VerifyFamilyRules(Family family)

@@ -1,3 +1,4 @@
+using Dapper;
 using VelvaTo.Core.Interfaces;
 using VelvaTo.Core.Utilities;
 using System;
@@ -662,6 +663,33 @@ END IF;
         public object ExecuteScalar(string command, int connectionTimeout = 15, params object[] parameters)
         {
             return Db.CurrentDatabase.ExecuteScalarCommand(command);
+        }
+
+        /// <summary>
+        /// A connection of its own to the app's database (_connectionString); Dapper opens and
+        /// closes it around each query.
+        /// </summary>
+        private MySql.Data.MySqlClient.MySqlConnection NewConnection()
+        {
+            return new MySql.Data.MySqlClient.MySqlConnection(GetPropertiesFromConnectionString(SmartApp._connectionString).ToString());
+        }
+
+        public IEnumerable<T> Query<T>(string sql, object param = null)
+        {
+            using (var connection = NewConnection())
+                return connection.Query<T>(sql, param);
+        }
+
+        public T QueryFirstOrDefault<T>(string sql, object param = null)
+        {
+            using (var connection = NewConnection())
+                return connection.QueryFirstOrDefault<T>(sql, param);
+        }
+
+        public T ExecuteScalar<T>(string sql, object param = null)
+        {
+            using (var connection = NewConnection())
+                return connection.ExecuteScalar<T>(sql, param);
         }
     }
 }

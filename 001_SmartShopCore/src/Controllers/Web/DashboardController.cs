@@ -95,7 +95,7 @@ namespace SmartShop.Core.Controllers.Web {
             result.Documents = (validatedSales.Where(x => x.CreateDate > DateTime.Now.AddDays(-7)).Sum(x => x.TotalNetAmount) > validatedSales.Where(x => x.CreateDate > DateTime.Now.AddDays(-14) && x.CreateDate < DateTime.Now.AddDays(-7)).Sum(x => x.TotalNetAmount));
             #endregion
 
-            return Request.CreateResponse(HttpStatusCode.OK, result);
+            return Request.CreateResponse(HttpStatusCode.OK, (object)result);
         }
     }
 }

@@ -183,9 +183,9 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                                         });
                                     }
 
-                                    // The identity is found by barcode, or else by ItemID (colour and
+                                    // The item is found by barcode, or else by ItemID (colour and
                                     // size 0), so a SKU equal to an ItemID also finds the item.
-                                    var itemView = SageController.GetItemPOSIdentityByBarcode(ID) ?? (SageController.GetItemById(ID) != null ? new POSIdentity { ItemID = ID } : null);
+                                    var itemView = (barcodeMatchedItem ?? SageController.GetItemById(ID)) is Item viewItem ? new POSIdentity { ItemID = viewItem.ItemID } : null;
                                     if (itemView != null)
                                     {
                                         var extraData = new UX_SD_ExtraDataModel()
