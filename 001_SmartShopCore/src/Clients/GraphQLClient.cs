@@ -163,9 +163,17 @@ namespace SmartShop.Core.Clients
                         }
                         stream1.Close();
                     }
-                    // HTTP error responses that carry a body are returned parsed, so callers get
+                    // HTTP error responses that carry a JSON body are returned parsed, so callers get
                     // shop error JSON in the same place as a success result.
-                    result = JsonConvert.DeserializeObject(jsonError);
+                    try
+                    {
+                        result = JsonConvert.DeserializeObject(jsonError);
+                    }
+                    catch (JsonException jex)
+                    {
+                        Logger.Error(jex, "GraphQLClient.Execute: error response body is not valid JSON.");
+                        result = null;
+                    }
                 }
 
                 if (logRequest)
