@@ -58,7 +58,7 @@ namespace SmartShop.Core.Controllers
             var itemName = eCommerce.SmartApp.DTO.QueryFirstOrDefault<ItemName>(query, new { ItemID = ItemId, LanguageID = languageID });
 
             // itemName is null when no name exists for that language.
-            return itemName.Description;
+            return itemName?.Description ?? itemDescription;
         }
 
         public List<Stock> GetStocksByItemId(string ItemId)
@@ -375,7 +375,7 @@ WHERE EXISTS (SELECT 1 FROM ItemNames n WHERE n.ItemID = i.ItemID)
                     // Anything other than a first value parsing as true excludes the item. That
                     // covers an empty list, a null first value, "False" and unparsable text.
                     // bool.TryParse accepts "True" or "true", which matches bool.ToString output.
-                    bool.TryParse(values.FirstOrDefault(), out result);
+                    bool.TryParse(values?.FirstOrDefault(), out result);
 
                     if (result == false)
                     {
@@ -568,7 +568,7 @@ WHERE EXISTS (SELECT 1 FROM ItemNames n WHERE n.ItemID = i.ItemID)
             // hold JSON that deserialises to T.
             var SQL = $"{query.Split(';')[0]}";
             var resultText = eCommerce.SmartApp.DTO.QueryFirstOrDefault<string>(SQL);
-            return JsonConvert.DeserializeObject<T>(resultText);
+            return resultText == null ? null : JsonConvert.DeserializeObject<T>(resultText);
         }
 
         private List<string> GetItemQueryValues(string query, string itemID)
