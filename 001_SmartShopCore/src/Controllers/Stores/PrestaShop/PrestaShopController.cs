@@ -219,6 +219,7 @@ namespace SmartShop.Core.Controllers.Stores.PrestaShop
                             customerPs.CountryID = countryId;
 
                             var provinceId = eCommerce.SmartApp.DTO.QueryFirstOrDefault<ProvinceCode>("SELECT TOP 1 * FROM ProvinceCodes WHERE CountryID = @CountryID AND (ProvinceName = @ProvinceName OR (ProvinceName IS NULL AND @ProvinceName IS NULL))", new { customerPs.CountryID, ProvinceName = addr.city })?.ProvinceID;
+                            customerPs.ProvinceID = provinceId;
                             var localityId = eCommerce.SmartApp.DTO.QueryFirstOrDefault<LocalityCode>("SELECT TOP 1 * FROM LocalityCodes WHERE CountryID = @CountryID AND (ProvinceID = @ProvinceID OR (ProvinceID IS NULL AND @ProvinceID IS NULL)) AND (LocalityName = @LocalityName OR (LocalityName IS NULL AND @LocalityName IS NULL))", new { customerPs.CountryID, customerPs.ProvinceID, LocalityName = addr.city })?.LocalityID;
 
                             // A missing or non-positive locality is stored as 0.
