@@ -89,19 +89,16 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                             // name is paired with the variant's value at the same index.
                             if (awr.options.Any())
                             {
-                                productVariantsCreateUpdateVariant.OptionValues = new List<OptionValue>
+                                var optionValues = new List<OptionValue>();
+                                for (int i = 0; i < awr.options.Count(); i++)
                                 {
-                                    new OptionValue
+                                    optionValues.Add(new OptionValue
                                     {
-                                        OptionName = awr.options[0],
-                                        Name = feVariant.options[0]
-                                    },
-                                    new OptionValue
-                                    {
-                                        OptionName = awr.options[1],
-                                        Name = feVariant.options[1]
-                                    }
-                                };
+                                        OptionName = awr.options[i],
+                                        Name = feVariant.options[i]
+                                    });
+                                }
+                                productVariantsCreateUpdateVariant.OptionValues = optionValues;
                             }
 
                             productVariantsCreateUpdate.Variants.Add(productVariantsCreateUpdateVariant);
