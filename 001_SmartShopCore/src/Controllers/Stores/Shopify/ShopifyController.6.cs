@@ -120,7 +120,7 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                     IEnumerable<ShopifySharp.Order> ordersToImport = null;
                     // The cancelled check applies only without explicit order numbers; a blank
                     // entry here means the list was not used for fetching.
-                    if (orderIds == null || orderIds.Any(id => string.IsNullOrWhiteSpace(id)))
+                    if (orderIds == null || !orderIds.Any() || orderIds.Any(id => string.IsNullOrWhiteSpace(id)))
                     {
                         ordersToImport = batch
                             .Where(o => o != null)
