@@ -109,8 +109,8 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                             ) > CONCAT(CONVERT(VARCHAR(10), mew.DtAltStock, 120),' ', cast(mew.DtAltStock as time))
                             or mew.UpdateStockExtraData = 1
                             {(forceUpdateStock ? " or 1 = 1" : string.Empty)}
-                            {(itemIDs?.Count > 0 ? " and mew.ItemID in (" + string.Join(",", itemIDs.Select(s => "'" + s.Replace("'", "''") + "'")) + ")" : string.Empty)}
                         )
+                        {(itemIDs?.Count > 0 ? " and mew.ItemID in (" + string.Join(",", itemIDs.Select(s => "'" + s.Replace("'", "''") + "'")) + ")" : string.Empty)}
                         {(ids?.Count > 0 ? " and mew.idShop in (" + string.Join(",", ids.Select(s => "'" + s.Replace("'", "''") + "'")) + ")" : string.Empty)}
                         group by mew.EntityID, mew.idShop, Reserves, mew.ItemID
                         ";
@@ -149,16 +149,19 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                                 // An EntityID that does not start with the store ID but begins
                                 // with a 36-character GUID is treated as an older-format record:
                                 // its Value gets the store ID prefix, it is marked unsynced and
-                                // stamped, and it is queued for one batched update. The lookup
-                                // result is used without a null check, so a GUID with no matching
-                                // record throws here.
+                                // stamped, and it is queued for one batched update. A GUID with
+                                // no matching record is skipped.
                                 if (!(dataRow.Field<string>("EntityID")).StartsWith(eCommerce.Settings.StoreID.ToString()) && (dataRow.Field<string>("EntityID")).Length >= 36 && Guid.TryParse((dataRow.Field<string>("EntityID")).Substring(0, 36), out extraDataGuid))
                                 {
                                     var existingExtraData = eCommerce.SmartApp.DTO.UX_SD_ExtraData.FirstOrDefault(ed => ed.ExtraDataID == extraDataGuid);
-                                    existingExtraData.Value = eCommerce.Settings.StoreID.ToString() + "-" + existingExtraData.Value;
-                                    existingExtraData.SyncState = false;
-                                    existingExtraData.DtAltStock = DateTime.Now;
-                                    listOfUX_SD_ExtraDataToUpdate.Add(existingExtraData);
+                                    if (existingExtraData != null)
+                                    {
+                                        if (existingExtraData.Value == null || !existingExtraData.Value.StartsWith(eCommerce.Settings.StoreID.ToString() + "-"))
+                                            existingExtraData.Value = eCommerce.Settings.StoreID.ToString() + "-" + existingExtraData.Value;
+                                        existingExtraData.SyncState = false;
+                                        existingExtraData.DtAltStock = DateTime.Now;
+                                        listOfUX_SD_ExtraDataToUpdate.Add(existingExtraData);
+                                    }
                                     // Skipping the rest of the loop body means the per-row debug
                                     // log is not written for rows that were queued for update.
                                     continue;
@@ -181,7 +184,7 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
             // removed from the shop. This is skipped when the update is forced, so a forced
             // refresh never deletes.
             if (ids != null && forceUpdateStock == false)
-                itemsToVerifyAfterStockChange.Where(i => ids.Contains(i.ID)).ToList().ForEach(itemToDelete => {
+                itemsToVerifyAfterStockChange.Where(i => ids.Any(id => id.Replace("gid://shopify/ProductVariant/", "") == i.ID)).ToList().ForEach(itemToDelete => {
                     var itemOfIDs = new SageController().GetItemById(itemToDelete.ItemID);
 
                     if (itemOfIDs != null && !new SageController().VerifyItemStock(itemOfIDs))
@@ -257,7 +260,7 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                         Quantity = itemToCative.Quantity,
                         Key1 = "SHOP",
                         Key2 = eCommerce.Settings.StoreID.ToString(),
-                        Value = $"gid://shopify/ProductVariant/{itemToCative.ItemID}"
+                        Value = itemToCative.ID
                     }, 30);
                 }
                 catch (Exception exe)
