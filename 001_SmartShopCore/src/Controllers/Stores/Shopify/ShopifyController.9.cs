@@ -70,7 +70,7 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                 // stock column equals the open reserves.
                 string sqlStatement = $@"
                     select 
-                        entityID as entityIDVariation,
+                        Stocks.entityID as entityIDVariation,
                         UX_SD_ExtraData.Value as idShop,
                         Stocks.ItemID,
                         Stocks.ColorID,
@@ -112,7 +112,7 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                                                     UX_SD_ExtraData.Entity = 'Variation' and 
                                                     UX_SD_ExtraData.Key1 = 'SHOP' and 
                                                     UX_SD_ExtraData.Key2 = {eCommerce.Settings.StoreID} and 
-                                                    Warehouses.WarehouseID = '{eCommerce.Settings.Export.Item.WarehouseToUse}'
+                                                    Stocks.WarehouseID = '{eCommerce.Settings.Export.Item.WarehouseToUse}'
                     left join (
                         -- Reserves Variations
                         select detSaleOrds.ColorID, detSaleOrds.SizeID, Items.ItemID, sum(detSaleOrds.Qty) as 'Reserves'
@@ -182,10 +182,10 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                                 // Uses the same physical or available choice as the SQL filter, so
                                 // the value sent matches the value that was compared.
                                 int qtyLessZero = (eCommerce.Settings.Export.Item.UsePhysicalStock) ? PhysicalQty : AvailableQty;
-                                string entityIDVariation = dr["entityID"].ToString();
+                                string entityIDVariation = dr["entityIDVariation"].ToString();
                                 var warehouseIDLocation = feWarehouse.location;
 
-                                int reserves = Convert.ToInt32(dr["Reserves"]);
+                                int reserves = dr["Reserves"] != DBNull.Value ? Convert.ToInt32(dr["Reserves"]) : 0;
                                 string ItemID = dr["itemID"].ToString();
 
                                 // Negative back-office stock is floored at zero before reserves
@@ -441,11 +441,11 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
             {
                 // Paso 1: Obtener los datos de SQL
                 string sqlStatement = $@"
-                    select entityID as entityIDVariation,
+                    select Stocks.entityID as entityIDVariation,
                            UX_SD_ExtraData.Value as 'idShop',
-                            Items.ItemID as 'ItemID',
-                            it_colors.ColorID as 'ColorID',
-                            it_sizes.SizeID as 'SizeID'
+                            Stocks.ItemID as 'ItemID',
+                            Stocks.ColorID as 'ColorID',
+                            Stocks.SizeID as 'SizeID'
                     from
                     (
                         select entityID = Items.ItemID + '.' + cast(it_colors.ColorID as varchar) + '.' + cast(it_sizes.SizeID as varchar),
