@@ -328,6 +328,7 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                                             eCommerce.Settings.Export.Item.WarehouseRelation.ForEach(warehousRelation =>
                                             {
                                                 decimal qtySyncLine = FunctionsHelper.GetQtySyncLine(item.ItemID, (short)colorVariant.ColorID, (short)sizeVariant.SizeID, warehousRelation.SyncLineID, warehousRelation.FixedQty, warehousRelation.QtyLine, warehousRelation.MultiplierLine, warehousRelation.DivisionLine);
+                                                bool reservesSubtracted = false;
 
                                                 // Mappings with SyncLineID 0 or less produce no
                                                 // stock and no log entry.
@@ -389,13 +390,14 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                                                                  )
                                                                 {
                                                                     qtySyncLine = qtySyncLine - (decimal)itemStockReserves;
+                                                                    reservesSubtracted = true;
                                                                 }
                                                                 else if (
                                                                      (
                                                                         (eCommerce.Settings.Export.Item.SubtractReservesFromStock) && (
                                                                          (eCommerce.Settings.Export.Item.EnableSubtractReservesSpecificCompany) && (eCommerce.Settings.Export.Item.SubtractReservesSpecificCompanyPortalCats?.Contains(item.PortalCat.ToString()) ?? false) &&
                                                                          (
-                                                                             (eCommerce.Settings.Export.Item.SubtractReservesSpecificCompanyOnlyStoreID.ToUpper() == owner) ||
+                                                                             (eCommerce.Settings.Export.Item.SubtractReservesSpecificCompanyOnlyStoreID?.ToUpper() == owner) ||
                                                                              (string.IsNullOrEmpty(eCommerce.Settings.Export.Item.SubtractReservesSpecificCompanyOnlyStoreID))
                                                                         )
                                                                      )
@@ -404,6 +406,7 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                                                                  )
                                                                 {
                                                                     qtySyncLine = qtySyncLine - (decimal)itemStockReserves;
+                                                                    reservesSubtracted = true;
                                                                 }
                                                             }
                                                         }
@@ -436,7 +439,8 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                                                                 string varItemText = SyncController.UXSDExtraData.ToList().FirstOrDefault(x => x.IsVariation() && x.Key3 == warehousRelation.StoreID && x.EntityID == string.Format("{0}-{1}-{2}", item.ItemID.ToString(), colorVariant.ColorID, sizeVariant.SizeID))?.ReservesText;
                                                                 ProductHelper productHelper = new ProductHelper();
                                                                 productHelper.GetItemTranslationText(item.ItemID, varItemText, "en-en");
-                                                                qtySyncLine = qtySyncLine - (decimal)itemStockReserves;
+                                                                if (!reservesSubtracted)
+                                                                    qtySyncLine = qtySyncLine - (decimal)itemStockReserves;
                                                             }
                                                             else
                                                             {
@@ -1065,7 +1069,7 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                             {
                                 if (eCommerce.Settings.ExtraData.Any())
                                 {
-                                    if (eCommerce.Settings.ExtraData.FirstOrDefault(xx => xx.SageType == "Color") != null)
+                                    if (eCommerce.Settings.ExtraData.FirstOrDefault(xx => xx.SageType == "Color") != null && CompleteItem.ItemColors.Any(x => x.ColorID > 0))
                                     {
                                         if (((IDictionary<string, object>)variant).TryGetValue("options", out object options))
                                         {
@@ -1102,13 +1106,13 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                                 if (eCommerce.Settings.ExtraData.Any())
                                 {
 
-                                    if (eCommerce.Settings.ExtraData.FirstOrDefault(xx => xx.SageType == "Size") != null)
+                                    if (eCommerce.Settings.ExtraData.FirstOrDefault(xx => xx.SageType == "Size") != null && CompleteItem.ItemSizes.Any(x => x.SizeID > 0))
                                     {
                                         if (((IDictionary<string, object>)variant).TryGetValue("options", out object options))
                                         {
-                                            // Index 1 is read as size. An out-of-range index is
-                                            // caught and leaves the description empty.
-                                            sizeDescription = variant.options[1];
+                                            // The last option value is read as size, since size
+                                            // was added after colour.
+                                            sizeDescription = variant.options[variant.options.Count - 1];
                                         }
 
                                     }
