@@ -173,7 +173,7 @@ namespace SmartShop.Core.Controllers.Stores.Wordpress
                         TransSerial = transSerialPerCountry,
                         TransDocument = eCommerce.Settings.Import.Sage.TransDocument,
                         DefaultWarehouse = warehouseId,
-                        TenderID = Convert.ToInt16(doc.shipping_lines[0].method_title),
+                        TenderID = tenderLineItems.Count > 0 ? (Int16)tenderLineItems[0].Tender.TenderID : (Int16)0,
                         TransactionTaxIncluded = false,
                         ContractReferenceNumber = contractReferenceNumber,
                         ContractReferenceNumberOld = contractReferenceNumberOld,
@@ -233,10 +233,9 @@ namespace SmartShop.Core.Controllers.Stores.Wordpress
                         // swap below.
                         Product product = wc.Product.Get((long)(Int64)lineItem.product_id).Result;
 
-                        // The unit price is the line total divided by the quantity left after
-                        // refunds. For example, a 30.00 total with 3 ordered and 1 refunded gives
-                        // 15.00.
-                        decimal unitPrice = Convert.ToDecimal(lineItem.total) / lineItem.quantity.Value;
+                        // The unit price is the order line's per-unit price. For example, a 30.00
+                        // total with 3 ordered gives 10.00, even when 1 is refunded.
+                        decimal unitPrice = Convert.ToDecimal(lineItem.price);
 
                         // With AutoImportVariants the line is re-keyed to its variation id.
                         lineItem.product_id = eCommerce.Settings.Import.Store.AutoImportVariants.Value ? lineItem.variation_id : lineItem.product_id;
@@ -256,7 +255,7 @@ namespace SmartShop.Core.Controllers.Stores.Wordpress
 
                         ItemTransactionDetail itemTransactionDetail = new ItemTransactionDetail
                         {
-                            ItemID = eCommerce.Settings.Import.Store.CustomPropertyKey == null && !(doc.meta_data.Count < 0) && doc.meta_data.Find(q => q.key.Equals(eCommerce.Settings.Import.Store.CustomPropertyKey)) == null ? product.sku : lineItem.name,
+                            ItemID = eCommerce.Settings.Import.Store.CustomPropertyKey == null || lineItem.meta_data.Find(q => q.key.Equals(eCommerce.Settings.Import.Store.CustomPropertyKey, StringComparison.InvariantCultureIgnoreCase)) == null ? product.sku : lineItem.name,
                             Description = lineItem.name,
                             Quantity = (Double)(lineItem.quantity ?? 1),
                             UnitPrice = (Double)unitPrice,
@@ -295,13 +294,13 @@ namespace SmartShop.Core.Controllers.Stores.Wordpress
 
                     if (itemTransactionGroup.ItemTransaction.Details.Count > 0)
                     {
-                        // Each coupon overwrites the discount percentage, so with several coupons
-                        // only the last one counts.
+                        // Each coupon adds its share to the discount percentage, so with several
+                        // coupons all of them count.
                         foreach (OrderCouponLine orderCoupon in doc.coupon_lines)
                         {
                             // The discount is expressed as a percentage of the summed line values.
                             // For example, a 10 discount on 200 of lines gives 5.
-                            itemTransactionGroup.PaymentDiscountPercent1 = new DocumentsController().RuleOf3(itemTransactionGroup.ItemTransaction.Details.Sum(x => x.UnitPrice * x.Quantity), 100, Convert.ToDouble(orderCoupon.discount) * -1);
+                            itemTransactionGroup.PaymentDiscountPercent1 += new DocumentsController().RuleOf3(itemTransactionGroup.ItemTransaction.Details.Sum(x => x.UnitPrice * x.Quantity), 100, Convert.ToDouble(orderCoupon.discount) * -1);
                         }
                     }
 
