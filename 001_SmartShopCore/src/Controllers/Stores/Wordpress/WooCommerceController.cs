@@ -175,10 +175,11 @@ namespace SmartShop.Core.Controllers.Stores.Wordpress
 								{
 									SageController scontroller = new SageController();
 									// A shipping title with no warehouse mapping, or a non-numeric
-									// value, sets warehouseId to 0 rather than keeping the
-									// configured default, because TryParse overwrites it on
-									// failure.
-									short.TryParse(scontroller.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.ObjectProperty == Enums.ExtraData.Object.Property.WarehouseID), "{shippingTittle}", doc.shipping_lines.FirstOrDefault()?.method_title).FirstOrDefault(), out warehouseId);
+									// value, keeps the configured default warehouse.
+									if (short.TryParse(scontroller.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.ObjectProperty == Enums.ExtraData.Object.Property.WarehouseID), "{shippingTittle}", doc.shipping_lines.FirstOrDefault()?.method_title).FirstOrDefault(), out short mappedWarehouseId))
+									{
+										warehouseId = mappedWarehouseId;
+									}
 								}
 
 								itemTransactionGroup.ItemTransaction = new ItemTransaction()
