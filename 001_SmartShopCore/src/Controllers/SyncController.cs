@@ -76,7 +76,7 @@ namespace SmartShop.Core.Controllers
         /// <summary>
         /// Handles one row of a duplicated family link. If the family exists in the database, it is
         /// deleted in the shop and the first matching link row is removed. The row removed is
-        /// matched on Entity, EntityID and keys only, so it may not be the row passed in.
+        /// matched on Entity, EntityID, keys and value, so a sibling with another value stays.
         /// </summary>
         static void ExtraDataCheckFamily(UX_SD_ExtraData fe2)
         {
@@ -112,8 +112,8 @@ namespace SmartShop.Core.Controllers
                         }
                     }
 
-                    var extraDataDb = eCommerce.SmartApp.DTO.QueryFirstOrDefault<UX_SD_ExtraData>("SELECT TOP 1 * FROM UX_SD_ExtraData WHERE Entity = @Entity AND EntityID = @EntityID AND Key1 = @Key1 AND Key2 = @Key2",
-                            new { fe2.Entity, fe2.EntityID, fe2.Key1, fe2.Key2 }, 30);
+                    var extraDataDb = eCommerce.SmartApp.DTO.QueryFirstOrDefault<UX_SD_ExtraData>("SELECT TOP 1 * FROM UX_SD_ExtraData WHERE Entity = @Entity AND EntityID = @EntityID AND Key1 = @Key1 AND Key2 = @Key2 AND (Value = @Value OR (Value IS NULL AND @Value IS NULL))",
+                            new { fe2.Entity, fe2.EntityID, fe2.Key1, fe2.Key2, fe2.Value }, 30);
 
                     if (extraDataDb != null)
                     {
@@ -321,12 +321,12 @@ namespace SmartShop.Core.Controllers
                         GROUP BY Entity, EntityID, Key1, Key2, Value
                         HAVING COUNT(*) > 1", null, 30).ForEach(fe =>
                         {
-                            // The inner query leaves Value out, so it returns every row for the
-                            // entity and key pair, not only the duplicated values. The checks
-                            // below then run on each of those rows, and a row with a different
-                            // value can also be deleted.
-                            eCommerce.SmartApp.DTO.Query<UX_SD_ExtraData>("SELECT * FROM UX_SD_ExtraData WHERE Entity = @Entity AND EntityID = @EntityID AND Key1 = @Key1 AND Key2 = @Key2",
-                                new { fe.Entity, fe.EntityID, fe.Key1, fe.Key2 }, 30).ForEach(fe2 =>
+                            // The inner query matches Value as well, so it returns only the
+                            // rows of the duplicated value for the entity and key pair. The
+                            // checks below then run on each of those rows, and a row with a
+                            // different value is left alone.
+                            eCommerce.SmartApp.DTO.Query<UX_SD_ExtraData>("SELECT * FROM UX_SD_ExtraData WHERE Entity = @Entity AND EntityID = @EntityID AND Key1 = @Key1 AND Key2 = @Key2 AND (Value = @Value OR (Value IS NULL AND @Value IS NULL))",
+                                new { fe.Entity, fe.EntityID, fe.Key1, fe.Key2, fe.Value }, 30).ForEach(fe2 =>
                         {
                             // Any entity other than family, item or variation, in any letter case,
                             // is skipped here. Those duplicates stay and will make the unique
