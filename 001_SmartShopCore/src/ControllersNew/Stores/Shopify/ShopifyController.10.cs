@@ -141,7 +141,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                 // Refunded lines with a non-zero subtotal are left out of the tax-rate pass. The
                 // subtotal is compared as text, so both "0" and "0.00" count as not refunded.
                 var refundedLineItemIds = new List<long>();
-                doc.Refunds.ForEach(fe =>
+                doc.Refunds?.ForEach(fe =>
                 {
                     fe.RefundLineItems.Where(s => s.Subtotal != "0" && s.Subtotal != "0.00").ForEach(fe2 =>
                     {
@@ -181,7 +181,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                 var productVariant = ShopHelper.GetProductVariantById(lineItem.VariantId);
                 // The plain variant price is used when discounts are not applied and the variant
                 // has a compare-at price that differs from its price. It is also used when the
-                // variant is not found, or when the order subtotal is 0.
+                // order subtotal is 0. When the variant is not found, the order line price is used.
                 if ((!eCommerce.Settings.Import.Sage.ApplyDiscounts && productVariant != null && !productVariant.Compare_At_Price.Equals("0.00") && !productVariant.Compare_At_Price.Equals(productVariant.Price))
                     || productVariant == null || doc.SubtotalPrice == 0)
                 {
@@ -189,8 +189,8 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                     .Where(x => x.ItemID == Convert.ToInt64(lineItem.VariantId) && x.UnitPriceWithTax == 0 && x.UnitPriceWithoutTax == 0)
                     .ForEach(y => 
                     {
-                        y.UnitPriceWithTax = Math.Round(Convert.ToDouble(productVariant.Price), 2);
-                        y.UnitPriceWithoutTax = Math.Round(Convert.ToDouble(productVariant.Price), 2);
+                        y.UnitPriceWithTax = Math.Round(Convert.ToDouble(productVariant != null ? (object)productVariant.Price : lineItem.Price), 2);
+                        y.UnitPriceWithoutTax = Math.Round(Convert.ToDouble(productVariant != null ? (object)productVariant.Price : lineItem.Price), 2);
                     });
                 }
                 else
@@ -222,7 +222,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                             // This comes down to the compare-at price. Example: price 8.00 and
                             // compare-at 10.00 give 8 + (10 - 8) = 10.00 with tax, while the price
                             // without tax stays 8.00.
-                            y.UnitPriceWithTax = Math.Round(Convert.ToDouble(productVariant.Price) + (Convert.ToDouble(productVariant.Compare_At_Price) - Convert.ToDouble(productVariant.Price)), 2);
+                            y.UnitPriceWithTax = Math.Round(Convert.ToDouble(productVariant.Compare_At_Price) > 0 ? Convert.ToDouble(productVariant.Price) + (Convert.ToDouble(productVariant.Compare_At_Price) - Convert.ToDouble(productVariant.Price)) : Convert.ToDouble(productVariant.Price), 2);
                             y.UnitPriceWithoutTax = Math.Round(Convert.ToDouble(productVariant.Price), 2);
                         });
                 }
@@ -342,8 +342,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
 
                     // Single quotes are doubled so that ids can sit inside SQL string literals.
                     var idsFilter = ids?.Count > 0 ? " and extraData.Value in (" + string.Join(",", ids.Select(s => "'" + s.Replace("'", "''") + "'")) + ")" : string.Empty;
-                    // SQL AND binds tighter than OR. So this term, together with the ItemID filter
-                    // after it, forms its own alternative to all the conditions above it.
+                    // This term sits inside the date condition, so it only lifts the date check.
                     var forceUpdateStockFilter = forceUpdateStock ? " or 1 = 1" : string.Empty;
                     var itemIDsFilter = itemIDs?.Count > 0 ? " and itemStock.ItemKeyId in (" + string.Join(",", itemIDs.Select(s => "'" + s.Replace("'", "''") + "'")) + ")" : string.Empty;
 
@@ -355,9 +354,8 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
             where
                 extraData.Entity='Item' and extraData.Key1 = 'SHOP' and extraData.Key2 = '{eCommerce.Settings.StoreID}'
                 and itemStock.WarehouseId in  ({string.Join(",", warehouseIDs)})
-                and (itemStock.LastEntrance > extraData.DtAltStock or itemStock.LastExit > extraData.DtAltStock)
+                and (itemStock.LastEntrance > extraData.DtAltStock or itemStock.LastExit > extraData.DtAltStock{forceUpdateStockFilter})
                 {idsFilter}
-                {forceUpdateStockFilter}
                 {itemIDsFilter}
         ";
                     if (!string.IsNullOrEmpty(sqlStatement))
@@ -394,15 +392,14 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                                     var stockList = item.Stock.Select(s => new g<string, double, double>($"{s.ItemID}-{s.ColorID}-{s.SizeID}", s.AvailableQty, s.PhysicalQty)).ToList();
 
                                     var escapedItemId = itemId.Replace("'", "''");
-                                    // Variations are matched by EntityID prefix, so an item ID
-                                    // that is a prefix of another item ID also picks up that
-                                    // item's variations.
+                                    // Variations are matched by EntityID prefix, the item ID
+                                    // followed by '-'.
                                     using (var dtVariants = SQLUtility.GetDataTable($@"
             select
             EntityID, Value idShop, Reserves
             from ux_Sd_extradata extraData
             where
-                extraData.Entity='Variation' and extraData.Key1 = 'SHOP' and extraData.Key2 = '{eCommerce.Settings.StoreID}' and extraData.EntityID like '{escapedItemId}%'
+                extraData.Entity='Variation' and extraData.Key1 = 'SHOP' and extraData.Key2 = '{eCommerce.Settings.StoreID}' and extraData.EntityID like '{escapedItemId}-%'
         "))
                                     {
                                         dtVariants.Rows.Cast<DataRow>().ToList().ForEach(dr =>
