@@ -367,12 +367,11 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
             }
             catch (Exception ex)
             {
-                // Only the inner exception is logged, so an exception without one leaves the
-                // message after "Erro: " empty.
-                ShopHelper.AddSyncLog(new UX_SD_SyncLogsModel() { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Family", EntityID = family.FamilyID.ToString(), Value = string.Format("Erro: {0}", ex.InnerException) });
+                // The exception message is logged together with the inner exception, when present.
+                ShopHelper.AddSyncLog(new UX_SD_SyncLogsModel() { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Family", EntityID = family.FamilyID.ToString(), Value = string.Format("Erro: {0} {1}", ex.Message, ex.InnerException) });
+                return false;
             }
-            // This is reached after an exception too, so a caught failure still returns true; only
-            // logged response errors return false.
+            // Reached only without an exception; caught failures and logged response errors return false.
             return true;
         }
 
