@@ -221,7 +221,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                             // the variants.
                             if (!sizeFilterList.Contains(sizeVariant.SizeID.ToString()))
                             {
-                                foreach (var colorVariant in orderedColorList)
+                                foreach (var colorVariant in orderedColorList ?? Enumerable.Empty<ItemColor>())
                                 {
                                     if (!colorFilterList.Contains(colorVariant.ColorID.ToString()))
                                     {
@@ -894,11 +894,13 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
 
                                         if (tmp.TryGetValue(("options"), out objOptions))
                                         {
-                                            // Takes options[0] as the colour. When the item has
-                                            // sizes but no real colour, options holds only the
-                                            // size, so this reads the size text. The colour lookup
-                                            // then finds no match and the colour id stays 0.
-                                            colorDescription = variant.options[0];
+                                            // Takes options[0] as the colour, but only when the
+                                            // item has a real colour. Otherwise options holds only
+                                            // the size, and the colour id stays 0.
+                                            if (item.ItemColors?.Any(x => x.ColorID > 0) == true)
+                                            {
+                                                colorDescription = variant.options[0];
+                                            }
                                         }
                                     }
                                 }
@@ -931,10 +933,11 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
 
                                         if (tmp.TryGetValue(("options"), out objOptions))
                                         {
-                                            // Takes options[1] as the size. With only one option
-                                            // present, this throws, and the empty catch leaves the
-                                            // size description empty and the size id 0.
-                                            sizeDescription = variant.options[1];
+                                            // Takes the value after the colour as the size, or
+                                            // options[0] when the item has no real colour. With no
+                                            // size present, this throws, and the empty catch leaves
+                                            // the size description empty and the size id 0.
+                                            sizeDescription = variant.options[item.ItemColors?.Any(x => x.ColorID > 0) == true ? 1 : 0];
                                         }
                                     }
                                 }
