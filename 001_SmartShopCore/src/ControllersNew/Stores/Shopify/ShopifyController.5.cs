@@ -139,9 +139,8 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                             // the same name, so the comparison is case- and whitespace-sensitive.
                             if (!desiredOption.Values.Any(v => v.Name == existingValue.name))
                             {
-                                // Variants are matched on value name alone, not on option name, so
-                                // a variant whose other option shares that value text is also
-                                // collected; the same id can be added more than once when it
+                                // Variants are matched on option name and value name together;
+                                // the same id can be added more than once when it
                                 // carries several unwanted values.
                                 listVariantsToRemove
                                     .AddRange(result
@@ -150,7 +149,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                                         .product
                                         .variants
                                         .edges
-                                        .Where(w => w.node.selectedOptions.Any(a => a.value == existingValue.name))?
+                                        .Where(w => w.node.selectedOptions.Any(a => a.name == shopifyOption.name && a.value == existingValue.name))?
                                         .Select(s => s.node.id)
                                         .ToList());
                             }
