@@ -324,7 +324,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                                     }
                                     else
                                     {
-                                        trDetail.ItemPriceWithoutTaxes = decimal.Round(((decimal)item.Price - (decimal)item.Price * (order.TaxesIncluded == true ? 100 / ((decimal)order.TotalTax * 100 / (decimal)order.TotalLineItemsPrice) : 1)), 2);
+                                        trDetail.ItemPriceWithoutTaxes = decimal.Round(order.TaxesIncluded == true ? (decimal)item.Price : ((decimal)item.Price - (decimal)item.Price * 1), 2);
                                     }
                                 }
                                 else
@@ -335,7 +335,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                                     }
                                     else
                                     {
-                                        trDetail.ItemPriceWithoutTaxes = decimal.Round(((decimal)item.Price - (decimal)item.Price * (order.TaxesIncluded == true ? 100 / ((decimal)order.TotalTax * 100 / (decimal)order.TotalLineItemsPrice) : 1)), 2);
+                                        trDetail.ItemPriceWithoutTaxes = decimal.Round(order.TaxesIncluded == true ? (decimal)item.Price : ((decimal)item.Price - (decimal)item.Price * 1), 2);
                                     }
                                 }
                                 // This net value is the rounded unit net price times the quantity,
@@ -621,7 +621,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                                 ex.EntityID AS entityID, 
                                 ex.`Value` AS idShop, 
                                 s.ItemID
-                            FROM UX_SD_ExtraDataModel ex 
+                            FROM UX_SD_ExtraData ex 
                             INNER JOIN stock s 
                                 ON ex.EntityID = CONCAT(s.itemid, '-', s.ColorID, '-', s.SizeID)
                             WHERE 
