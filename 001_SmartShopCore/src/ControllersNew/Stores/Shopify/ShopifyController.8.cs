@@ -182,7 +182,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                                 {
                                     id = 0,
                                     CustomId = order.Id.ToStringOrEmpty().TryMaxStringLength(100),
-                                    ConsecutiveWithoutControl = (order.OrderNumber ?? "").TryMaxStringLength(100),
+                                    ConsecutiveWithoutControl = (order.OrderNumber?.ToString() ?? "").TryMaxStringLength(100),
                                     DocumentDate = order.CreatedAt.Value.ToUniversalTime(),
                                     RelatedDocumentsId = null,
                                     IdPartner = partner?.Id,
