@@ -198,7 +198,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
         {
             try
             {
-                var isoOriginCountryID = string.Empty;
+                var isoOriginCountryID = string.IsNullOrEmpty(originCountryID) ? string.Empty : originCountryID.ToUpper();
 
                 var itemInventoryIDs = new List<string>(); 
                 var inventoryUpdateRequest = new GraphQLRequest();
