@@ -9,6 +9,7 @@ using SmartShop.Core.Models;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using MySql.Data.MySqlClient;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
@@ -35,11 +36,10 @@ namespace SmartShop.Core.ControllersNew.Stores.Wordpress
             int idStore = -1;
 
             // Without a shop ID, the ID is taken from the local mapping for this item and store.
-            // If there is no mapping, FirstOrDefault gives null and .Value throws. If the value
-            // does not parse, TryParse leaves idStore at 0.
+            // If there is no mapping, or the value does not parse, TryParse leaves idStore at 0.
             if (string.IsNullOrEmpty(idShop))
             {
-                Int32.TryParse(SyncController.UXSDExtraData.FirstOrDefault(x => x.Key1 == "SHOP" && x.Key2 == eCommerce.Settings.StoreID.ToString() && x.Entity == "Item" && x.EntityID == item.ItemID.ToString()).Value, out idStore);
+                Int32.TryParse(SyncController.UXSDExtraData.FirstOrDefault(x => x.Key1 == "SHOP" && x.Key2 == eCommerce.Settings.StoreID.ToString() && x.Entity == "Item" && x.EntityID == item.ItemID.ToString())?.Value, out idStore);
             }
             else
             {
@@ -274,8 +274,8 @@ namespace SmartShop.Core.ControllersNew.Stores.Wordpress
             }
             catch (Exception exe)
             {
-                // Any failure, including a filter of the wrong type, gives null. Callers treat
-                // null as "no orders".
+                // Any failure, including a filter of the wrong type, is logged and gives null.
+                eCommerce.SmartApp.Logger.Error(exe);
                 return null;
             }
 
@@ -297,10 +297,6 @@ namespace SmartShop.Core.ControllersNew.Stores.Wordpress
 
 
                 var dbUtilitySQL = new SQLUtility(eCommerce.SmartApp);
-                // Every reserve is reset to zero before the orders are replayed, so the totals are
-                // rebuilt from scratch on each run. Because of this, running the method twice
-                // gives the same result instead of doubling the counts.
-                dbUtilitySQL.ExecuteCommand("UPDATE UX_SD_ExtraData SET Reserves = 0 WHERE Reserves <> 0", 15);
 
 
                 // The sale filter uses the reserve-stock statuses, but GetDocuments takes its
@@ -308,10 +304,15 @@ namespace SmartShop.Core.ControllersNew.Stores.Wordpress
                 var documentsFilters = LoadSaleFilter(eCommerce.Settings.Import.Store.DocumentCativeStock);
 
                 // A result from GetAll that is not a List<Order> makes this cast throw. The outer
-                // catch then logs it, after the reserves have already been reset to zero.
+                // catch then logs it, before the reserves are reset.
                 List<Order> docs =(List<Order>) eCommerce.Store.GetDocuments(documentsFilters);
                 if (docs!=null)
                 {
+                    // Every reserve of this store is reset to zero before the orders are replayed,
+                    // so the totals are rebuilt from scratch on each run. Because of this, running
+                    // the method twice gives the same result instead of doubling the counts.
+                    dbUtilitySQL.ExecuteCommandCommandWithAffectedRows("UPDATE UX_SD_ExtraData SET Reserves = 0 WHERE Key1 = @Key1 AND Key2 = @Key2 AND Reserves <> 0", 15,
+                        new MySqlParameter("@Key1", "SHOP"), new MySqlParameter("@Key2", eCommerce.Settings.StoreID.ToString()));
                     foreach (var doc in docs)
                     {
                         decimal qtt = 0;
