@@ -113,10 +113,9 @@ namespace SmartShop.Core.ControllersNew.Stores.Wordpress
                 var products = result.Result;
                 if (idsToBind?.Count > 0)
                 {
-                    // Only products whose SKU exactly equals a local ItemID are kept here; with
-                    // variants on, variant SKUs carry colour and size suffixes and so never match
-                    // a bare ItemID.
-                    products = products.Where(w => idsToBind.Contains(w.sku)).ToList();
+                    // Only products whose item part of the SKU equals a local ItemID are kept here;
+                    // with variants on, the colour and size suffixes are left out of the comparison.
+                    products = products.Where(w => w.sku != null && idsToBind.Contains(eCommerce.Settings.Import.Sage.UseSmartVariants ? string.Join("-", w.sku.Split('-').SkipLast(2)) : w.sku)).ToList();
                 }
                 products.ForEach((Product fe) =>
                 {
@@ -131,13 +130,14 @@ namespace SmartShop.Core.ControllersNew.Stores.Wordpress
                             {
                                 string[] split = fe.sku.Split('-');
                                 // With variants on, a SKU is read as "<itemID>-<colour>-<size>":
-                                // "AB-12-3-7" gives item "AB-12", colour 3, size 7. Fewer than
-                                // three dash-separated parts, or a non-numeric colour or size,
-                                // makes short.Parse or the index throw, which ends the whole bind
-                                // run and is logged by the public BindItems.
+                                // "AB-12-3-7" gives item "AB-12", colour 3, size 7. A SKU with
+                                // fewer than three dash-separated parts, or a non-numeric colour
+                                // or size, is skipped and the remaining products are still bound.
+                                if (split.Length < 3 || !short.TryParse(split[split.Length - 2], out colorID) || !short.TryParse(split[split.Length - 1], out sizeID))
+                                {
+                                    return;
+                                }
                                 itemID = string.Join("-", split.SkipLast(2));
-                                colorID = short.Parse(split[split.Length - 2]);
-                                sizeID = short.Parse(split[split.Length - 1]);
                             }
                             else
                             {
