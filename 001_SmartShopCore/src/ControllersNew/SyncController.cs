@@ -270,10 +270,12 @@ namespace SmartShop.Core.ControllersNew
                         AND TABLE_SCHEMA = DATABASE()
                         AND COLUMN_NAME = 'Reserves');
 
-                    IF @col_exists = 0 THEN
-                        ALTER TABLE UX_SD_ExtraData
-                        ADD COLUMN Reserves INT NOT NULL DEFAULT 0;
-                    END IF;", 15);
+                    SET @sql = IF(@col_exists = 0,
+                        'ALTER TABLE UX_SD_ExtraData ADD COLUMN Reserves INT NOT NULL DEFAULT 0',
+                        'SELECT 1');
+                    PREPARE stmt FROM @sql;
+                    EXECUTE stmt;
+                    DEALLOCATE PREPARE stmt;", 15);
             }
             catch (Exception ex)
             {
