@@ -27,7 +27,9 @@ namespace SmartShop.Core.Filters
             Object proprtyvalue = type.GetProperty(PropertyName).GetValue(instance, null);
 
             if (proprtyvalue.ToString() == DesiredValue.ToString())
-                return base.IsValid(value, context);
+                return new RequiredAttribute().IsValid(value)
+                    ? ValidationResult.Success
+                    : new ValidationResult(FormatErrorMessage(context.DisplayName));
 
             return ValidationResult.Success;
         }
