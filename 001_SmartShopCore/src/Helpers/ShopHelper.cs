@@ -47,7 +47,7 @@ namespace SmartShop.Core.Helpers
                 UX_SD_SyncLog.ID = eCommerce.SmartApp.DTO.ExecuteScalar<long>(@"
                     INSERT INTO UX_SD_SyncLogs (Entity, EntityID, Key1, Key2, Value, WorkstationID, SessionID, UserAlt)
                     VALUES (@Entity, @EntityID, @Key1, @Key2, @Value, @WorkstationID, @SessionID, @UserAlt);
-                    SELECT CAST(SCOPE_IDENTITY() AS bigint);", UX_SD_SyncLog);
+                    SELECT CAST(SCOPE_IDENTITY() AS bigint);", UX_SD_NewSyncLog);
             }
             catch (Exception ex)
             {
@@ -365,6 +365,7 @@ namespace SmartShop.Core.Helpers
                 CountryID = newAddress.CountryID,
                 ProvinceName = docAddress.Province
             })?.ProvinceID;
+            newAddress.ProvinceID = provinceID;
             long? localityID = eCommerce.SmartApp.DTO.QueryFirstOrDefault<LocalityCode>("SELECT TOP 1 * FROM LocalityCodes WHERE CountryID = @CountryID AND (ProvinceID = @ProvinceID OR (ProvinceID IS NULL AND @ProvinceID IS NULL)) AND (LocalityName = @LocalityName OR (LocalityName IS NULL AND @LocalityName IS NULL))", new
             {
                 CountryID = newAddress.CountryID,
