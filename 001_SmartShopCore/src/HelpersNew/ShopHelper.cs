@@ -229,11 +229,12 @@ namespace SmartShop.Core.HelpersNew
 
                 // The shared cache is reloaded after every call, so later lookups see this change.
                 SmartShop.Core.ControllersNew.SyncController.UXSDExtraData = ControllersNew.SageController.GetUXSDExtraData();
-                // Result stays true on failure too; errors are reported only through the sync log.
+                // Result becomes false only when an exception is thrown; errors are also reported through the sync log.
                 result = true;
             }
             catch (Exception ex)
             {
+                result = false;
                 // Only two levels of inner exception are captured in the log message.
                 var innerMessage = ex.InnerException != null ? ex.InnerException.Message  : string.Empty;
                 var innerInnerMessage = ex.InnerException != null && ex.InnerException.InnerException != null ? ex.InnerException.InnerException.Message : string.Empty;
