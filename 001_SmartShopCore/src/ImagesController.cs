@@ -367,7 +367,8 @@ namespace SmartShop.Core
                     // The scaled image is written to a side file first. The source stays locked by
                     // Image.FromFile until it is disposed, so it cannot be overwritten directly.
                     string newFilePath = directory + "/" + fileName + ".temp";
-                    ResizeImage(image, int.Parse(Math.Round(((decimal)((iRP / 100) * image.Width))).ToString()), int.Parse(Math.Round(((decimal)((iRP / 100) * image.Height))).ToString())).Save(newFilePath);
+                    using (Bitmap resized = ResizeImage(image, int.Parse(Math.Round(((decimal)((iRP / 100) * image.Width))).ToString()), int.Parse(Math.Round(((decimal)((iRP / 100) * image.Height))).ToString())))
+                        resized.Save(newFilePath, image.RawFormat);
                     image.Dispose();
 
                     if (File.Exists(newFilePath))
