@@ -294,6 +294,7 @@ namespace SmartShop.Core.Models.Shopify.Models
     {
         public Product product { get; set; }
         public ProductVariant productVariant { get; set; }
+        [JsonProperty("userErrors")]
         public List<Error> errors { get; set; }
     }
 
