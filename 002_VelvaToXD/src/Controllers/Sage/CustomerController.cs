@@ -55,13 +55,11 @@ namespace VelvaTo.XD.Controllers.Sage
                 Exception current = ex;
                 while (current != null)
                 {
-                    Console.WriteLine("=== ERROR ===");
-                    Console.WriteLine(current.Message);
-                    Console.WriteLine(current.StackTrace);
+                    SmartApp.Logger.Error($"Message: {current.Message}. StackTrace: {current.StackTrace}.");
                     current = current.InnerException;
                 }
 
-                return null;
+                return new SmartResponse().GetFailed(Entity, ex.Message);
             }
             catch (Exception ex)
             {
