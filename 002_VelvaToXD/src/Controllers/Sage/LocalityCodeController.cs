@@ -98,11 +98,15 @@ namespace VelvaTo.XD.Controllers.Sage
             // is returned.
             SmartResponse response = new LocalityCodeController(smartApp).Get(sinceDate: SinceDate);
 
-            // On failure an empty list is returned, so callers cannot tell an error from having no
+            // On failure an exception is thrown, so callers can tell an error from having no
             // changes.
             if (response.Status == HttpStatusCode.OK)
             {
                 localityCodes = response.Data as List<LocalityCode>;
+            }
+            else
+            {
+                throw new InvalidOperationException("Fetching " + Entity + " changes failed.");
             }
 
             return localityCodes;
