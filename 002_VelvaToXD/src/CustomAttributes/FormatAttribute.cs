@@ -16,7 +16,7 @@ namespace VelvaTo.XD.CustomAttributes
 
     public FormatAttribute(string format)
     {
-      Format = "#,0.0000 " + CultureInfo.CurrentCulture.NumberFormat.CurrencySymbol;
+      Format = format;
     }
   }
 }
