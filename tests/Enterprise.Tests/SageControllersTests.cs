@@ -97,6 +97,11 @@ namespace Enterprise.Tests
             Assert.Equal(("Cliente T1", "Porto"), (((Customer)created.Data).OrganizationName, ((Customer)created.Data).City));
             Assert.Equal(((Customer)created.Data).CustomerID, ((Customer)found.Data).CustomerID);
             Assert.Single(customers.CreatedEntities);
+
+            // Without an e-mail a customer is not matched by the blank e-mail of another one.
+            customers.GetOrCreateCustomer(new Customer { OrganizationName = "Cliente T2", Email = "", FederalTaxId = "ES-T2", CountryID = "ESP" }, false);
+            var other = customers.GetOrCreateCustomer(new Customer { OrganizationName = "Cliente T3", Email = "", FederalTaxId = "ES-T3", CountryID = "ESP" }, false);
+            Assert.Equal("Cliente T3", ((Customer)other.Data).OrganizationName);
         }
 
         [Fact]

@@ -241,10 +241,10 @@ namespace VelvaTo.XD.Helpers
                     }
                 }
 
-                if (customerId == 0)
+                if (customerId == 0 && !string.IsNullOrWhiteSpace(customerModel.Email))
                 {
-                    // This search runs even when Email is empty or null, so a blank e-mail can
-                    // match an existing customer that also has a blank e-mail.
+                    // This search runs only when Email is filled in, so a blank e-mail never
+                    // matches an existing customer.
                     SmartResponse responseFilter = SmartApp.SageControllers.Customer.GetList(filters: new List<EntityFilterCondition> { new EntityFilterCondition { Property = "Email", Operator = "==", Value = customerModel.Email } });
 
                     if (responseFilter.Status == System.Net.HttpStatusCode.OK)
