@@ -261,8 +261,8 @@ namespace VelvaTo.XD.Helpers
                 }
 
                 // Bank account ids are numbered from 1 by list position, e.g. three accounts get
-                // ids 1, 2, 3. A null BankAccounts list throws here and the method returns the
-                // partly built supplier from the catch.
+                // ids 1, 2, 3. A null BankAccounts list throws here and the method returns null
+                // from the catch.
                 for (var i = 0; i < SupplierModel.BankAccounts.Count; i++)
                 {
                     var SupplierBankAccounts = SupplierModel.BankAccounts[i];
@@ -279,9 +279,9 @@ namespace VelvaTo.XD.Helpers
                 // Verificar pelo ID
                 if (supplierId == 0)
                 {
-                    // Get never returns null, even on error, so any non-zero SupplierID counts as
-                    // an existing supplier here.
-                    if (SupplierModel.SupplierID != 0 && this.Get(SupplierModel.SupplierID) != null)
+                    // Get never returns null, even on error, so its status decides whether a
+                    // non-zero SupplierID counts as an existing supplier here.
+                    if (SupplierModel.SupplierID != 0 && this.Get(SupplierModel.SupplierID)?.Status == HttpStatusCode.OK)
                     {
                         supplierId = SupplierModel.SupplierID;
                     }
@@ -293,7 +293,7 @@ namespace VelvaTo.XD.Helpers
                     if (!string.IsNullOrWhiteSpace(SupplierModel.FederalTaxId))
                     {
                         // A null CountryID throws here whenever a tax id is given, and the method
-                        // then returns the partly built supplier instead of null.
+                        // then returns null.
                         bool CountryIDEqualsCore = SupplierModel.CountryID.ToLower().Equals(Defaults.CountryID);
                         if (CountryIDEqualsCore)
                         {
@@ -355,6 +355,7 @@ namespace VelvaTo.XD.Helpers
                 var errorMessage =
                     $"Message: { ex.Message }. InnerException: { (ex.InnerException != null ? ex.InnerException.Message : string.Empty)}. StackTrace: { ex.StackTrace }.";
                 SmartApp.Logger.Error(ex, errorMessage);
+                resultSupplier = null;
             }
 
             return resultSupplier;
