@@ -618,13 +618,19 @@ namespace VelvaTo.XD.Utilities
 
                 // Any Content-Type containing "xml", compared case-insensitively, selects the XML
                 // deserialiser. That covers, for example, "application/xml; charset=utf-8" and
-                // "text/xml". Everything else, including a missing type, is read as JSON. An
-                // exception thrown while deserialising here leaves the catch block and reaches the
-                // caller.
-                if (!string.IsNullOrEmpty(contentTypeError) && contentTypeError.ToLower().Contains("xml"))
-                    ErrorResponse = DeserializeXml<U>(jsonResultError);
-                else
-                    ErrorResponse = JsonConvert.DeserializeObject<U>(jsonResultError);
+                // "text/xml". Everything else, including a missing type, is read as JSON. If the
+                // error body cannot be deserialised, ErrorResponse stays at its default.
+                try
+                {
+                    if (!string.IsNullOrEmpty(contentTypeError) && contentTypeError.ToLower().Contains("xml"))
+                        ErrorResponse = DeserializeXml<U>(jsonResultError);
+                    else
+                        ErrorResponse = JsonConvert.DeserializeObject<U>(jsonResultError);
+                }
+                catch (Exception)
+                {
+                    ErrorResponse = default;
+                }
 
                 return false;
             }
@@ -787,11 +793,19 @@ namespace VelvaTo.XD.Utilities
                 SmartApp?.Logger.Error(webException, message);
 
                 // The same content-type rule applies as in the synchronous version. An empty error
-                // body deserialises to null for reference types.
-                if (!string.IsNullOrEmpty(contentTypeError) && contentTypeError.ToLower().Contains("xml"))
-                    ErrorResponse = DeserializeXml<U>(jsonResultError);
-                else
-                    ErrorResponse = JsonConvert.DeserializeObject<U>(jsonResultError);
+                // body deserialises to null for reference types, and one that cannot be
+                // deserialised leaves ErrorResponse at its default.
+                try
+                {
+                    if (!string.IsNullOrEmpty(contentTypeError) && contentTypeError.ToLower().Contains("xml"))
+                        ErrorResponse = DeserializeXml<U>(jsonResultError);
+                    else
+                        ErrorResponse = JsonConvert.DeserializeObject<U>(jsonResultError);
+                }
+                catch (Exception)
+                {
+                    ErrorResponse = default;
+                }
 
                 return (false, SuccessObject, ErrorResponse, ErrorType, ErrorDescription);
             }
@@ -993,11 +1007,19 @@ namespace VelvaTo.XD.Utilities
                     ErrorDescription = $"{ErrorDescription}. {message}";
 
                 // The error body is deserialised even for timeouts, where it is empty, and then
-                // yields null for reference types.
-                if (!string.IsNullOrEmpty(contentTypeError) && contentTypeError.ToLower().Contains("xml"))
-                    ErrorResponse = DeserializeXml<U>(jsonResultError);
-                else
-                    ErrorResponse = JsonConvert.DeserializeObject<U>(jsonResultError);
+                // yields null for reference types. A body that cannot be deserialised leaves
+                // ErrorResponse at its default.
+                try
+                {
+                    if (!string.IsNullOrEmpty(contentTypeError) && contentTypeError.ToLower().Contains("xml"))
+                        ErrorResponse = DeserializeXml<U>(jsonResultError);
+                    else
+                        ErrorResponse = JsonConvert.DeserializeObject<U>(jsonResultError);
+                }
+                catch (Exception)
+                {
+                    ErrorResponse = default;
+                }
 
                 return (false, SuccessObject, ErrorResponse, ErrorType, ErrorDescription);
             }
