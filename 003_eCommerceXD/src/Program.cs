@@ -157,7 +157,8 @@ namespace eCommerce.XD
                             eCommerce.SmartApp.Logger.Info($"checkStore.StoreID = {checkStore.StoreID}");
 
                             eCommerce.SmartApp.Logger.Info($"eCommerce.StoreID = {checkStore.StoreID}");
-                            Start();
+                            eCommerce.Settings = checkStore;
+                            eCommerce.SetStore();
 
                             if (checkStore.Active == false)
                             {

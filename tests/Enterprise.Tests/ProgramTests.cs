@@ -114,5 +114,30 @@ namespace Enterprise.Tests
             Assert.All(new[] { saved[1], saved[2] }, s => Assert.True(s.Sync.FamiliesSyncTime > since && s.Sync.ItemsSyncTime > since));
             Assert.All(new[] { saved[3], saved[4] }, s => Assert.Equal((since, since), (s.Sync.FamiliesSyncTime, s.Sync.ItemsSyncTime)));
         }
+
+        /// <summary>A store pinned in the ini does not keep the pass from syncing each store.</summary>
+        [Fact]
+        public void MethodToRun_syncs_each_store_also_with_a_store_pinned_in_the_ini()
+        {
+            var since = DateTime.Now.AddSeconds(1);
+            Thread.Sleep(2000);
+            _xd.App.SageControllers.Family.Post(new Family { FamilyID = 9102, Description = "Fixado" });
+            _xd.App.SageControllers.Item.Post(new Item { ItemID = "PGPINNED", Description = "Artigo fixado", FamilyID = 9102, TaxableGroupID = 1, TaxIncludedPrice = 1 });
+            XdFixture.ReloadLists();
+            _xd.App.Settings.SetLocalSetttings(new List<Settings> { Store(1, "SHOPIFY", since), Store(2, "WOOCOMMERCE", since) });
+
+            IniFileController.GetInstance().Write("StoreID", "2");
+            try
+            {
+                new App().MethodToRun(false);
+            }
+            finally
+            {
+                IniFileController.GetInstance().Write("StoreID", string.Empty);
+            }
+
+            Assert.Equal(new[] { "Artigo fixado" }, Shopify.Products().Select(p => (string)p["title"]));
+            Assert.Equal(new[] { "Artigo fixado" }, WooCommerce.List("products").Select(p => (string)p["name"]));
+        }
     }
 }
