@@ -1050,13 +1050,16 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                                 e.ExtraDataType == eCommerce.ExtraDataTypeEnum.FilterExportOrder))
                             {
                                 // The shipping title maps to a warehouse. An unparsable result
-                                // sets the warehouse to 0.
-                                short.TryParse(
+                                // keeps the default warehouse.
+                                if (short.TryParse(
                                     new SageController().GetExtraDataPlaceHolderValues(
                                         eCommerce.Settings.ExtraData.FirstOrDefault(e =>
                                             e.ExtraDataType == eCommerce.ExtraDataTypeEnum.FilterExportOrder),
                                         "{shippingTittle}", doc.ShippingLines.FirstOrDefault()?.Title).FirstOrDefault(),
-                                    out warehouseId);
+                                    out short mappedWarehouseId))
+                                {
+                                    warehouseId = mappedWarehouseId;
+                                }
                             }
 
                             itemTransactionGroup.ItemTransaction = new VelvaTo.Core.Models.ItemTransaction

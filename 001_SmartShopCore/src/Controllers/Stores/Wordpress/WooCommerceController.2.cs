@@ -162,10 +162,12 @@ namespace SmartShop.Core.Controllers.Stores.Wordpress
                     //Obter o armazem se existir, se não existir deixa o por defeito
                     if (eCommerce.Settings.ExtraData.Any(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)))
                     {
-                        // If the shipping title does not map to a number, TryParse writes 0 into
-                        // warehouseId and the default is lost. Every order needs at least one
-                        // shipping line, or indexing [0] throws.
-                        Int16.TryParse(new SageController().GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)), "{shippingTittle}", doc.shipping_lines[0].method_title).FirstOrDefault(), out warehouseId);
+                        // If the shipping title does not map to a number, the default is kept.
+                        // Every order needs at least one shipping line, or indexing [0] throws.
+                        if (Int16.TryParse(new SageController().GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)), "{shippingTittle}", doc.shipping_lines[0].method_title).FirstOrDefault(), out Int16 mappedWarehouseId))
+                        {
+                            warehouseId = mappedWarehouseId;
+                        }
                     }
 
                     itemTransactionGroup.ItemTransaction = new ItemTransaction

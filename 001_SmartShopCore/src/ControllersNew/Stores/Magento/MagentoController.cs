@@ -1457,8 +1457,11 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                                 if (eCommerce.Settings.ExtraData.Any(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)))
                                 {
                                     //Tentar fazer parse ao ExtraData
-                                    short.TryParse(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)),
-                                        "{shippingTittle}", doc?.shipping_description).FirstOrDefault(), out warehouseID);
+                                    if (short.TryParse(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)),
+                                        "{shippingTittle}", doc?.shipping_description).FirstOrDefault(), out short mappedWarehouseID))
+                                    {
+                                        warehouseID = mappedWarehouseID;
+                                    }
                                 }
 
                                 idSageDoc.ItemTransaction = new ItemTransaction

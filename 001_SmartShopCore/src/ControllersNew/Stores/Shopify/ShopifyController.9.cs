@@ -242,10 +242,9 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                 }
 
                 // The configured WarehouseID is the default. When the shipping-title mapping
-                // exists, TryParse always overwrites warehouseID through its out parameter, so a
-                // value that does not parse leaves it 0, not the default.
+                // exists, a value that parses replaces it; one that does not keeps the default.
                 var warehouseID = eCommerce.Settings.Import.Sage.WarehouseID;
-                if (eCommerce.Settings.ExtraData.Any(x => x.Entity == "DefaultWarehouse")) short.TryParse(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.Entity == "DefaultWarehouse"), "{shippingTittle}", doc.ShippingLines.FirstOrDefault()?.Title).FirstOrDefault(), out warehouseID);
+                if (eCommerce.Settings.ExtraData.Any(x => x.Entity == "DefaultWarehouse") && short.TryParse(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.Entity == "DefaultWarehouse"), "{shippingTittle}", doc.ShippingLines.FirstOrDefault()?.Title).FirstOrDefault(), out short mappedWarehouseID)) warehouseID = mappedWarehouseID;
 
                 itemTransactionGroup.ItemTransaction = new ItemTransaction
                 {

@@ -146,7 +146,10 @@ namespace SmartShop.Core.ControllersNew.Stores.WHMCS
                     if (eCommerce.Settings.ExtraData.Any(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)))
                     {
                         // The warehouse lookup key is the client's first address line.
-                        short.TryParse(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)), "{shippingTittle}", clientDetails.Client.Address1).FirstOrDefault(), out warehouseId);
+                        if (short.TryParse(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)), "{shippingTittle}", clientDetails.Client.Address1).FirstOrDefault(), out short mappedWarehouseId))
+                        {
+                            warehouseId = mappedWarehouseId;
+                        }
                     }
 
                     itemTransactionGroup.ItemTransaction = new ItemTransaction

@@ -215,9 +215,12 @@ namespace SmartShop.Core.ControllersNew.Stores.Wordpress
                     //se existirem Extra Data que contemplem o tipo de envio da encomenda, estes prevalecem
                     if (eCommerce.Settings.ExtraData.Any(e => e.Entity == "DefaultWarehouse"))
                     {
-                        // Warehouse is chosen by shipping method title. A failed parse leaves
-                        // warehouseID at 0, not at the configured default.
-                        short.TryParse(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(e => e.Entity == "DefaultWarehouse"), "{shippingTittle}", doc.shipping_lines.FirstOrDefault()?.method_title).FirstOrDefault(), out warehouseID);
+                        // Warehouse is chosen by shipping method title. A failed parse keeps
+                        // the configured default.
+                        if (short.TryParse(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(e => e.Entity == "DefaultWarehouse"), "{shippingTittle}", doc.shipping_lines.FirstOrDefault()?.method_title).FirstOrDefault(), out short mappedWarehouseID))
+                        {
+                            warehouseID = mappedWarehouseID;
+                        }
                     }
                     itemTransactionGroup.ItemTransaction = new ItemTransaction
                     {
