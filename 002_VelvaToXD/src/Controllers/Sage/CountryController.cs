@@ -52,7 +52,7 @@ namespace VelvaTo.XD.Controllers.Sage
 
         /// <summary>
         /// For the Changes endpoint. A country has no change date, so every country is returned
-        /// whatever the date; on failure the list is empty.
+        /// whatever the date; on failure an exception is thrown.
         /// </summary>
         public static List<Country> Changes(ISmartApp smartApp, DateTime SinceDate)
         {
@@ -63,6 +63,10 @@ namespace VelvaTo.XD.Controllers.Sage
             if (response.Status == HttpStatusCode.OK)
             {
                 countries = response.Data as List<Country>;
+            }
+            else
+            {
+                throw new InvalidOperationException("Fetching " + Entity + " changes failed.");
             }
 
             return countries;

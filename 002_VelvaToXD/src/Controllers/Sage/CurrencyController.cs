@@ -54,7 +54,7 @@ namespace VelvaTo.XD.Controllers.Sage
 
         /// <summary>
         /// For the Changes endpoint. A currency has no change date, so every currency is returned
-        /// whatever the date; on failure the list is empty.
+        /// whatever the date; on failure an exception is thrown.
         /// </summary>
         public static System.Collections.Generic.List<Currency> Changes(ISmartApp smartApp, DateTime SinceDate)
         {
@@ -65,6 +65,10 @@ namespace VelvaTo.XD.Controllers.Sage
             if (response.Status == HttpStatusCode.OK)
             {
                 currencies = (response.Data as System.Collections.Generic.IEnumerable<Currency>).ToList();
+            }
+            else
+            {
+                throw new InvalidOperationException("Fetching " + Entity + " changes failed.");
             }
 
             return currencies;

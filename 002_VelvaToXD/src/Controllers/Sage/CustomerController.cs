@@ -68,7 +68,7 @@ namespace VelvaTo.XD.Controllers.Sage
         }
         /// <summary>
         /// For the Changes endpoint. A customer has no change date, so every customer is returned
-        /// whatever the date; on failure the list is empty.
+        /// whatever the date; on failure an exception is thrown.
         /// </summary>
         public static List<Customer> Changes(ISmartApp smartApp, DateTime SinceDate)
         {
@@ -79,6 +79,10 @@ namespace VelvaTo.XD.Controllers.Sage
             if (response != null && response.Status == HttpStatusCode.OK)
             {
                 customers = response.Data as List<Customer>;
+            }
+            else
+            {
+                throw new InvalidOperationException("Fetching " + Entity + " changes failed.");
             }
 
             return customers;

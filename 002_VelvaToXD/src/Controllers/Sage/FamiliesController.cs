@@ -59,7 +59,7 @@ namespace VelvaTo.XD.Controllers.Sage
 
 		/// <summary>
 		/// For the Changes endpoint: the families changed (DtAlt) on or after the day of SinceDate;
-		/// on failure the list is empty.
+		/// on failure an exception is thrown.
 		/// </summary>
 		public static List<Family> Changes(ISmartApp smartApp, DateTime SinceDate)
 		{
@@ -70,6 +70,10 @@ namespace VelvaTo.XD.Controllers.Sage
 			if (response.Status == HttpStatusCode.OK)
 			{
 				families = response.Data as List<Family>;
+			}
+			else
+			{
+				throw new InvalidOperationException("Fetching " + Entity + " changes failed.");
 			}
 
 			return families;

@@ -65,7 +65,7 @@ namespace VelvaTo.XD.Controllers.Sage
 
         /// <summary>
         /// For the Changes endpoint: the items changed (DtAlt) on or after the day of SinceDate; on
-        /// failure the list is empty.
+        /// failure an exception is thrown.
         /// </summary>
         public static List<Item> Changes(ISmartApp smartApp, DateTime SinceDate)
         {
@@ -76,6 +76,10 @@ namespace VelvaTo.XD.Controllers.Sage
             if (response.Status == HttpStatusCode.OK)
             {
                 items = response.Data as List<Item>;
+            }
+            else
+            {
+                throw new InvalidOperationException("Fetching " + Entity + " changes failed.");
             }
 
             return items;

@@ -53,7 +53,7 @@ namespace VelvaTo.XD.Controllers.Sage
 
         /// <summary>
         /// For the Changes endpoint. A supplier has no change date, so every supplier is returned
-        /// whatever the date; on failure the list is empty.
+        /// whatever the date; on failure an exception is thrown.
         /// </summary>
         public static System.Collections.Generic.List<Supplier> Changes(ISmartApp smartApp, DateTime SinceDate)
         {
@@ -64,6 +64,10 @@ namespace VelvaTo.XD.Controllers.Sage
             if (response.Status == HttpStatusCode.OK)
             {
                 suppliers = (response.Data as System.Collections.Generic.IEnumerable<Supplier>).ToList();
+            }
+            else
+            {
+                throw new InvalidOperationException("Fetching " + Entity + " changes failed.");
             }
 
             return suppliers;
