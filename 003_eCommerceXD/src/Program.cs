@@ -179,7 +179,7 @@ namespace eCommerce.XD
                                     eCommerce.SmartApp.Logger.Info($"SyncAll() call. eCommerce.StoreID {checkStore.StoreID}");
                                     List<Family> families = new List<Family>();
                                     List<Item> items = new List<Item>();
-                                    var u = new SyncController(families, items);
+                                    new SyncController(families, items);
                                 }
                                 else
                                 {

@@ -520,11 +520,11 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                     }
                 }
 
-                var c = new DocumentsController();
+                var documentsController = new DocumentsController();
                 // Discounts aimed at shipping lines and discounts aimed at product lines are
                 // summed separately. The two results are added together into
                 // PaymentDiscountPercent1.
-                var orderAmountExclTax = c.RuleOf3((double)doc.TotalLineItemsPrice.Value, 100, (double)doc.DiscountApplications.Where(x => x.TargetType == "shipping_line").Sum(x => (double)x.Value.Value));
+                var orderAmountExclTax = documentsController.RuleOf3((double)doc.TotalLineItemsPrice.Value, 100, (double)doc.DiscountApplications.Where(x => x.TargetType == "shipping_line").Sum(x => (double)x.Value.Value));
                 var orderDiscountAmountTax = (double)doc.DiscountApplications.Where(x => x.TargetType == "line_item").Sum(x => (double)x.Value.Value);
                 itemTransactionGroup.PaymentDiscountPercent1 = orderAmountExclTax + orderDiscountAmountTax;
                 // A null total price becomes 0.
