@@ -172,7 +172,6 @@ namespace SmartShop.Core.Clients
                     catch (JsonException jex)
                     {
                         Logger.Error(jex, "GraphQLClient.Execute: error response body is not valid JSON.");
-                        result = null;
                     }
                 }
 

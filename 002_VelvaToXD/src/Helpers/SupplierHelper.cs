@@ -281,7 +281,7 @@ namespace VelvaTo.XD.Helpers
                 {
                     // Get never returns null, even on error, so its status decides whether a
                     // non-zero SupplierID counts as an existing supplier here.
-                    if (SupplierModel.SupplierID != 0 && this.Get(SupplierModel.SupplierID)?.Status == HttpStatusCode.OK)
+                    if (SupplierModel.SupplierID != 0 && this.Get(SupplierModel.SupplierID).Status == HttpStatusCode.OK)
                     {
                         supplierId = SupplierModel.SupplierID;
                     }

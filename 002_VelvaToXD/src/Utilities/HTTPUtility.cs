@@ -629,7 +629,6 @@ namespace VelvaTo.XD.Utilities
                 }
                 catch (Exception)
                 {
-                    ErrorResponse = default;
                 }
 
                 return false;
@@ -804,7 +803,6 @@ namespace VelvaTo.XD.Utilities
                 }
                 catch (Exception)
                 {
-                    ErrorResponse = default;
                 }
 
                 return (false, SuccessObject, ErrorResponse, ErrorType, ErrorDescription);
@@ -1018,7 +1016,6 @@ namespace VelvaTo.XD.Utilities
                 }
                 catch (Exception)
                 {
-                    ErrorResponse = default;
                 }
 
                 return (false, SuccessObject, ErrorResponse, ErrorType, ErrorDescription);
