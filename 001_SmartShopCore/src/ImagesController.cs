@@ -281,10 +281,8 @@ namespace SmartShop.Core
                     break;
 
                 case "{ITEMID}_{POSITION}":
-                    // Equals with a trailing underscore matches only a name such as "A1_" with no
-                    // position after it.
                     imageFileNames.AddRange(Directory.GetFiles(eCommerce.Settings.Export.Item.ImagesFolderPath)
-                                                                .Where(x => itemIDKeys.Any(id => Path.GetFileNameWithoutExtension(x).Equals(id + "_")))
+                                                                .Where(x => itemIDKeys.Any(id => Path.GetFileNameWithoutExtension(x).StartsWith(id + "_")))
                                                                 .ToList());
                     break;
                 default:

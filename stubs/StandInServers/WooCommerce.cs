@@ -1,5 +1,5 @@
 // Stand-in for the REST API v3 of a WooCommerce shop ({URL}/wp-json/wc/v3/...): products and their
-// variations, product categories, attributes and their terms, tags and orders. It keeps what it is
+// variations, product categories, attributes and their terms, tags, orders and their refunds. It keeps what it is
 // sent in memory and answers from it as WooCommerce does: ids are given on create, a PUT changes the
 // fields it sends, DELETE with force=true removes, lists are paged (page, per_page; 10 by default) and
 // filtered by after, status and slug. A term (category, attribute term, tag) whose name or slug its
@@ -34,6 +34,7 @@ namespace StandInServers
             new Regex(@"^products/attributes/(\d+)/terms$"),
             new Regex(@"^products/tags$"),
             new Regex(@"^orders$"),
+            new Regex(@"^orders/(\d+)/refunds$"),
         };
 
         /// <summary>Forgets everything the shop was sent.</summary>
@@ -82,8 +83,8 @@ namespace StandInServers
 
             lock (Lock)
             {
-                // A variation or a term belongs to a product or an attribute that must exist.
-                if (route.Groups.Count > 1 && Find(collection.StartsWith("products/attributes") ? "products/attributes" : "products", int.Parse(route.Groups[1].Value)) == null)
+                // A variation, a term or a refund belongs to a product, an attribute or an order that must exist.
+                if (route.Groups.Count > 1 && Find(collection.StartsWith("products/attributes") ? "products/attributes" : collection.StartsWith("orders") ? "orders" : "products", int.Parse(route.Groups[1].Value)) == null)
                 {
                     return Error(404, "woocommerce_rest_invalid_id", "Invalid ID.");
                 }
@@ -124,7 +125,7 @@ namespace StandInServers
             return Items(collection).FirstOrDefault(o => (int)o["id"] == id);
         }
 
-        private static bool IsTerm(string collection) => collection != "products" && collection != "orders" && !collection.EndsWith("/variations") && collection != "products/attributes";
+        private static bool IsTerm(string collection) => collection != "products" && collection != "orders" && !collection.EndsWith("/variations") && !collection.EndsWith("/refunds") && collection != "products/attributes";
 
         private static bool IsPost(string collection) => collection == "products" || collection == "orders";
 
@@ -159,7 +160,21 @@ namespace StandInServers
             if (refused != null) return refused.Value;
 
             item["id"] = _nextId++;
-            if (IsTerm(collection) || collection == "products/attributes")
+            if (collection.EndsWith("/refunds"))
+            {
+                // Each refunded line names the order line (id) it gives back and takes that line's
+                // product and variation; the order lists the refund with a negative total.
+                var order = Find("orders", int.Parse(collection.Split('/')[1]));
+                foreach (var line in (item["line_items"] as JArray ?? new JArray()).OfType<JObject>())
+                {
+                    var orderLine = order["line_items"].FirstOrDefault(l => (string)l["id"] == (string)line["id"]);
+                    line["product_id"] = orderLine?["product_id"];
+                    line["variation_id"] = orderLine?["variation_id"];
+                    line["id"] = _nextId++;
+                }
+                ((JArray)order["refunds"]).Add(new JObject { ["id"] = item["id"], ["reason"] = item["reason"] ?? "", ["total"] = "-" + (string)item["amount"] });
+            }
+            else if (IsTerm(collection) || collection == "products/attributes")
             {
                 if (string.IsNullOrEmpty((string)item["slug"])) item["slug"] = Slug((string)item["name"]);
                 if (collection == "products/attributes") item["slug"] = "pa_" + item["slug"];

@@ -276,4 +276,17 @@ namespace WooCommerceNET.WooCommerce.v3
         [JsonConverter(typeof(DecimalTextConverter))]
         public decimal? total { get; set; }
     }
+
+    /// <summary>
+    /// One refund of an order (orders/{id}/refunds/{refund id}), with the lines it gave back.
+    /// </summary>
+    public class OrderRefund
+    {
+        public List<OrderRefundLineItem> line_items { get; set; }
+    }
+
+    public class OrderRefundLineItem
+    {
+        public ulong? variation_id { get; set; }
+    }
 }

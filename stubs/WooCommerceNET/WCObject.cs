@@ -15,7 +15,7 @@ namespace WooCommerceNET.WooCommerce.v3
             Category = new WCItem<ProductCategory>(api, "products/categories");
             Attribute = new AttributeItem(api);
             Tag = new WCItem<ProductTag>(api, "products/tags");
-            Order = new WCItem<Order>(api, "orders");
+            Order = new OrderItem(api);
         }
 
         public ProductItem Product { get; }
@@ -26,7 +26,7 @@ namespace WooCommerceNET.WooCommerce.v3
 
         public WCItem<ProductTag> Tag { get; }
 
-        public WCItem<Order> Order { get; }
+        public OrderItem Order { get; }
     }
 
     /// <summary>
@@ -130,5 +130,15 @@ namespace WooCommerceNET.WooCommerce.v3
         }
 
         public WCSubItem<ProductAttributeTerm> Terms { get; }
+    }
+
+    public class OrderItem : WCItem<Order>
+    {
+        public OrderItem(RestAPI api) : base(api, "orders")
+        {
+            Refunds = new WCSubItem<OrderRefund>(api, "orders", "refunds");
+        }
+
+        public WCSubItem<OrderRefund> Refunds { get; }
     }
 }

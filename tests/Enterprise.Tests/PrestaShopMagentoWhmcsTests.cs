@@ -196,7 +196,8 @@ namespace Enterprise.Tests
 
         /// <summary>
         /// Two paid invoices (one with a hosting line whose service has a quantity option) become sales
-        /// documents with their client; the unpaid one is not read.
+        /// documents with their client, read a page of two at a time; the unpaid one is not read, and
+        /// a paid one whose client has no details is read too and refused, having no country.
         /// </summary>
         [Fact]
         public void Whmcs_paid_invoices_are_imported_with_their_client_and_unpaid_ones_skipped()
@@ -204,6 +205,7 @@ namespace Enterprise.Tests
             var settings = UseStore("WHMCS", "");
             settings.Import.Store.DocumentStatus = new List<string> { "Paid" };
             settings.Import.Sage.UseSmartVariants = false;
+            settings.Sync.LimitNumber = 2;
             var client = WHMCS.AddClient(new JObject
             {
                 ["firstname"] = "Nuno", ["lastname"] = "Reis", ["companyname"] = "Reis Lda", ["email"] = "nuno@reis.pt", ["address1"] = "Av. Central 10",
@@ -214,12 +216,13 @@ namespace Enterprise.Tests
             WHMCS.AddInvoice(client, "Paid", "banktransfer", "Renovação", Line("Hosting", hosting, "Alojamento Pro", "36.90"));
             WHMCS.AddInvoice(client, "Unpaid", "banktransfer", "", Line("Hosting", domain, "Domínio", "12.00"));
             WHMCS.AddInvoice(client, "Paid", "banktransfer", "", Line("Setup", domain, "Domínio", "12.00"));
+            WHMCS.AddInvoice(9999, "Paid", "banktransfer", "", Line("Setup", domain, "Domínio", "5.00"));
 
             SyncController.LoadData();
-            var result = SyncController.SyncDocuments();
+            var result = SyncController.SyncDocuments().Concat(SyncController.SyncDocuments()).ToList();
 
-            Assert.Equal(2, result.Count(r => r.Item2));
-            Assert.Equal(2, settings.Sync.LimitStart);
+            Assert.Equal((3, 2), (result.Count, result.Count(r => r.Item2)));
+            Assert.Equal(3, settings.Sync.LimitStart);
             var documents = Query("SELECT Guid, EntityName, AddressLine1, City, Total FROM documents ORDER BY Total").Rows.Cast<DataRow>().ToList();
             Assert.Equal(new[] { "Reis Lda", "Reis Lda" }, documents.Select(d => (string)d["EntityName"]));
             Assert.All(documents, d => Assert.Equal("Av. Central 10", d["AddressLine1"]));

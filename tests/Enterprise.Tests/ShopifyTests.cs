@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using SmartShop.Core;
@@ -218,7 +219,10 @@ namespace Enterprise.Tests
             Assert.Equal(("OnSage", ""), ((string)orders[(long)paid["id"]]["tags"], (string)orders[(long)pending["id"]]["tags"]));
         }
 
-        /// <summary>With a mandatory family image, the family without one is not sent.</summary>
+        /// <summary>
+        /// With a mandatory family image, the family without one is not sent; a delete of its link to a
+        /// collection that the shop refuses fails and keeps the link.
+        /// </summary>
         [Fact]
         public void Family_that_breaks_its_export_rule_is_not_posted()
         {
@@ -226,15 +230,32 @@ namespace Enterprise.Tests
             settings.Sync.SyncFamilies = true;
             settings.Export.Family.MandatoryImage = settings.Export.Family.DeleteUponRuleViolation = true;
             File.WriteAllText(Path.Combine(_folder, "71.jpg"), "family image");
+            SmartShop.Core.HelpersNew.ShopHelper.UpdateUXSDExtraDataRecord(new VelvaTo.Core.Models.UX_SD_ExtraDataModel { Entity = "Family", EntityID = "72", Value = "gid://shopify/Collection/999" });
 
             new SyncController(new[] { new Family { FamilyID = 71, Description = "Com imagem" }, new Family { FamilyID = 72, Description = "Sem imagem" } }, new Item[0]);
 
             Assert.Equal(new[] { "Com imagem" }, ShopifyShop.Collections().Select(c => (string)c["title"]));
+            Assert.False(eCommerce.Store.DeleteFamily(new Family { FamilyID = 72 }));
+            Assert.Equal(1, Query("SELECT * FROM UX_SD_ExtraData WHERE Entity = 'Family' AND EntityID = '72'").Rows.Count);
+        }
+
+        /// <summary>With the variant mask {ITEMID}_{POSITION}, the item's numbered images are the colour's.</summary>
+        [Fact]
+        public void Variant_images_are_found_by_item_and_position()
+        {
+            var settings = UseShopify();
+            settings.Export.Item.VariantsImageFileNameMask = "{ITEMID}_{POSITION}";
+            foreach (var name in new[] { "SHFOTO_1.jpg", "SHFOTO_2.jpg", "SHFOTOS_1.jpg" }) File.WriteAllText(Path.Combine(_folder, name), "image");
+
+            var images = new ImagesController().GetFileNamesFromVariantsImageFileNameMask(new Item { ItemID = "SHFOTO" }, 9601);
+
+            Assert.Equal(new[] { "SHFOTO_1.jpg", "SHFOTO_2.jpg" }, images.Select(Path.GetFileName));
         }
 
         /// <summary>
-        /// An anonymous FTP server (Debian's vsftpd) on a loopback port, writing into a folder under
-        /// the temporary path; it is stopped on dispose.
+        /// An anonymous FTP server (Debian's vsftpd) on a loopback port that takes logins and data
+        /// over TLS only, with a certificate of its own that the tests trust, writing into a folder
+        /// under the temporary path; it is stopped on dispose.
         /// </summary>
         private sealed class FtpServer : IDisposable
         {
@@ -255,11 +276,17 @@ namespace Enterprise.Tests
                 Directory.CreateDirectory(Path.Combine(folder, "empty"));
                 // The anonymous root must not be writable (it is created 755); the upload folder must be.
                 Process.Start("chmod", "777 " + UploadFolder).WaitForExit();
+                var pem = Path.Combine(folder, "ftp.pem");
+                Process.Start(new ProcessStartInfo("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -keyout {pem} -out {pem}") { UseShellExecute = false, RedirectStandardError = true }).WaitForExit();
+                var certificate = Convert.FromBase64String(Regex.Match(File.ReadAllText(pem), "-----BEGIN CERTIFICATE-----(.*?)-----END CERTIFICATE-----", RegexOptions.Singleline).Groups[1].Value);
+                ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => cert.GetRawCertData().SequenceEqual(certificate);
                 File.WriteAllText(Path.Combine(folder, "vsftpd.conf"), string.Join("\n",
                     "listen=YES", "listen_ipv6=NO", "listen_address=127.0.0.1", "listen_port=" + port, "background=NO",
                     "anonymous_enable=YES", "no_anon_password=YES", "anon_root=" + root, "write_enable=YES", "anon_upload_enable=YES",
                     "anon_other_write_enable=YES", "anon_umask=022", "local_enable=NO", "pasv_enable=YES", "pasv_address=127.0.0.1",
-                    "secure_chroot_dir=" + Path.Combine(folder, "empty"), "seccomp_sandbox=NO", "xferlog_enable=NO") + "\n");
+                    "secure_chroot_dir=" + Path.Combine(folder, "empty"), "seccomp_sandbox=NO", "xferlog_enable=NO",
+                    "ssl_enable=YES", "allow_anon_ssl=YES", "force_anon_logins_ssl=YES", "force_anon_data_ssl=YES", "rsa_cert_file=" + pem,
+                    "require_ssl_reuse=NO", "strict_ssl_read_eof=NO", "strict_ssl_write_shutdown=NO") + "\n");
                 _process = Process.Start(new ProcessStartInfo(vsftpd, Path.Combine(folder, "vsftpd.conf")) { UseShellExecute = false });
                 Url = $"ftp://127.0.0.1:{port}/upload";
 
@@ -273,6 +300,7 @@ namespace Enterprise.Tests
 
             public void Dispose()
             {
+                ServicePointManager.ServerCertificateValidationCallback = null;
                 if (!_process.HasExited) _process.Kill();
                 _process.WaitForExit();
             }

@@ -256,6 +256,7 @@ namespace Enterprise.Tests
             Assert.Equal(HttpStatusCode.OK, found.Status);
             Assert.Equal(document.Number, (int)JObject.Parse(found.Body)["TransDocNumber"]);
             Assert.Equal(HttpStatusCode.NotFound, Send("GET", "v3/ItemTransaction/Sale/XX/1/1/false").Status);
+            Assert.Equal(HttpStatusCode.NotFound, Send("GET", $"v3/ItemTransaction/Sale/FT/1/{document.Number + 100}/false").Status);
 
             var print = Send("GET", $"v2/ItemTransactionPrinter/Print?TransDoc=FT&TransSerial=1&TransDocNumber={document.Number}");
             Assert.Equal(HttpStatusCode.OK, print.Status);

@@ -10,6 +10,7 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using SmartShop.Core;
 using SmartShop.Core.ControllersNew;
+using SmartShop.Core.HelpersNew;
 using SmartShop.Core.Models;
 using StandInServers;
 using VelvaTo.Core.Controllers;
@@ -202,7 +203,8 @@ namespace Enterprise.Tests
 
         /// <summary>
         /// An item made inactive in XD, with inactive items to be deleted, is removed from the shop
-        /// with its variations and links; a product removed in the shop is created again.
+        /// with its variations and links, not those of an item whose id starts with its own; a
+        /// product removed in the shop is created again.
         /// </summary>
         [Fact]
         public void Inactive_item_is_deleted_from_the_shop_and_a_product_removed_in_the_shop_is_created_again()
@@ -215,15 +217,57 @@ namespace Enterprise.Tests
             XdFixture.ReloadLists();
             settings.Export.Item.MandatoryExportToTouch = settings.Export.Item.DeleteUponRuleViolation = true;
             Delete($"products/{meia["id"]}");
+            ShopHelper.UpdateUXSDExtraDataRecord(new VelvaTo.Core.Models.UX_SD_ExtraDataModel { Entity = "Variation", EntityID = "WC4-CAMISAS-1-1", Value = "998" });
 
             new SyncController(new Family[0], new[] { new Item { ItemID = "WC4-CAMISA" }, new Item { ItemID = "WC4-MEIA" } });
 
             Assert.Null(Product("WC4-CAMISA-0-0"));
             Assert.Empty(WooCommerce.List($"products/{camisa["id"]}/variations"));
-            Assert.Equal(0L, Query("SELECT COUNT(*) FROM UX_SD_ExtraData WHERE EntityID LIKE 'WC4-CAMISA%'").Rows[0][0]);
+            Assert.Equal(new[] { "WC4-CAMISAS-1-1" }, Query("SELECT EntityID FROM UX_SD_ExtraData WHERE EntityID LIKE 'WC4-CAMISA%'").Rows.Cast<DataRow>().Select(r => (string)r[0]));
             var again = Product("WC4-MEIA-0-0");
             Assert.NotEqual((int)meia["id"], (int)again["id"]);
             Assert.Equal((string)again["id"], (string)Query("SELECT Value FROM UX_SD_ExtraData WHERE Entity = 'Item' AND EntityID = 'WC4-MEIA'").Rows[0][0]);
+        }
+
+        /// <summary>An item whose upsell extra data is not a product id is reported as not posted.</summary>
+        [Fact]
+        public void Item_whose_upsell_is_not_a_product_id_is_not_posted()
+        {
+            var settings = UseStore();
+            settings.Sync.SyncItems = settings.Sync.SyncExtraData = true;
+            settings.ExtraData.Add(new ExtraData { SageType = "Query", SageID = "SELECT 'nenhum';SELECT 'nenhum'", StoreType = "UPSELL", StoreTypeName = "upsell" });
+            _xd.App.SageControllers.Item.Post(new Item { ItemID = "WC5-MEIA", Description = "Meia", FamilyID = 7102, TaxableGroupID = 1, TaxIncludedPrice = 3.5 });
+            XdFixture.ReloadLists();
+            SyncController.LoadData();
+
+            var result = SyncController.SyncItems(new[] { new Item { ItemID = "WC5-MEIA" } });
+
+            Assert.Equal(("WC5-MEIA", false), (result.Single().Item1, result.Single().Item2));
+        }
+
+        /// <summary>
+        /// A processing order reserves the quantities of its variations, but not of a line the shop
+        /// refunded.
+        /// </summary>
+        [Fact]
+        public void Order_reserves_its_variations_but_not_a_refunded_line()
+        {
+            var settings = UseStore();
+            settings.Sync.SyncDocumentsV2 = settings.Sync.SyncStocksV2 = true;
+            settings.Import.Store.DocumentStatus = new List<string> { "processing" };
+            ShopHelper.UpdateUXSDExtraDataRecord(new VelvaTo.Core.Models.UX_SD_ExtraDataModel { Entity = "Variation", EntityID = "WC6-CAMISA-1-1", Value = "801" });
+            ShopHelper.UpdateUXSDExtraDataRecord(new VelvaTo.Core.Models.UX_SD_ExtraDataModel { Entity = "Variation", EntityID = "WC6-CAMISA-2-1", Value = "802" });
+            var order = PostOrder(new JObject
+            {
+                ["status"] = "processing",
+                ["line_items"] = new JArray(new JObject { ["name"] = "Camisa", ["quantity"] = 2, ["variation_id"] = 801 }, new JObject { ["name"] = "Camisa", ["quantity"] = 3, ["variation_id"] = 802 }),
+            });
+            Send("POST", $"orders/{order["id"]}/refunds", new JObject { ["amount"] = "20.00", ["line_items"] = new JArray(new JObject { ["id"] = order["line_items"][0]["id"], ["quantity"] = 2 }) }.ToString());
+
+            SyncController.LoadData();
+            SyncController.SyncStocks();
+
+            Assert.Equal(new[] { 0L, 3L }, Query("SELECT Reserves FROM UX_SD_ExtraData WHERE Entity = 'Variation' ORDER BY Value").Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[0])));
         }
 
         private JObject PostOrder(JObject order) => JObject.Parse(Send("POST", "orders", order.ToString()));

@@ -77,11 +77,10 @@ namespace SmartShop.Core.Controllers
             };
 
             var TransSerial = string.Empty;
-            // A mapping entry picks the document serial by the customer's country; customer must
-            // not be null here.
+            // A mapping entry picks the document serial by the customer's country.
             if (eCommerce.Settings.ExtraData.Any(x => x.StoreType.Equals("TransSerialMapping", StringComparison.InvariantCultureIgnoreCase)))
             {
-                TransSerial = new SageController().GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("TransSerialMapping", StringComparison.InvariantCultureIgnoreCase)), "{countryID}", customer.CountryID).FirstOrDefault();
+                TransSerial = new SageController().GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("TransSerialMapping", StringComparison.InvariantCultureIgnoreCase)), "{countryID}", customer?.CountryID).FirstOrDefault();
             }
             else
             {
@@ -92,13 +91,12 @@ namespace SmartShop.Core.Controllers
             bool initResult = false;
             BSOIT.InitNewTransaction(eCommerce.Settings.Import.Sage.TransDocument, TransSerial, ref initFlag, false, true, ref initResult);
 
-            // Runs before the null check, so a failed init throws here rather than returning null.
-            BSOIT.Transaction.WorkstationStamp.SessionID = eCommerce.SmartApp.Engine.SystemSettings.TillSession.SessionID;
-            BSOIT.UserPermissions = eCommerce.SmartApp.Engine.SystemSettings.User;
             if (BSOIT.Transaction == null)
             {
                 return null;
             }
+            BSOIT.Transaction.WorkstationStamp.SessionID = eCommerce.SmartApp.Engine.SystemSettings.TillSession.SessionID;
+            BSOIT.UserPermissions = eCommerce.SmartApp.Engine.SystemSettings.User;
 
             BSOIT.Transaction.CreateDate = DateTime.Now;
             BSOIT.Transaction.ActualDeliveryDate = DateTime.Now;

@@ -59,7 +59,7 @@ namespace SmartShop.Core.Controllers
                         request.UsePassive = true;
                         request.UseBinary = true;
                         request.ServicePoint.ConnectionLimit = bytes.Length;
-                        request.EnableSsl = false;
+                        request.EnableSsl = true;
                         using (Stream stream = request.GetRequestStream())
                         {
                             stream.Write(bytes, 0, bytes.Length);

@@ -62,7 +62,7 @@ namespace SmartShop.Core.ControllersNew
                         ftp.UsePassive = true;
                         ftp.UseBinary = true;
                         ftp.ServicePoint.ConnectionLimit = fileContents.Length;
-                        ftp.EnableSsl = false;
+                        ftp.EnableSsl = true;
 
                         // The bytes are written in full before GetResponse, which is what
                         // completes the FTP transfer.

@@ -215,9 +215,9 @@ namespace SmartShop.Core.HelpersNew
                         // Se o delete for um item, remove tambem as filhas
                         if (dbObjFound.Entity.ToLower() == "item")
                         {
-                            // Children are found by EntityID prefix with the same keys, so
-                            // deleting item "A1" also deletes variations and images of "A10".
-                            var extraDataLines = uxsdExtraData.Where(w => (w.Entity.ToLower() == "variation" || w.Entity.ToLower() == "image") && w.EntityID.StartsWith(dbObjFound.EntityID) && w.Key1 == dbObjFound.Key1 && w.Key2 == dbObjFound.Key2).ToList();
+                            // Children have the item's EntityID, or it followed by "-", with the
+                            // same keys, so deleting item "A1" leaves the rows of "A10".
+                            var extraDataLines = uxsdExtraData.Where(w => (w.Entity.ToLower() == "variation" || w.Entity.ToLower() == "image") && (w.EntityID == dbObjFound.EntityID || w.EntityID.StartsWith(dbObjFound.EntityID + "-")) && w.Key1 == dbObjFound.Key1 && w.Key2 == dbObjFound.Key2).ToList();
                             extraDataLines?.ForEach(fe =>
                             {
                                 ControllerUX_SD_ExtraData.Delete(fe.ID);

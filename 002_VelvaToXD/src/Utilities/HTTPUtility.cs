@@ -719,6 +719,10 @@ namespace VelvaTo.XD.Utilities
                         httpWebRequest.Headers.Add(header.Key, header.Value);
 
                 httpWebRequest.Timeout = TimeOut;
+                // The async calls below do not apply Timeout, so the request is aborted once it
+                // runs out.
+                var timeout = new System.Threading.CancellationTokenSource(TimeOut);
+                timeout.Token.Register(httpWebRequest.Abort);
 
                 if (SmartApp?.Debug == true)
                     SmartApp.Logger.Info($"HTTPUtility.EXECUTEAsync. URI: {URI}. Parameters: {Parameters}. Method: {Method}. Body: {Body}." +
@@ -741,6 +745,7 @@ namespace VelvaTo.XD.Utilities
                 // GetResponseAsync also throws WebException for 4xx and 5xx statuses, so error
                 // bodies are handled in the catch.
                 WebResponse response = await httpWebRequest.GetResponseAsync();
+                timeout.Dispose();
 
                 // Disposing the response releases the connection even if reading the stream
                 // throws.
@@ -896,6 +901,10 @@ namespace VelvaTo.XD.Utilities
                         httpWebRequest.Headers.Add(header.Key, header.Value);
 
                 httpWebRequest.Timeout = TimeOut;
+                // The async calls below do not apply Timeout, so the request is aborted once it
+                // runs out.
+                var timeout = new System.Threading.CancellationTokenSource(TimeOut);
+                timeout.Token.Register(httpWebRequest.Abort);
 
                 // Body.ToString() is evaluated even when Body is null, and the resulting
                 // NullReferenceException ends up in the general catch with ErrorType "Exception".
@@ -958,6 +967,7 @@ namespace VelvaTo.XD.Utilities
                 }
 
                 WebResponse response = await httpWebRequest.GetResponseAsync();
+                timeout.Dispose();
 
                 using (HttpWebResponse webResponse = (HttpWebResponse)response)
                 {

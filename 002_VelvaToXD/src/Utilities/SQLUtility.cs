@@ -4,6 +4,7 @@ using VelvaTo.Core.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Data.Entity.Core.EntityClient;
 using System.Data.SqlClient;
 using System.Text.RegularExpressions;
@@ -649,20 +650,19 @@ END IF;
         public int ExecuteCommandCommandWithAffectedRows(string command, int connectionTimeout = 15, params IDataParameter[] parameters)
         {
             // An empty parameter array is passed on as null, so no parameters are sent for calls
-            // made without them. The cast is valid only if every element also implements
-            // IDbDataParameter.
-            IDbDataParameter[] idbParams = (parameters != null && parameters.Length > 0) ? (IDbDataParameter[])parameters : null;
+            // made without them. Every element must also implement IDbDataParameter.
+            IDbDataParameter[] idbParams = (parameters != null && parameters.Length > 0) ? parameters.Cast<IDbDataParameter>().ToArray() : null;
             return Db.CurrentDatabase.ExecuteCommand(command, idbParams);
         }
 
         public DataTable GetDataTable(string command, int connectionTimeout = 15, params object[] parameters)
         {
-            return Db.CurrentDatabase.GetDataTable(command);
+            return Db.CurrentDatabase.GetDataTable(command, parameters?.Length > 0 ? parameters.Cast<IDbDataParameter>().ToArray() : null);
         }
 
         public object ExecuteScalar(string command, int connectionTimeout = 15, params object[] parameters)
         {
-            return Db.CurrentDatabase.ExecuteScalarCommand(command);
+            return Db.CurrentDatabase.ExecuteScalarCommand(command, parameters?.Length > 0 ? parameters.Cast<IDbDataParameter>().ToArray() : null);
         }
 
         /// <summary>

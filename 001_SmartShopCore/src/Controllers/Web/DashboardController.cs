@@ -24,13 +24,14 @@ namespace SmartShop.Core.Controllers.Web {
             // number never matches.
             const string documentSyncLog = "EXISTS (SELECT 1 FROM UX_SD_SyncLogs l WHERE l.Entity = 'Document' AND l.EntityID <> '' AND l.EntityID = c.ContractReferenceNumber)";
             var validatedSales = (eCommerce.SmartApp.DTO).Query<SaleTransaction>(@"SELECT * FROM SaleTransaction c WHERE " + documentSyncLog);
-            // Counts every log row of the given entity across all dates, skipping rows whose
-            // EntityID is blank.
-            const string countByEntity = @"SELECT COUNT(*) FROM UX_SD_SyncLogs WHERE Entity = @Entity AND EntityID <> ''";
-            result.ItemsSyncedLast7Days = (eCommerce.SmartApp.DTO).ExecuteScalar<int>(countByEntity, new { Entity = "Item"});
-            result.FamiliesSyncedLast7Days = (eCommerce.SmartApp.DTO).ExecuteScalar<int>(countByEntity, new { Entity = "Family"});
-            result.ExtraDataSyncedLast7Days = (eCommerce.SmartApp.DTO).ExecuteScalar<int>(countByEntity, new { Entity = "ExtraData"});
-            result.DocumentsLast7Days = (eCommerce.SmartApp.DTO).ExecuteScalar<int>(countByEntity, new { Entity = "Document"});
+            // Counts the log rows of the given entity written in the last seven days, skipping rows
+            // whose EntityID is blank.
+            const string countByEntity = @"SELECT COUNT(*) FROM UX_SD_SyncLogs WHERE Entity = @Entity AND EntityID <> '' AND DtAlt > @Since";
+            var since = DateTime.Now.AddDays(-7);
+            result.ItemsSyncedLast7Days = (eCommerce.SmartApp.DTO).ExecuteScalar<int>(countByEntity, new { Entity = "Item", Since = since });
+            result.FamiliesSyncedLast7Days = (eCommerce.SmartApp.DTO).ExecuteScalar<int>(countByEntity, new { Entity = "Family", Since = since });
+            result.ExtraDataSyncedLast7Days = (eCommerce.SmartApp.DTO).ExecuteScalar<int>(countByEntity, new { Entity = "ExtraData", Since = since });
+            result.DocumentsLast7Days = (eCommerce.SmartApp.DTO).ExecuteScalar<int>(countByEntity, new { Entity = "Document", Since = since });
             result.SalesTotalNumber = validatedSales.Count();
             result.SalesTotalSumLast7Days = validatedSales.Where(x => x.CreateDate > DateTime.Now.AddDays(-7)).Sum(x => x.TotalNetAmount);
             result.SalesTotalSumLast14Days = validatedSales.Where(x => x.CreateDate > DateTime.Now.AddDays(-14)).Sum(x => x.TotalNetAmount);

@@ -189,8 +189,8 @@ namespace VelvaTo.XD.Controllers.Sage
 
                 // With no tax on the line and no default tax id, the first configured tax becomes
                 // the default. In every other case the rate is copied from the global tax with the
-                // same Id, which throws if TaxValue is null or the Id is not in the list.
-                if ((fe.TaxValue?.Id == 0 && fe.DefaultTaxId == 0))
+                // same Id, when there is one.
+                if (((fe.TaxValue?.Id ?? 0) == 0 && fe.DefaultTaxId == 0))
                 {
                     var tax = GlobalVars.GlobalListTaxes.FirstOrDefault();
                     if (tax != null)
@@ -198,9 +198,9 @@ namespace VelvaTo.XD.Controllers.Sage
                         fe.DefaultTaxId = tax.Id;
                     }
                 }
-                else
+                else if (GlobalVars.GlobalListTaxes.Exists(fod => fod.Id == fe.TaxValue?.Id))
                 {
-                    fe.TaxValue.Tax = GlobalVars.GlobalListTaxes.FirstOrDefault(fod => fod.Id == fe.TaxValue.Id).Tax;
+                    fe.TaxValue.Tax = GlobalVars.GlobalListTaxes.First(fod => fod.Id == fe.TaxValue.Id).Tax;
                 }
 
                 // For tax-inclusive lines with no unit price, the net price fills it in, but only
@@ -295,6 +295,10 @@ namespace VelvaTo.XD.Controllers.Sage
                 // banker's rounding: 12.5 gives 12 and 13.5 gives 14.
                 var identifier = new DocumentIdentifier(documentType.Id, serial, Convert.ToInt32(transDocNumber));
                 var result = Get<T>(currentType, ref document, provider, identifier);
+                if (document == null)
+                {
+                    return new SmartResponse().NotFound(Entity, $"TransDoc: {transDoc}. TransSerial: {transSerial}. TransDocNumber: {transDocNumber}");
+                }
 
                 return new SmartResponse()
                 {
@@ -419,9 +423,8 @@ namespace VelvaTo.XD.Controllers.Sage
                 }
 
                 // The region is swapped for the cached instance with the same Id when one exists.
-                // Here TaxRegion is read without a null check, so a mapped document must carry
-                // one.
-                document.TaxRegion = GlobalVars.GlobalListRegions.Exists(tr => tr.Id == document.TaxRegion.Id) ? GlobalVars.GlobalListRegions.First(tr=> tr.Id == document.TaxRegion.Id) : document.TaxRegion;
+                // A null TaxRegion matches none and is left for the defaults below.
+                document.TaxRegion = GlobalVars.GlobalListRegions.Exists(tr => tr.Id == document.TaxRegion?.Id) ? GlobalVars.GlobalListRegions.First(tr=> tr.Id == document.TaxRegion.Id) : document.TaxRegion;
 
                 // The entity is taken from the cache only when the party id is known. Otherwise
                 // the mapped entity stays as it is.

@@ -373,7 +373,7 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
 		                                CONCAT(CONVERT(VARCHAR(10), s.DtAlt, 120),' ', CAST(CONVERT(VARCHAR,DATEADD(SECOND, s.HrAlt*86400, 0),108) AS TIME)) > CONCAT(CONVERT(VARCHAR(10), ex.DtAlt, 120),' ', cast(ex.DtAlt as time))
 		                                or
 		                                (
-			                                select top 1 CONCAT(CONVERT(VARCHAR(10), DtAlt, 120),' ', CAST(CONVERT(VARCHAR,DATEADD(SECOND, HrAlt*86400, 0),108) AS TIME)) from Item where ItemID = ex.EntityID 
+			                                select top 1 CONCAT(CONVERT(VARCHAR(10), DtAlt, 120),' ', CAST(CONVERT(VARCHAR,DATEADD(SECOND, HrAlt*86400, 0),108) AS TIME)) from Item where ItemID = s.ItemID 
 		                                ) > CONCAT(CONVERT(VARCHAR(10), ex.DtAlt, 120),' ', cast(ex.DtAlt as time))
                                     )
                                 )
@@ -423,12 +423,12 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                                             // DtAlt is stamped only on success, so items that
                                             // failed stay newer than their sync mark and are
                                             // selected again next run. Variation EntityIDs have
-                                            // the form ItemID-ColorID-SizeID, so the prefix
-                                            // matches all of the item's variants.
+                                            // the form ItemID-ColorID-SizeID, so the prefix with
+                                            // its dash matches all of the item's variants.
                                             eCommerce.SmartApp.DTO.Execute(@"
                                                     update UX_SD_ExtraData set DtAlt = getdate() where Entity = 'Variation' and Key1 = 'SHOP' and Key2 = @Key2
                                                     and EntityID like @EntityIDPrefix
-                                                ", new { Key2 = eCommerce.Settings.StoreID.ToString(), EntityIDPrefix = $"{itemID}%" });
+                                                ", new { Key2 = eCommerce.Settings.StoreID.ToString(), EntityIDPrefix = $"{itemID}-%" });
                                         }
 
                                         uX_SD_SyncLogs_Variation.Value = $"UpdateItemStock result: {success}.";
@@ -580,7 +580,7 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                                     eCommerce.SmartApp.DTO.Execute(@"
                                         update UX_SD_ExtraData set DtAltItemSellingPrices = getdate() where Entity = 'Variation' and Key1 = 'SHOP' and Key2 = @Key2
                                         and EntityID like @EntityIDPrefix
-                                    ", new { Key2 = eCommerce.Settings.StoreID.ToString(), EntityIDPrefix = $"{itemID}%" });
+                                    ", new { Key2 = eCommerce.Settings.StoreID.ToString(), EntityIDPrefix = $"{itemID}-%" });
                                 }
 
                                 uX_SD_SyncLogs_Variation.Value = $"UpdateItemPrice result: {success}.";

@@ -535,7 +535,13 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                 // EntityID "A-1-12-3" gives ItemID "A-1", ColorID 12, SizeID 3.
                 string query = $@"
                     select
-                    distinct mew.entityIDVariation, mew.idShop, mew.ItemID, mew.ColorID, mew.SizeID
+                    distinct mew.entityIDVariation, mew.idShop, mew.ItemID, mew.ColorID, mew.SizeID,
+                    (select top 1 TaxIncludedPrice from ItemSellingPrices pr where pr.ItemID = mew.ItemID and pr.PriceLineID = {eCommerce.Settings.Export.Item.PriceLineID} and pr.TaxIncludedPrice <> 0
+                        and ((pr.ColorID = mew.ColorID and pr.SizeID = mew.SizeID) or (pr.ColorID = 0 and pr.SizeID = mew.SizeID) or (pr.ColorID = 0 and pr.SizeID = 0))
+                        order by case when pr.ColorID = mew.ColorID and pr.SizeID = mew.SizeID then 0 when pr.ColorID = 0 and pr.SizeID = mew.SizeID then 1 else 2 end) PVP,
+                    (select top 1 TaxIncludedPrice from ItemSellingPrices pr where pr.ItemID = mew.ItemID and pr.PriceLineID = {eCommerce.Settings.Export.Item.SalePriceLineID} and pr.TaxIncludedPrice <> 0
+                        and ((pr.ColorID = mew.ColorID and pr.SizeID = mew.SizeID) or (pr.ColorID = 0 and pr.SizeID = mew.SizeID) or (pr.ColorID = 0 and pr.SizeID = 0))
+                        order by case when pr.ColorID = mew.ColorID and pr.SizeID = mew.SizeID then 0 when pr.ColorID = 0 and pr.SizeID = mew.SizeID then 1 else 2 end) PROMO
                     from
                     (
                         select
@@ -585,9 +591,11 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                         ux_sd_extraData.EntityID = r["entityIDVariation"].ToString();
                         ux_sd_extraData.Value = r["idShop"].ToString();
 
-                        // Price and compare-at price are passed as 0 here; UpdateItemPrice sends
-                        // Price = 0 and, because compare-at 0 is not above zero, sends it as null.
-                        if (UpdateItemPrice(ux_sd_extraData.EntityID, ux_sd_extraData.Value, 0, 0, string.Empty, r["ItemID"].ToString()))
+                        // A sale price, when there is one, is sent as the price with the regular
+                        // price as compare-at; otherwise the regular price with no compare-at.
+                        var pvp = r["PVP"] != DBNull.Value ? Convert.ToDouble(r["PVP"]) : 0;
+                        var promo = r["PROMO"] != DBNull.Value ? Convert.ToDouble(r["PROMO"]) : 0;
+                        if (UpdateItemPrice(ux_sd_extraData.EntityID, ux_sd_extraData.Value, (promo > 0) ? promo : pvp, (promo > 0) ? pvp : promo, string.Empty, r["ItemID"].ToString()))
                         {
                             updatedCount++;
                         }

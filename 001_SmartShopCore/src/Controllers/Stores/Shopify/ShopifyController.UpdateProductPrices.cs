@@ -11,8 +11,7 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
     {
         /// <summary>
         /// For one inventory item, finds the single store product whose title matches the item's
-        /// trimmed description, builds variant updates from its retailing data, then saves the
-        /// product.
+        /// trimmed description, builds variant updates from its retailing data, then sends them.
         /// </summary>
         public async Task UpdateProductPrices(InventoryItem item)
         {
@@ -104,8 +103,12 @@ namespace SmartShop.Core.Controllers.Stores.Shopify
                             productVariantsCreateUpdate.Variants.Add(productVariantsCreateUpdateVariant);
                         });
                     }
-                    await productService.UpdateAsync(product.Id.Value, product);
-                    Log("Updated Prices: '" + item.ADescript.Trim() + "'.");
+                    productVariantsCreateUpdate.ProductId = $"gid://shopify/Product/{product.Id.Value}";
+                    var response = ((Newtonsoft.Json.Linq.JObject)client.Execute(Endpoint, Newtonsoft.Json.JsonConvert.SerializeObject(new GraphQLRequest<ProductVariantsCreateUpdate> { Query = ShopifyCommands.ProductVariantsBulkUpdate, Variables = productVariantsCreateUpdate }), eCommerce.Settings.Store.SecurityProtocol, eCommerce.Settings.Store.LogRequests)).ToObject<ProductVariantsCreateUpdateResult>();
+                    if (response?.Data?.ProductVariantsBulkUpdate?.UserErrors?.Count > 0)
+                        Log("Prices not updated: '" + item.ADescript.Trim() + "'. Errors: " + string.Join(",", response.Data.ProductVariantsBulkUpdate.UserErrors.Select(s => s.message)));
+                    else
+                        Log("Updated Prices: '" + item.ADescript.Trim() + "'.");
                 }
             }
             catch (Exception ex)

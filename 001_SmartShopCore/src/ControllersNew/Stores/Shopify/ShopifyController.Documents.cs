@@ -638,7 +638,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                                             (SELECT 
                                                 CONCAT(DATE_FORMAT(DtAlt, '%Y-%m-%d'), ' ', TIME_FORMAT(SEC_TO_TIME(HrAlt * 86400), '%H:%i:%s')) 
                                             FROM Item 
-                                            WHERE ItemID = ex.EntityID 
+                                            WHERE ItemID = s.ItemID 
                                             LIMIT 1) 
                                             > CONCAT(DATE_FORMAT(ex.DtAlt, '%Y-%m-%d'), ' ', TIME(ex.DtAlt))
                                         )
@@ -681,7 +681,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                                         // the LIKE pattern.
                                         if (resultUpdateItem) { new SQLUtility(eCommerce.SmartApp).ExecuteCommand($@"
                                             update UX_SD_ExtraData set DtAlt = getdate() where Entity = 'Variation' and Key1 = 'SHOP' and Key2 = '{eCommerce.Settings.StoreID.ToString()}'
-                                            and EntityID like '{itemId.Replace("'", "''")}%'
+                                            and EntityID like '{itemId.Replace("'", "''")}-%'
                                         "); }
 
                                         uX_SD_SyncLogs_Variation.Value = $@"UpdateItemStock result: {resultUpdateItem}.";

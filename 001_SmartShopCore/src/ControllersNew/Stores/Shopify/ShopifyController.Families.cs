@@ -388,8 +388,13 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                 query.Variables.Input.id = string.IsNullOrEmpty(idShop) ? SyncController.UXSDExtraData.ToList().Where(x => x.Key1 == "SHOP" && x.Key2 == eCommerce.Settings.StoreID.ToString() && x.Entity == "Family" && x.EntityID == family.FamilyID.ToString()).FirstOrDefault().Value : idShop;
 
                 var response = client.Execute(Endpoint, JsonConvert.SerializeObject(query), eCommerce.Settings.Store.SecurityProtocol, eCommerce.Settings.Store.LogRequests).ToObject<Response>();
-                // The mapping record is written from the id that was sent, whatever the delete
-                // response holds, since the response is never inspected.
+                // A delete the store refuses keeps the mapping record and answers false.
+                if (response.errors?.Count > 0 || response.data?.collectionDelete?.userErrors?.Count > 0)
+                {
+                    ShopHelper.AddSyncLog(new UX_SD_SyncLogsModel() { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Family", EntityID = family.FamilyID.ToString(), Value = "Erro: " + string.Join(Environment.NewLine + "-", response.errors?.Select(s => s.message) ?? response.data.collectionDelete.userErrors.Select(s => s.message)) });
+                    return false;
+                }
+                // The mapping record is written from the id that was sent.
                 return ShopHelper.UpdateUXSDExtraDataRecord(
                         new UX_SD_ExtraDataModel()
                         {

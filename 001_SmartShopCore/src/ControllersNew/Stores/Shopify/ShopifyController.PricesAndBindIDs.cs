@@ -70,8 +70,8 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                                     // hides a pending stock change.
                                     Db.CurrentDatabase.ExecuteCommand(@"
                                         update UX_SD_ExtraData set DtAltItemSellingPrices = NOW() where Entity in ('Item', 'Variation') and Key1 = 'SHOP' and Key2 = @Key2
-                                        and EntityID like @EntityIDPrefix
-                                    ", new IDbDataParameter[] { new MySqlParameter("@Key2", eCommerce.Settings.StoreID.ToString()), new MySqlParameter("@EntityIDPrefix", $"{itemID}%") });
+                                        and (EntityID = @ItemID or EntityID like @EntityIDPrefix)
+                                    ", new IDbDataParameter[] { new MySqlParameter("@Key2", eCommerce.Settings.StoreID.ToString()), new MySqlParameter("@ItemID", itemID), new MySqlParameter("@EntityIDPrefix", $"{itemID}-%") });
                                 }
 
                                 uX_SD_SyncLogs_Variation.Value = $"UpdateItemPrice result: {success}.";

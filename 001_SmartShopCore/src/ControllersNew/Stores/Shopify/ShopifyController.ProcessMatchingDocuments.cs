@@ -187,8 +187,8 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                                     RelatedDocumentsId = null,
                                     IdPartner = partner?.Id,
                                     IdPartnerDestination = partner?.Id,
-                                    IdWarehouse = warehouse.Id,
-                                    IdWarehouseDestination = warehouse.Id,
+                                    IdWarehouse = warehouse?.Id,
+                                    IdWarehouseDestination = warehouse?.Id,
                                     IdDocumentType = eCommerce.Settings.Import.Store.DocumentToImport.DocumentType.Value,
                                     ExternalReference = new List<SmartShop.Core.Models.ExternalReference>
                             {

@@ -389,7 +389,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
 
                                     // Keys follow the ItemID-ColorID-SizeID form so that they can
                                     // match variation EntityIDs.
-                                    var stockList = item.Stock.Select(s => new g<string, double, double>($"{s.ItemID}-{s.ColorID}-{s.SizeID}", s.AvailableQty, s.PhysicalQty)).ToList();
+                                    var stockList = item.Stock.Select(s => new g<string, double, double>($"{s.ItemID}-{s.ColorID}-{s.SizeID}", s.WarehouseID, s.PhysicalQty)).ToList();
 
                                     var escapedItemId = itemId.Replace("'", "''");
                                     // Variations are matched by EntityID prefix, the item ID

@@ -461,9 +461,9 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                     {
                         var responseDelete = client.Execute(Endpoint, JsonConvert.SerializeObject(requestDelete), eCommerce.Settings.Store.SecurityProtocol, eCommerce.Settings.Store.LogRequests).ToObject<MetafieldsDeleteResponse>();
                         // check for errors
-                        if (response?.data?.MetafieldDelete?.userErrors != null)
+                        if (responseDelete?.Data?.MetafieldDelete?.userErrors?.Count > 0)
                         {
-                            log.Value = response?.data?.MetafieldDelete?.userErrors != null ? "DeleteProductMetafields GetProductMetafields result error. Errors: " + string.Join(",", response.data.MetafieldDelete.userErrors.Select(s => s.message).ToArray()) : "DeleteProductMetafields getVariantByID result empty";
+                            log.Value = responseDelete?.Data?.MetafieldDelete?.userErrors != null ? "DeleteProductMetafields GetProductMetafields result error. Errors: " + string.Join(",", responseDelete.Data.MetafieldDelete.userErrors.Select(s => s.message).ToArray()) : "DeleteProductMetafields getVariantByID result empty";
                             ShopHelper.AddSyncLog(log);
                         }
                     }

@@ -68,8 +68,7 @@ namespace SmartShop.Core.ControllersNew.Stores.WHMCS
                     // value shorter than two characters throws on Substring.
                     federalTaxID = String.IsNullOrEmpty(federalTaxID) ? String.Empty : federalTaxID.Substring(0, 2).Where(char.IsDigit).ToArray().Count() == 0 ? federalTaxID.Substring(2, federalTaxID.Length - 2).Trim() : federalTaxID.Trim();
 
-                    // The billing address is filled only when client details exist, yet the lines
-                    // after this block read Client without that check.
+                    // The billing address is filled only when client details exist.
                     if (clientDetails.Client != null)
                     {
                         itemTransactionGroup.Customer.BillingAddress = new Address
@@ -95,11 +94,11 @@ namespace SmartShop.Core.ControllersNew.Stores.WHMCS
                         itemTransactionGroup.Customer.Telephone1 = clientDetails.Client.PhoneNumber;
                     }
                     
-                    itemTransactionGroup.Customer.CountryID = clientDetails.Client.CountryCode;
+                    itemTransactionGroup.Customer.CountryID = clientDetails.Client?.CountryCode;
 
-                    itemTransactionGroup.PartyAddressLine1 = clientDetails.Client.Address1;
-                    itemTransactionGroup.PartyAddressLine2 = clientDetails.Client.Address2;
-                    itemTransactionGroup.PartyPostalCode = $"{clientDetails.Client.PostCode} {clientDetails.Client.State}";
+                    itemTransactionGroup.PartyAddressLine1 = clientDetails.Client?.Address1;
+                    itemTransactionGroup.PartyAddressLine2 = clientDetails.Client?.Address2;
+                    itemTransactionGroup.PartyPostalCode = $"{clientDetails.Client?.PostCode} {clientDetails.Client?.State}";
 
                     //Obter o trans serial do cliente ou o por defeito das definições.
                     String transSerialPerCountry = String.Empty;
@@ -146,7 +145,7 @@ namespace SmartShop.Core.ControllersNew.Stores.WHMCS
                     if (eCommerce.Settings.ExtraData.Any(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)))
                     {
                         // The warehouse lookup key is the client's first address line.
-                        if (short.TryParse(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)), "{shippingTittle}", clientDetails.Client.Address1).FirstOrDefault(), out short mappedWarehouseId))
+                        if (short.TryParse(SageController.GetExtraDataPlaceHolderValues(eCommerce.Settings.ExtraData.FirstOrDefault(x => x.StoreType.Equals("WarehouseMapping", StringComparison.InvariantCultureIgnoreCase)), "{shippingTittle}", clientDetails.Client?.Address1).FirstOrDefault(), out short mappedWarehouseId))
                         {
                             warehouseId = mappedWarehouseId;
                         }
@@ -162,9 +161,9 @@ namespace SmartShop.Core.ControllersNew.Stores.WHMCS
                         ContractReferenceNumber = contractReferenceNumber,
                         ContractReferenceNumberOld = contractReferenceNumberOld,
                         SalesmanID = eCommerce.Settings.Import.Sage.SalesmanID,
-                        UnloadPlaceAddressLine1 = clientDetails.Client.Address1,
-                        UnloadPlaceAddressLine2 = clientDetails.Client.Address2,
-                        UnloadPlacePostalCode = $"{clientDetails.Client.PostCode} {clientDetails.Client.State}",
+                        UnloadPlaceAddressLine1 = clientDetails.Client?.Address1,
+                        UnloadPlaceAddressLine2 = clientDetails.Client?.Address2,
+                        UnloadPlacePostalCode = $"{clientDetails.Client?.PostCode} {clientDetails.Client?.State}",
                         InvoiceDate = DateTime.Now,
                         ActualDeliveryDate = DateTime.Now,
                         DeferredPaymentDate = DateTime.Now,
@@ -260,8 +259,8 @@ namespace SmartShop.Core.ControllersNew.Stores.WHMCS
                 }
             });
 
-            // The next run starts at the total result count, not at offset + processed.
-            eCommerce.Settings.Sync.LimitStart = Convert.ToInt32(invoices.TotalResults);
+            // The next run starts after the invoices read in this one.
+            eCommerce.Settings.Sync.LimitStart += invoices.Invoices.Invoice.Count;
 
             // The whole settings list is saved so the new LimitStart survives a restart.
             eCommerce.SmartApp.Settings.SetLocalSetttings(eCommerce.SettingsList);

@@ -321,13 +321,12 @@ namespace SmartShop.Core.ControllersNew.Stores.Wordpress
                         List<long> refundedLineItemIds = new List<long>();
                         if (doc.refunds!=null)
                         {
-                            doc.refunds.ForEach(l => refundedLineItemIds.Add(Convert.ToInt64(l.id)));
+                            doc.refunds.ForEach(l => wc.Order.Refunds.Get((int)l.id.Value, (int)doc.id.Value).Result?.line_items?.ForEach(r => refundedLineItemIds.Add(Convert.ToInt64(r.variation_id))));
                         }
                         
-                        // Lines without an ID are skipped. A line is also skipped when its ID
-                        // matches the ID of one of the order's refunds. The values compared are
-                        // refund IDs, not line item IDs.
-                        foreach (var lineItem in doc.line_items.Where(w=>w.id!=null && !refundedLineItemIds.Contains(Convert.ToInt64(w.id))))
+                        // Lines without an ID are skipped. A line is also skipped when its
+                        // variation is in one of the order's refunds.
+                        foreach (var lineItem in doc.line_items.Where(w=>w.id!=null && !refundedLineItemIds.Contains(Convert.ToInt64(w.variation_id))))
                         {
                             qtt = (decimal)(lineItem.quantity ?? 0);
                             // Only lines with a variation ID add to reserves. Lines for simple

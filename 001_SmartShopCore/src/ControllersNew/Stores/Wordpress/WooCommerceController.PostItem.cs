@@ -720,6 +720,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Wordpress
                 ShopHelper.AddSyncLog(syncLog);
 
                 eCommerce.SmartApp.Logger.Error(ex);
+                return false;
             }
             finally
             {

@@ -158,11 +158,11 @@ namespace SmartShop.Core.Models.Shopify.Models
         public Shop shop { get; set; }
         public ProductAppendImages productAppendImages { get; set; }
         public Channels channels { get; set; }
-        public MetafieldDelete MetafieldDelete { get; set; }
+        [JsonProperty("metafieldsDelete")] public MetafieldDelete MetafieldDelete { get; set; }
         public ProductDeleteMedia ProductDeleteMedia { get; set; }
         /// <summary>
-        /// Unlike the others, MetafieldDelete and ProductDeleteMedia are capitalised, so their JSON
-        /// keys must match that case.
+        /// Unlike the others, MetafieldDelete and ProductDeleteMedia are capitalised; MetafieldDelete
+        /// reads the metafieldsDelete key.
         /// </summary>
         public ProductVariantAppendMedia productVariantAppendMedia { get; set; }
     }
