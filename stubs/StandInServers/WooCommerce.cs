@@ -163,16 +163,15 @@ namespace StandInServers
             if (collection.EndsWith("/refunds"))
             {
                 // Each refunded line names the order line (id) it gives back and takes that line's
-                // product and variation; the order lists the refund with a negative total.
+                // variation; the order lists the refund with a negative total.
                 var order = Find("orders", int.Parse(collection.Split('/')[1]));
                 foreach (var line in (item["line_items"] as JArray ?? new JArray()).OfType<JObject>())
                 {
                     var orderLine = order["line_items"].FirstOrDefault(l => (string)l["id"] == (string)line["id"]);
-                    line["product_id"] = orderLine?["product_id"];
                     line["variation_id"] = orderLine?["variation_id"];
                     line["id"] = _nextId++;
                 }
-                ((JArray)order["refunds"]).Add(new JObject { ["id"] = item["id"], ["reason"] = item["reason"] ?? "", ["total"] = "-" + (string)item["amount"] });
+                ((JArray)order["refunds"]).Add(new JObject { ["id"] = item["id"], ["total"] = "-" + (string)item["amount"] });
             }
             else if (IsTerm(collection) || collection == "products/attributes")
             {
