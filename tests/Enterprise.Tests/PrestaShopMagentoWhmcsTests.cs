@@ -95,7 +95,8 @@ namespace Enterprise.Tests
         /// <summary>
         /// Two families and two items in XD, one with colours and sizes; the extra data of colour and
         /// size is exported as attributes with options, reusing the size attribute the shop already
-        /// has. Then a family is deleted from the shop.
+        /// has. Then a family is deleted from the shop. When the shop refuses the token, reading the
+        /// products and the attributes ends instead of retrying for ever.
         /// </summary>
         [Fact]
         public void Magento_exports_families_and_items_with_a_configurable_one()
@@ -145,6 +146,12 @@ namespace Enterprise.Tests
             Assert.True(eCommerce.Store.DeleteFamily(new Family { FamilyID = 12 }));
             Assert.DoesNotContain(Magento.CategoryList, c => (string)c["name"] == "Meias");
             Assert.False(eCommerce.Store.ExistFamily(new Family { FamilyID = 12 }));
+
+            settings.Store.AccessField2 = "";
+            eCommerce.SetStore();
+            var refused = System.Threading.Tasks.Task.Run(() => (eCommerce.Store.GetItems(), eCommerce.Store.PostExtraData(new ExtraData { StoreType = "ATTRIBUTE", StoreTypeName = "Modelo" }, new string[0])));
+            Assert.True(refused.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Empty(refused.Result.Item1);
         }
 
         /// <summary>

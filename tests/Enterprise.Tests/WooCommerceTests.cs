@@ -246,15 +246,16 @@ namespace Enterprise.Tests
         }
 
         /// <summary>
-        /// A processing order reserves the quantities of its variations, but not of a line the shop
-        /// refunded.
+        /// An order in a reserve status (not an import status) reserves the quantities of its
+        /// variations, but not of a line the shop refunded.
         /// </summary>
         [Fact]
         public void Order_reserves_its_variations_but_not_a_refunded_line()
         {
             var settings = UseStore();
             settings.Sync.SyncDocumentsV2 = settings.Sync.SyncStocksV2 = true;
-            settings.Import.Store.DocumentStatus = new List<string> { "processing" };
+            settings.Import.Store.DocumentStatus = new List<string> { "completed" };
+            settings.Import.Store.DocumentCativeStock.DocumentState = new List<string> { "processing" };
             ShopHelper.UpdateUXSDExtraDataRecord(new VelvaTo.Core.Models.UX_SD_ExtraDataModel { Entity = "Variation", EntityID = "WC6-CAMISA-1-1", Value = "801" });
             ShopHelper.UpdateUXSDExtraDataRecord(new VelvaTo.Core.Models.UX_SD_ExtraDataModel { Entity = "Variation", EntityID = "WC6-CAMISA-2-1", Value = "802" });
             var order = PostOrder(new JObject

@@ -20,7 +20,7 @@ namespace VelvaTo.Core.Models
 
         public string Entity { get; set; }
 
-        public int EntityID { get; set; }
+        public long EntityID { get; set; }
 
         public string EntityEmail { get; set; }
 

@@ -95,9 +95,9 @@ namespace VelvaTo.XD.Controllers.Sage
             // EntityId is known.
             if ((document.Address == null || document.Address?.City == null) && !string.IsNullOrEmpty(document.EntityId))
             {
-                // The dictionary indexer is used here, not TryGetValue, so an EntityId that is not
-                // in the dictionary throws instead of reaching the null check below.
-                var entity = GlobalVars.GlobalDictionaryEntities[document.EntityId];
+                // An EntityId that is not in the dictionary leaves entity null, and the address
+                // is left as it is.
+                GlobalVars.GlobalDictionaryEntities.TryGetValue(document.EntityId, out var entity);
                 if (entity != null)
                 {
                     if (string.IsNullOrEmpty(document.Entity.Name))
@@ -140,11 +140,11 @@ namespace VelvaTo.XD.Controllers.Sage
                 document.Account.Name = document.Entity.Name;
             };
 
-            // This second pass runs when the load place still has no city. It overwrites Address
-            // with a new object built from the entity but leaves LoadPlace unchanged.
+            // This second pass runs when the load place still has no city. It sets LoadPlace to
+            // a new object built from the entity and leaves Address unchanged.
             if ((document.LoadPlace == null || document.LoadPlace?.City == null) && !string.IsNullOrEmpty(document.EntityId))
             {
-                var entity = GlobalVars.GlobalDictionaryEntities[document.EntityId];
+                GlobalVars.GlobalDictionaryEntities.TryGetValue(document.EntityId, out var entity);
                 if (entity != null)
                 {
                     if (string.IsNullOrEmpty(document.Entity.Name))
@@ -152,7 +152,7 @@ namespace VelvaTo.XD.Controllers.Sage
                         document.Entity.Name = document.EntityName;
                     }
 
-                    document.Address = new Address()
+                    document.LoadPlace = new Address()
                     {
                         Id = entity.Guid,
                         City = entity.City,

@@ -460,9 +460,11 @@ namespace SmartShop.Core.Controllers.Stores.PrestaShop
 
                             new DocumentsController().Details(doc);
 
-                            doc.Calculate(true, true);
+                            // The discount amount becomes a percent of the products' total, set
+                            // before the totals are calculated.
+                            doc.PaymentDiscountPercent1 = new DocumentsController().RuleOf3(Convert.ToDouble(Order.total_products_wt), 100, Convert.ToDouble(Order.total_discounts));
 
-                            doc.PaymentDiscountPercent1 = Convert.ToDouble(Order.total_discounts);
+                            doc.Calculate(true, true);
 
                             //Fix diferencas de arredondamento do total da encomenda no Sage face ao Presta
                             var diference = Math.Round(Convert.ToDouble(Order.total_paid) - t.TotalTransactionAmount, 2);

@@ -468,6 +468,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
             var listItems = new List<string>();
             bool ok = true;
             int i = 1;
+            int failedReads = 0;
             try
             {
                 while (ok)
@@ -501,8 +502,9 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                     }
                     else
                     {
-                        // A null response retries the same page after two seconds with no limit,
-                        // so the loop runs for as long as the shop keeps failing.
+                        // A null response retries the same page after two seconds. After three
+                        // failed reads the loop ends with the SKUs read so far.
+                        ok = ++failedReads < 3;
                         Thread.Sleep(2000);
                     }
                 }
@@ -2138,6 +2140,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
             var allAtributes = new List<AllAtributesTermsModel>();
             bool ok = true;
             int i = 1;
+            int failedReads = 0;
             try
             {
                 while (ok)
@@ -2145,7 +2148,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                     // Attributes are read 300 per page until a page comes back empty or only
                     // repeats attributes already read, as the shop answers a page past the last
                     // one with the last page. A null response waits two seconds and retries the
-                    // same page with no limit.
+                    // same page, and after three failed reads the loop ends.
                     MagentoClient("GET", $"/products/attributes?&fields=items[attribute_id,attribute_code]&searchCriteria[pageSize]=300&searchCriteria[currentPage]={i}", "");
                     var response = JsonConvert.DeserializeObject<GetAllAttributes>(MagentoResponse);
 
@@ -2170,6 +2173,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Magento
                     }
                     else
                     {
+                        ok = ++failedReads < 3;
                         Thread.Sleep(2000);
                     }
                 }

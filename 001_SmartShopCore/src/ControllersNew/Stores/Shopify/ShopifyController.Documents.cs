@@ -202,7 +202,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                         itemTransaction.Transaction.DocumentSerieID = "EC ";
                         itemTransaction.Transaction.Discultprc = 0;
                         itemTransaction.Transaction.Entity = string.Empty;
-                        itemTransaction.Transaction.EntityID = Convert.ToInt32(order.CustomerId);
+                        itemTransaction.Transaction.EntityID = Convert.ToInt64(order.CustomerId);
                         itemTransaction.Transaction.EntityEmail = order.Customer != null ? order.Customer.Email : string.Empty;
                         if (order.BillingAddress != null)
                         {

@@ -521,12 +521,11 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                 }
 
                 var documentsController = new DocumentsController();
-                // Discounts aimed at shipping lines and discounts aimed at product lines are
-                // summed separately. The two results are added together into
-                // PaymentDiscountPercent1.
+                // Discounts aimed at shipping lines become a percent of the items' total in
+                // PaymentDiscountPercent1. Discounts aimed at product lines are already in each
+                // line's DiscountPercent.
                 var orderAmountExclTax = documentsController.RuleOf3((double)doc.TotalLineItemsPrice.Value, 100, (double)doc.DiscountApplications.Where(x => x.TargetType == "shipping_line").Sum(x => (double)x.Value.Value));
-                var orderDiscountAmountTax = (double)doc.DiscountApplications.Where(x => x.TargetType == "line_item").Sum(x => (double)x.Value.Value);
-                itemTransactionGroup.PaymentDiscountPercent1 = orderAmountExclTax + orderDiscountAmountTax;
+                itemTransactionGroup.PaymentDiscountPercent1 = orderAmountExclTax;
                 // A null total price becomes 0.
                 itemTransactionGroup.TotalAmount = (double)(doc.TotalPrice ?? 0);
 

@@ -264,9 +264,9 @@ namespace SmartShop.Core.ControllersNew.Stores.Wordpress
             {
                 var filters = (WooCommerceDocumentStatusFilter)docFitlers;
                 var filter = new Dictionary<string, string>();
-                // The statuses are sent as one comma-separated value. "after" limits the results
-                // to orders created after the last sync time.
-                filter.Add("status", string.Join(", ", eCommerce.Settings.Import.Store.DocumentStatus));
+                // The filter's statuses are sent as one comma-separated value. "after" limits the
+                // results to orders created after the last sync time.
+                filter.Add("status", string.Join(", ", filters.status));
                 filter.Add("after", eCommerce.Settings.Sync.DocumentsSyncTime.ToString("yyyy-MM-ddTHH:mm:ssZ"));
                 var getResult = wc.Order.GetAll(filter);
                 getResult.Wait();
@@ -299,8 +299,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Wordpress
                 var dbUtilitySQL = new SQLUtility(eCommerce.SmartApp);
 
 
-                // The sale filter uses the reserve-stock statuses, but GetDocuments takes its
-                // statuses from the import settings, not from this filter.
+                // The sale filter uses the reserve-stock statuses.
                 var documentsFilters = LoadSaleFilter(eCommerce.Settings.Import.Store.DocumentCativeStock);
 
                 // A result from GetAll that is not a List<Order> makes this cast throw. The outer
