@@ -657,12 +657,12 @@ END IF;
 
         public DataTable GetDataTable(string command, int connectionTimeout = 15, params object[] parameters)
         {
-            return Db.CurrentDatabase.GetDataTable(command, parameters?.Length > 0 ? parameters.Cast<IDbDataParameter>().ToArray() : null);
+            return Db.CurrentDatabase.GetDataTable(command, parameters?.Cast<IDbDataParameter>().ToArray());
         }
 
         public object ExecuteScalar(string command, int connectionTimeout = 15, params object[] parameters)
         {
-            return Db.CurrentDatabase.ExecuteScalarCommand(command, parameters?.Length > 0 ? parameters.Cast<IDbDataParameter>().ToArray() : null);
+            return Db.CurrentDatabase.ExecuteScalarCommand(command, parameters?.Cast<IDbDataParameter>().ToArray());
         }
 
         /// <summary>

@@ -391,7 +391,7 @@ namespace SmartShop.Core.ControllersNew.Stores.Shopify
                 // A delete the store refuses keeps the mapping record and answers false.
                 if (response.errors?.Count > 0 || response.data?.collectionDelete?.userErrors?.Count > 0)
                 {
-                    ShopHelper.AddSyncLog(new UX_SD_SyncLogsModel() { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Family", EntityID = family.FamilyID.ToString(), Value = "Erro: " + string.Join(Environment.NewLine + "-", response.errors?.Select(s => s.message) ?? response.data.collectionDelete.userErrors.Select(s => s.message)) });
+                    ShopHelper.AddSyncLog(new UX_SD_SyncLogsModel() { Key1 = "SHOP", Key2 = SyncController.SyncGUID.ToString(), Entity = "Family", EntityID = family.FamilyID.ToString(), Value = "Erro: " + string.Join(Environment.NewLine + "-", response.errors?.Count > 0 ? response.errors.Select(s => s.message) : response.data.collectionDelete.userErrors.Select(s => s.message)) });
                     return false;
                 }
                 // The mapping record is written from the id that was sent.
